@@ -1,0 +1,19 @@
+using Module.Bonusing.Handlers;
+using Module.Bonusing.Interfaces;
+
+
+namespace Module.Bonusing.Factory
+{
+    public class PaymentFactory
+    {
+        /// <summary>
+        /// Always returns a new BonusPaymentHandler.
+        /// </summary>
+        public static IPaymentQualification GetPaymentImplementation()
+        {
+            IPaymentQualification processor;
+            processor = new BonusPaymentHandler();
+            return processor;
+        }
+    }
+}

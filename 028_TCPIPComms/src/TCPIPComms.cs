@@ -1,0 +1,12 @@
+namespace TCPIP.Comms
+{
+	using System;
+	using System.Net.Sockets;
+
+	public enum ClientEventType { Connected, Disconnected, Received, Sent };
+	public enum ServerEventType { ClientConnected, ClientDisconnected, ReceiveFromClient, SentToClient, ServerStarted, ServerStoped, ServerPollStarted };
+	public delegate void TCPIPBroadcastEvent(string message);
+	public delegate void TCPIPClientEvent(Client clientSocket, ClientEventType clientEventType, int messageCount, String message);
+	public delegate void TCPIPDisconnectEvent();
+	public delegate void TCPIPServerEvent(Server s, Client c, ServerEventType e);
+}
