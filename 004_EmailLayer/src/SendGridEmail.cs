@@ -2,6 +2,7 @@ using log4net;
 using SendGrid;
 using SendGrid.Helpers.Mail;
 using System;
+using System.Configuration;
 using System.Linq;
 using System.Threading.Tasks;
 
@@ -32,7 +33,8 @@ namespace EmailLayer
             EmailResponse retval = new EmailResponse();
 
             try {
-                var client = new SendGridClient(KEY);
+                // SendGridHost points the client at another mail API host; unset means SendGrid's own.
+                var client = new SendGridClient(KEY, ConfigurationManager.AppSettings["SendGridHost"]);
                 var from = new EmailAddress("accounts@mailer.example");
                 var to = new EmailAddress(request.EmailAddress);
                 // The whole request object is passed as template data, so its property names must

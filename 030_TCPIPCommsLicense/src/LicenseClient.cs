@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using TCPIP.Comms;
-using GenFunc;
 using System.Timers;
 using System.Configuration;
 

@@ -1,0 +1,31 @@
+using log4net;
+using System;
+using System.Configuration;
+using System.Threading;
+
+namespace BackgroundService
+{
+    /// <summary>
+    /// The back-end service: sets up logging, starts the websocket relay and the background
+    /// workers, then runs until stopped (Ctrl+C).
+    /// </summary>
+    public class Program
+    {
+        private static readonly ILog log = LogManager.GetLogger(typeof(Program));
+
+        public static void Main(string[] args)
+        {
+            log4net.Config.XmlConfigurator.Configure();
+            ManualResetEvent stop = new ManualResetEvent(false);
+            Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
+
+            int port = int.Parse(ConfigurationManager.AppSettings["WebsocketPort"]);
+            new WebsocketLayer.Server(port).Start();
+            log.Info("Websocket relay listening on port " + port);
+
+            log.Info("Background service started");
+            stop.WaitOne();
+            log.Info("Background service stopped");
+        }
+    }
+}
