@@ -55,8 +55,8 @@ namespace Backend.Tests
             };
             try
             {
-                client.BeginConnect();
-                WaitFor(() => connected && server.m_connectedClients.Count == 1);
+                // The server binds on its own thread, so connecting is retried until it listens.
+                WaitFor(() => { client.BeginConnect(); Thread.Sleep(50); return connected && server.m_connectedClients.Count == 1; });
                 client.BeginSend(sent);
                 WaitFor(() => atServer.Count >= expected.Length);
                 Assert.Equal(expected, atServer.ToArray());
