@@ -359,8 +359,7 @@ namespace CachingLayer.Services
         }
 
         /// <summary>
-        /// Returns each record's data serialized again as a JSON string, not its key; errors give
-        /// null.
+        /// Returns each record's key; errors give null.
         /// </summary>
         public async Task<List<string>> GetAllKeysAsync()
         {
@@ -374,7 +373,7 @@ namespace CachingLayer.Services
                 {
                     foreach (CacheRecord o in lsRecords)
                     {
-                        lsRetval.Add(JsonConvert.SerializeObject(o.data));
+                        lsRetval.Add(o.Key);
                     }
                 }
 
@@ -397,7 +396,7 @@ namespace CachingLayer.Services
                 {
                     foreach (CacheRecord o in lsRecords)
                     {
-                        lsRetval.Add(JsonConvert.SerializeObject(o.data));
+                        lsRetval.Add(o.Key);
                     }
                 }
 

@@ -360,7 +360,7 @@ namespace CachingLayer.Services
         private TimeSpan RestartConnectionTimeout => TimeSpan.FromSeconds(15);
 
         /// <summary>
-        /// Not read by the shown code.
+        /// Read by BasicRetryAsync.
         /// </summary>
         private int RetryMaxAttempts => 5;
         #endregion
