@@ -30,18 +30,18 @@ namespace DataMapping
                 x.CreateMap<Models.Purchase.Invoice, InvoiceDTO>();
                 // The reverse map copies every matched member onto the entity, keys included. A
                 // DTO carrying a default key produces an entity with that default key.
-                x.CreateMap<InvoiceDTO, Models.Purchase.Invoice>();
+                x.CreateMap<InvoiceDTO, Models.Purchase.Invoice>().ForMember(d => d.User, o => o.Ignore()).ForMember(d => d.Package, o => o.Ignore());
 
                 x.CreateMap<Models.Purchase.TokenBalance, TokenBalanceDTO>();
-                x.CreateMap<TokenBalanceDTO, Models.Purchase.TokenBalance>();
+                x.CreateMap<TokenBalanceDTO, Models.Purchase.TokenBalance>().ForMember(d => d.User, o => o.Ignore());
 
                 x.CreateMap<Models.Identity.ApplicationUser, ApplicationUserDTO>();
                 x.CreateMap<ApplicationUserDTO, Models.Identity.ApplicationUser>();
 
                 x.CreateMap<Models.BasicPermission.Permission, PermissionDTO>();
-                x.CreateMap<PermissionDTO, Models.BasicPermission.Permission>();
+                x.CreateMap<PermissionDTO, Models.BasicPermission.Permission>().ForMember(d => d.Role, o => o.Ignore()).ForMember(d => d.Feature, o => o.Ignore());
 
-                x.CreateMap<Models.System.PointsType, PointsTypeDTO>();
+                x.CreateMap<Models.System.PointsType, PointsTypeDTO>().ForMember(d => d.Value, o => o.Ignore());
                 x.CreateMap<PointsTypeDTO, Models.System.PointsType>();
 
                 x.CreateMap<Models.System.Tier, TierDTO>();
@@ -79,7 +79,7 @@ namespace DataMapping
                 x.CreateMap<PromotionDTO, Models.System.Promotion>();
 
                 x.CreateMap<Models.System.PromotionItem, PromotionItemDTO>();
-                x.CreateMap<PromotionItemDTO, Models.System.PromotionItem>();
+                x.CreateMap<PromotionItemDTO, Models.System.PromotionItem>().ForMember(d => d.SpecialDayBonusCriteriaHeaders, o => o.Ignore());
 
                 // The type names here differ (Prize and PrizesDTO). Only member names have to line
                 // up; type names do not.
@@ -184,7 +184,7 @@ namespace DataMapping
                 x.CreateMap<Models.System.IncentivisorConfig, IncentivisorConfigDTO>();
                 x.CreateMap<IncentivisorConfigDTO, Models.System.IncentivisorConfig>();
 
-                x.CreateMap<Models.System.IncentivisorPrize, IncentivisorPrizeDTO>();
+                x.CreateMap<Models.System.IncentivisorPrize, IncentivisorPrizeDTO>().ForMember(d => d.PrizeDetails, o => o.Ignore());
                 x.CreateMap<IncentivisorPrizeDTO, Models.System.IncentivisorPrize>();
 
                 x.CreateMap<Models.System.IncentivisorTicket, IncentivisorTicketDTO>();
@@ -216,17 +216,11 @@ namespace DataMapping
                 x.CreateMap<Models.System.KioskGroupAssignedPlaylist, KIoskGroupAssingedPlaylistDTO>();
                 x.CreateMap<KIoskGroupAssingedPlaylistDTO, Models.System.KioskGroupAssignedPlaylist>();
 
-                x.CreateMap<Models.System.PlayListItem, PlaylistItemDTO>();
-                x.CreateMap<PlaylistItemDTO, Models.System.PlayListItem>();
-
                 x.CreateMap<Models.System.KioskGroup, KioskGroupDTO>();
                 x.CreateMap<KioskGroupDTO, Models.System.KioskGroup>();
 
                 x.CreateMap<Models.System.KioskGroupLink, KioskGroupLinkDTO>();
                 x.CreateMap<KioskGroupLinkDTO, Models.System.KioskGroupLink>();
-
-                x.CreateMap<Models.System.KioskGroupTier, KioskGroupTierDTO>();
-                x.CreateMap<KioskGroupTierDTO, Models.System.KioskGroupTier>();
 
                 x.CreateMap<Models.System.KioskGroupSettings, KioskGroupSettingsDTO>();
                 x.CreateMap<KioskGroupSettingsDTO, Models.System.KioskGroupSettings>();

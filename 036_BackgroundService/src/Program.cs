@@ -22,6 +22,8 @@ namespace BackgroundService
             int port = int.Parse(ConfigurationManager.AppSettings["WebsocketPort"]);
             new WebsocketLayer.Server(port).Start();
             log.Info("Websocket relay listening on port " + port);
+            DataMapping.MapData.Initialise();
+            log.Info("Data maps initialised: " + DataMapping.MapData.IsInitialised());
             CachingLayer.SingletonCacheInstance.Initialise();
             log.Info("Cache initialised, connected: " + CachingLayer.SingletonCacheInstance.IsConnected);
 
