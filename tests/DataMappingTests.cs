@@ -13,7 +13,8 @@ namespace Backend.Tests
         [Fact]
         public void Initialise_MapsBothWaysAndIsValid()
         {
-            MapData.Initialise();
+            // AutoMapper 8 refuses a second Initialise in one process; other tests may have run it first.
+            if (!MapData.IsInitialised()) MapData.Initialise();
             var entity = new PointsType { ID = 7, UID = Guid.NewGuid(), Name = "Slots", Code = "SLOTS", CanDeduct = true };
 
             PointsTypeDTO dto = Mapper.Map<PointsTypeDTO>(entity);

@@ -63,9 +63,8 @@ namespace BackgroundProcesses
 
                 var weeksBack = 4;
                 int configuredWeeks;
-                // The setting key ends with a trailing space, so the config entry must use that
-                // exact key; otherwise the default of 4 weeks (28 days) applies.
-                if (int.TryParse(ConfigurationManager.AppSettings["GroupMemberWeeksBack "], out configuredWeeks))
+                // Without the setting, the default of 4 weeks (28 days) applies.
+                if (int.TryParse(ConfigurationManager.AppSettings["GroupMemberWeeksBack"], out configuredWeeks))
                 {
                     weeksBack = configuredWeeks;
                 }

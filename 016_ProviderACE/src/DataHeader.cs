@@ -101,6 +101,21 @@ namespace Provider.ACE
             return m_serviceCaller.GetGuestVisitsByAccount(req).Result;
         }
 
+        public GuestBalanceDTO GetGuestBalancesByCardNumber(bool includeGuestInfo, string strCardNumber)
+        {
+            return m_serviceCaller.GetGuestBalancesByCardNumber(includeGuestInfo, strCardNumber).Result;
+        }
+
+        public object GetGuestSummaryByAccountNumber(string strAccountNumber)
+        {
+            throw new NotSupportedException();
+        }
+
+        public SegmentationResultDTO GetPlayerSearch(SegmentationSearchDTO searchData)
+        {
+            throw new NotSupportedException();
+        }
+
         #endregion
 
         #region Jackpot Calls
@@ -108,6 +123,16 @@ namespace Provider.ACE
         public SpecialDatesDTO GetSpecialDates(string strAccountNumber)
         {
             return m_serviceCaller.GetSpecialDates(strAccountNumber).Result;
+        }
+
+        public JackpotPayoutDTO GetJackpotPayouts(DateTime dtStart, DateTime dtEnd, int numberOfLines)
+        {
+            throw new NotSupportedException();
+        }
+
+        public MachineJackpotResponseDTO GetMachineJackpots(string strBankSlot, int numberOfLines)
+        {
+            throw new NotSupportedException();
         }
 
         #endregion
@@ -165,6 +190,11 @@ namespace Provider.ACE
             return
                 m_serviceCaller.ProcessPayment(paymentTxID, paymentDistributionType, paymentType, strPin, iTerminalID, strIdentifier, amount,
                     strComments).Result;
+        }
+
+        public QualifierSegmentationPlayerCheck_ResultDTO QualifierSegmentationPlayerCheck(string strAccountNumber, QualifierSegmentationPlayerCheckDTO segmentationRequest)
+        {
+            throw new NotSupportedException();
         }
 
         public ProviderFeatureDTO GetProviderFeatures()

@@ -451,6 +451,61 @@ namespace Provider.SolriDor
             return guestBalance;
         }
 
+        public GuestBalanceDTO GetGuestBalancesByCardNumber(bool includeGuestInfo, string strCardNumber)
+        {
+            GuestBalanceDTO guestBalance = new GuestBalanceDTO();
+            try
+            {
+                GetAccountResponse getPlayerId = _client.GetPlayerId(strCardNumber);
+                if (!TestErrors(ref guestBalance, getPlayerId))
+                    throw new FaultException("Player account error: " + String.Join(",", getPlayerId.Errors.Select(t => t.ErrorMessage).ToArray()));
+
+                return GetGuestBalancesByAccountNumber(includeGuestInfo, getPlayerId.PlayerId);
+            }
+            catch (Exception ex)
+            {
+                log.Debug("[Provider.SolriDor] GetGuestBalancesByCardNumber ", ex);
+                guestBalance.Success = false;
+                guestBalance.Errors = new List<string> { ex.Message.ToString() };
+            }
+            return guestBalance;
+        }
+
+        public object GetGuestSummaryByAccountNumber(string strAccountNumber)
+        {
+            throw new NotSupportedException();
+        }
+
+        public MachineJackpotResponseDTO GetMachineJackpots(string strBankSlot, int numberOfLines)
+        {
+            throw new NotSupportedException();
+        }
+
+        public RevenueCentersDTO GetRevenueCenters()
+        {
+            throw new NotSupportedException();
+        }
+
+        public Base DoPointsRedemptionByCard(string strPin, int iTerminalID, string strCardNumber, string strAccountNumber, string strRevenueCentreID, int pointsAmount, int numberOfEntries, string strComments)
+        {
+            throw new NotSupportedException();
+        }
+
+        public Base DoPointsRedemptionByAccount(string strPin, int iTerminalID, string strAccountNumber, string strRevenueCentreID, int pointsAmount, int numberOfEntries, string strComments)
+        {
+            throw new NotSupportedException();
+        }
+
+        public SegmentationResultDTO GetPlayerSearch(SegmentationSearchDTO searchData)
+        {
+            throw new NotSupportedException();
+        }
+
+        public Base ProcessPayment(int paymentTxID, Models.System.Enumerations.Payments.PaymentDistributionType paymentDistributionType, Models.System.Enumerations.Payments.PaymentTypes paymentType, string strPin, int iTerminalID, string strIdentifier, double amount, string strComments)
+        {
+            throw new NotSupportedException();
+        }
+
         /// <summary>
         /// Jackpot payouts are never cached. Each call goes to the service.
         /// </summary>

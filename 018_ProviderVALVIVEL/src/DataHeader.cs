@@ -614,6 +614,31 @@ namespace Provider.VALVIVEL
             return retVal;
         }
 
+        public object GetGuestSummaryByAccountNumber(string strAccountNumber)
+        {
+            throw new NotSupportedException();
+        }
+
+        public JackpotPayoutDTO GetJackpotPayouts(DateTime dtStart, DateTime dtEnd, int numberOfLines)
+        {
+            throw new NotSupportedException();
+        }
+
+        public MachineJackpotResponseDTO GetMachineJackpots(string strBankSlot, int numberOfLines)
+        {
+            throw new NotSupportedException();
+        }
+
+        public SegmentationResultDTO GetPlayerSearch(SegmentationSearchDTO searchData)
+        {
+            throw new NotSupportedException();
+        }
+
+        public QualifierSegmentationPlayerCheck_ResultDTO QualifierSegmentationPlayerCheck(string strAccountNumber, QualifierSegmentationPlayerCheckDTO segmentationRequest)
+        {
+            throw new NotSupportedException();
+        }
+
         public ProviderFeatureDTO GetProviderFeatures()
         {
             // A fixed feature set that is answered without contacting the service.

@@ -670,6 +670,49 @@ namespace Provider.Local
 
             return retVal;
         }
+        public GuestBalanceDTO GetGuestBalancesByCardNumber(bool includeGuestInfo, string strCardNumber)
+        {
+            throw new NotSupportedException();
+        }
+
+        public object GetGuestSummaryByAccountNumber(string strAccountNumber)
+        {
+            throw new NotSupportedException();
+        }
+
+        public JackpotPayoutDTO GetJackpotPayouts(DateTime dtStart, DateTime dtEnd, int numberOfLines)
+        {
+            throw new NotSupportedException();
+        }
+
+        public MachineJackpotResponseDTO GetMachineJackpots(string strBankSlot, int numberOfLines)
+        {
+            throw new NotSupportedException();
+        }
+
+        public SegmentationResultDTO GetPlayerSearch(SegmentationSearchDTO searchData)
+        {
+            throw new NotSupportedException();
+        }
+
+        public QualifierSegmentationPlayerCheck_ResultDTO QualifierSegmentationPlayerCheck(string strAccountNumber, QualifierSegmentationPlayerCheckDTO segmentationRequest)
+        {
+            throw new NotSupportedException();
+        }
+
+        public ProviderFeatureDTO GetProviderFeatures()
+        {
+            return new ProviderFeatureDTO()
+            {
+                CanBalance = true,
+                CanFree = true,
+                CanPayout = true,
+                CanPointsEarn = true,
+                CanPurchase = true,
+                CanVisitEarn = true,
+                CanSegmentQualifiers = false
+            };
+        }
         #endregion
     }
 }

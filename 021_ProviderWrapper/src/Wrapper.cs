@@ -8,7 +8,6 @@ using DataAccess.DataSource;
 using Models.System;
 using Models.System.DTO;
 using Models.System.DTO.Provider;
-using Models.System.DTO.Provider.Exceptions;
 using Models.System.Enumerations;
 using Models.System.Enumerations.Payments;
 using Provider.Interfaces;
@@ -390,7 +389,7 @@ namespace Provider.Wrapper
         /// The dates, areas list and optional game id are passed through unchanged. Any check of
         /// range order, an empty area list or a null game id is left to the chosen DataHeader.
         /// </summary>
-        public GuestPoints GetGuestPlayByAccountNumber(bool bIncludeGuestInfo, string strAccountNumber, DateTime dtStartDate, DateTime dtEndDate, List<string> lsAreas, Guid? gGameUID)
+        public GuestPoints GetGuestPlayByAccountNumber(bool bIncludeGuestInfo, string strAccountNumber, DateTime dtStartDate, DateTime dtEndDate, List<string> lsAreas = null, Guid? gGameUID = null)
         {
             GuestPoints result;
 

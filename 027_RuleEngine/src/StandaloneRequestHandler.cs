@@ -16,7 +16,7 @@ using Models.System.Enumerations;
 using Provider.Wrapper;
 using log4net;
 using RacedayPromoExecInterface;
-using Raceday.Cars;
+using ServiceManager = Raceday.Cars.ServiceManager;
 using DataAccess.Context;
 
 namespace RuleEngine
@@ -171,7 +171,7 @@ namespace RuleEngine
                             if (racedayPoints.TablesPoints >= tablesDelta)
                             {
                                 ServiceManager.RacedayInterface.SetPlayerTablesPoints(guestInfo.AccountNumber, guestInfo.FirstName + ' ' + guestInfo.LastName, guestInfo.CardTier.ToLower()
-                                              , (int)racedayPoints.TablesPoints, ref resultMessage);
+                                              , (int)racedayPoints.TablesPoints, out resultMessage);
                             }
 
                             // resultMessage is filled only by the table-points call. A non-empty
@@ -284,7 +284,7 @@ namespace RuleEngine
                         if (racedayPoints.TablesPoints >= tablesDelta)
                         {
                             ServiceManager.RacedayInterface.SetPlayerTablesPoints(guestInfo.AccountNumber, guestInfo.FirstName + ' ' + guestInfo.LastName, guestInfo.CardTier.ToLower()
-                                          , (int)racedayPoints.TablesPoints, ref resultMessage);
+                                          , (int)racedayPoints.TablesPoints, out resultMessage);
                         }
 
                         if (!string.IsNullOrEmpty(resultMessage))

@@ -27,8 +27,20 @@ namespace BackgroundService
             CachingLayer.SingletonCacheInstance.Initialise();
             log.Info("Cache initialised, connected: " + CachingLayer.SingletonCacheInstance.IsConnected);
 
+            var groupMembers = new BackgroundProcesses.GroupMemberWorker();
+            groupMembers.Start();
+            var dynamicGroups = new BackgroundProcesses.DynamicGroupRefresh();
+            dynamicGroups.Start();
+            var promotions = new BackgroundProcesses.PromotionCompleteRefresh();
+            promotions.Start();
+            var analytics = new BackgroundProcesses.ReportAnalyticsWorker();
+            analytics.StartAsync().Wait();
+            log.Info("Background workers started: group members, dynamic groups, promotion completion, analytics");
+
             log.Info("Background service started");
             stop.WaitOne();
+            analytics.Dispose();
+            GC.KeepAlive(new object[] { groupMembers, dynamicGroups, promotions });
             log.Info("Background service stopped");
         }
     }

@@ -13,11 +13,11 @@ using Mono.Data.Sqlite;
 
 namespace SqlServerStub
 {
-    class Program
+    public class Program
     {
         public static string DbPath;
 
-        static void Main(string[] args)
+        public static void Main(string[] args)
         {
             int port = int.Parse(args[0]);
             DbPath = args.Length > 2 ? Path.GetFullPath(args[2]) : Path.Combine(Path.GetTempPath(), "sqlserverstub-" + port + ".db");

@@ -19,6 +19,7 @@ namespace SqlServerStub
         static readonly HashSet<string> StrFuncs = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "tsql_format", "substring", "upper", "lower", "ltrim", "rtrim", "replace", "left", "right", "replicate", "concat" };
         static readonly Dictionary<string, Tuple<string[], string>> Functions = new Dictionary<string, Tuple<string[], string>>(StringComparer.OrdinalIgnoreCase);
         static readonly Dictionary<string, string> ColTypes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        static readonly Dictionary<string, string> InsertCols = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         public static List<string> Tokens(string s) => Tok.Matches(s).Cast<Match>().Select(m => m.Value.StartsWith("--") || m.Value.StartsWith("/*") ? " " : m.Value).ToList();
         static bool Ws(string t) => t.Length == 0 || char.IsWhiteSpace(t[0]);
@@ -72,6 +73,12 @@ namespace SqlServerStub
             int f = Next(t, -1); string first = At(t, f), second = At(t, Next(t, f));
             if (first == "INSERT" && second != "INTO") t[f] += " INTO";
             if (first == "DELETE" && second != "FROM") t[f] += " FROM";
+            if (first == "INSERT")
+            {
+                // INSERT INTO t VALUES (..) without a column list skips the IDENTITY column, as SQL Server does.
+                int n = Next(t, f); if (At(t, n) == "INTO") n = Next(t, n); if (At(t, Next(t, n)) == ".") n = Next(t, Next(t, n));
+                int v = Next(t, n); if (At(t, v) == "VALUES" && InsertCols.TryGetValue(Name(t[n]), out var cols)) t[v] = cols + " VALUES";
+            }
             for (int i = 0; i < t.Count; i++)
             {
                 string x = t[i], u = x.ToUpperInvariant();
@@ -191,7 +198,7 @@ namespace SqlServerStub
             int i = ObjectName(t, "TABLE"); string name = Name(t[i]);
             var items = Args(t, Next(t, i)).Select(r => Range(t, r).Where(x => !Ws(x)).ToList()).Where(s => s.Count > 0).ToList();
             bool ident = items.Any(s => Find(s, "IDENTITY") >= 0);
-            var cols = new List<string>();
+            var cols = new List<string>(); var plain = new List<string>();
             foreach (var s in items)
             {
                 string h = s[0].ToUpperInvariant();
@@ -211,10 +218,12 @@ namespace SqlServerStub
                     rest.RemoveAll(x => Regex.IsMatch(x, "^(PRIMARY|KEY|CLUSTERED|NONCLUSTERED)$", RegexOptions.IgnoreCase));
                     type = "INTEGER PRIMARY KEY AUTOINCREMENT";
                 }
+                else plain.Add("\"" + Name(s[0]) + "\"");
                 k = Find(rest, "COLLATE");
                 if (k >= 0) rest[k + 1] = "NOCASE"; else if (text) rest.Add("COLLATE NOCASE");
                 cols.Add("\"" + Name(s[0]) + "\" " + type + " " + string.Join(" ", rest));
             }
+            if (ident) InsertCols[name] = "(" + string.Join(", ", plain) + ")";
             return new[] { name, "CREATE TABLE \"" + name + "\" (" + string.Join(",\n ", cols) };
         }
 

@@ -1,7 +1,5 @@
 namespace RuleEngine.Implementations
 {
-    using Intells;
-    using Models.ResultTemplates;
     using RuleEngine.Interfaces;
 
     /// <summary>

@@ -1,5 +1,6 @@
 using DataAccess.DataSource;
 using Models.System;
+using Models.System.DTO;
 using Models.System.DTO.Engine;
 using Models.System.DTO.Provider;
 using Models.System.Enumerations;

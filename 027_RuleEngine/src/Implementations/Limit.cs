@@ -7,7 +7,6 @@ using DataAccess.DataSource;
 using Models.System.Enumerations;
 using RuleEngine.Interfaces;
 using Models.System;
-using DataAccess.DataProvider;
 
 namespace RuleEngine.Implementations
 {

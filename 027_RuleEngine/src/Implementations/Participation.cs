@@ -1,6 +1,7 @@
 using DataAccess.DataSource;
 using Dapper;
 using Models.System;
+using Enumerations = Models.System.Enumerations;
 using Models.System.DTO.Provider;
 using log4net;
 using System.Data.SqlClient;
@@ -100,7 +101,7 @@ namespace RuleEngine.Implementations
         /// Returns the Group row for one participant group the guest belongs to, or null when there
         /// is none.
         /// </summary>
-        public Group GetGroupApplied(DataService db, SqlConnection dapperCon, PromotionItem promotionItem, GuestInfo guestInfo)
+        public Models.System.Group GetGroupApplied(DataService db, SqlConnection dapperCon, PromotionItem promotionItem, GuestInfo guestInfo)
         {
             Start_DebugSectionTimings();
 
@@ -135,7 +136,7 @@ namespace RuleEngine.Implementations
                 // groupID comes from the query above, so it is always an int when formatted into
                 // the SQL.
                 string str2 = String.Format(@"SELECT * FROM [Group] WHERE ID = {0}", groupID.Value);
-                Group group = dapperCon.Query<Group>(str2).FirstOrDefault();
+                Models.System.Group group = dapperCon.Query<Models.System.Group>(str2).FirstOrDefault();
                 Stop_DebugSectionTimings("GetGroupApplied");
                 return group;
             }

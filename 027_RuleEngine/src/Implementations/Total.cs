@@ -41,7 +41,7 @@ namespace RuleEngine.Implementations
         /// across all sources.
         /// </summary>
         public void CalculateTotals(ref QItemDTO qualification, PromotionItem promotionItem,
-                                    GuestInfo guestInfo, Group groupApplied)
+                                    GuestInfo guestInfo, Models.System.Group groupApplied)
         {
            Start_DebugSectionTimings();
 

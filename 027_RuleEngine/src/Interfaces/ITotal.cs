@@ -30,7 +30,7 @@ namespace RuleEngine.Interfaces
         /// <param name="groupApplied">Contains the group definition for attributes and scenarios this guest resides to.</param>
         /// <param name="guestInfo">Contains the guest or member info who requested this enquiry.</param>
         /// <param name="qualification">Represents all the additions to the criteria values.</param>
-        void CalculateTotals(ref QItemDTO qualification, PromotionItem promotionItem, GuestInfo guestInfo, Group groupApplied);
+        void CalculateTotals(ref QItemDTO qualification, PromotionItem promotionItem, GuestInfo guestInfo, Models.System.Group groupApplied);
 
         /// <summary>
         /// Sums up the issued amounts (Plowables only) and points remaining for all the detail tx records related to this promotion

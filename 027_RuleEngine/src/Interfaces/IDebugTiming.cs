@@ -1,0 +1,6 @@
+namespace RuleEngine.Interfaces
+{
+    public interface IDebugTiming
+    {
+    }
+}
