@@ -154,8 +154,7 @@ namespace Backend.Tests
         [Fact]
         public void Standalone_RacedayCars_PushesTablesPointsAndListsTheOpenEvent()
         {
-            string racedayFile = Path.Combine(Path.GetTempPath(), "re-raceday.json");
-            File.WriteAllText(racedayFile, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "raceday.json")).Replace("\"GOLD\"", "\"gold\""));
+            string racedayFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "raceday.json");
             int port = CommsTests.FreePort();
             ServiceHost host = RacedayCarsHost.RacedayCarsService.Start(port, racedayFile);
             ConfigManager.RacedayServiceUri = "http://127.0.0.1:" + port + "/Raceday";

@@ -146,7 +146,7 @@ namespace RacedayCarsHost
         public void SetPlayerTablesPoints(string accountNumber, string playerName, string cardType, int tablesPoints)
         {
             if (Current() == null) throw Fault(SetPlayerTablesPointsFaultCode.NoCurrentOpenEvent);
-            if (!d.EligibleCardTypes.Contains(cardType)) throw Fault(SetPlayerTablesPointsFaultCode.InvalidCardType);
+            if (!d.EligibleCardTypes.Contains(cardType, StringComparer.OrdinalIgnoreCase)) throw Fault(SetPlayerTablesPointsFaultCode.InvalidCardType);
             Player p = Find(accountNumber);
             if (p == null) d.Players.Add(p = new Player { AccountNumber = accountNumber });
             p.Name = playerName ?? p.Name;
