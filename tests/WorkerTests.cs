@@ -157,7 +157,7 @@ namespace Backend.Tests
         public void ReportAnalyticsWorker_PostsTheTotalsSinceTheLastCheck_AndMovesTheDate()
         {
             DateTime last = SeedAnalytics(20), start = DateTime.Now;
-            using (var host = new AnalyticsHost.AnalyticsHost())
+            using (var host = new TcpHosts.AnalyticsHost())
             {
                 host.Start(new Uri(System.Configuration.ConfigurationManager.AppSettings["AnalyticsAddress"]).Port, Analytics);
                 new ReportAnalyticsWorker().StartAsync();
