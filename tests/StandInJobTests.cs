@@ -157,16 +157,35 @@ namespace Backend.Tests
             Assert.Contains("http://127.0.0.1/confirm", sent);
         }
 
+        /// Each job's PDF holds the text of every text item (pdftotext reads it back).
         [Fact]
-        public void ReceiptAndSimulatedReceipt_EachBecomeAPdf()
+        public void ReceiptAndSimulatedReceipt_EachBecomeAPdfWithAllTheirText()
         {
             string dir = "/var/spool/cups-pdf/" + Environment.UserName;
-            Func<int> pdfs = () => Directory.Exists(dir) ? Directory.GetFiles(dir, "*.pdf").Length : 0;
-            int before = pdfs();
-            new Receipt().PrintGenericReceipt("[{\"text\":\"RECEIPT\",\"fontSize\":10,\"fontFamily\":\"DejaVu Sans\"}]", 72);
-            CommsTests.WaitFor(() => pdfs() == before + 1, 30000);
+            Func<string[]> pdfs = () => Directory.Exists(dir) ? Directory.GetFiles(dir, "*.pdf") : new string[0];
+            Func<string[], string> text = before =>
+            {
+                CommsTests.WaitFor(() => pdfs().Length == before.Length + 1, 30000);
+                string pdf = pdfs().Except(before).Single(), read = "";
+                // The file is there before cups-pdf has finished writing it.
+                CommsTests.WaitFor(() => (read = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("pdftotext", "\"" + pdf + "\" -")
+                    { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false }).StandardOutput.ReadToEnd()).Trim() != "", 30000);
+                return read;
+            };
+            string[] start = pdfs();
+            new Receipt().PrintGenericReceipt(@"[{""text"":""RECEIPT"",""fontSize"":10,""fontFamily"":""DejaVu Sans"",""horizontalAlignment"":""center""},
+                {""text"":""Guest: Ann Lee"",""fontSize"":9,""fontFamily"":""DejaVu Sans"",""horizontalAlignment"":""left"",""margin"":{""top"":3,""bottom"":3}},
+                {""text"":""Logo"",""image"":true},
+                {""text"":""Prize: Dinner for two"",""fontSize"":9,""fontFamily"":""DejaVu Sans"",""fontStyle"":""bold""},
+                {""text"":""Ticket 1024"",""fontSize"":9,""fontFamily"":""DejaVu Sans"",""horizontalAlignment"":""right"",""borderBox"":true},
+                {""text"":""Good luck"",""fontSize"":9,""fontFamily"":""DejaVu Sans"",""fontStyle"":""italic""}]", 72);
+            string receipt = text(start);
+            Assert.All(new[] { "RECEIPT", "Guest: Ann Lee", "Prize: Dinner for two", "Ticket 1024", "Good luck" }, t => Assert.Contains(t, receipt));
+            Assert.DoesNotContain("Logo", receipt);
+            start = pdfs();
             new PrinterSimulator(80).SimulateReceipts(1);
-            CommsTests.WaitFor(() => pdfs() == before + 2, 30000);
+            string simulated = text(start);
+            Assert.All(new[] { "SIMULATED RECEIPT", "Promotion: Test Draw", "Entries: 3", "Thank you" }, t => Assert.Contains(t, simulated));
         }
     }
 }

@@ -37,7 +37,7 @@ namespace Printer.HelperClasses
 
             if (_format == null)
             {
-                _g.DrawString(_item.text, _font, _brush, _section);
+                _g.DrawString(_item.text, _font, _brush, _section, new StringFormat(StringFormatFlags.NoClip));
             }
             else
             {
@@ -107,7 +107,7 @@ namespace Printer.HelperClasses
 
         StringFormat GetFormat()
         {            
-            StringFormat _fCenter = new StringFormat(StringFormatFlags.FitBlackBox);
+            StringFormat _fCenter = new StringFormat(StringFormatFlags.FitBlackBox | StringFormatFlags.NoClip);
             StringFormat _fLeft = new StringFormat(_fCenter);
             StringFormat _fRight = new StringFormat(_fCenter);
             _fLeft.Alignment = StringAlignment.Center;
