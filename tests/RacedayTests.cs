@@ -12,7 +12,7 @@ using Xunit;
 namespace Backend.Tests
 {
     // Each test gets a fresh stand-in seeded from stubs/RacedayCars/raceday.json: event 1 open (current), 2 running,
-    // 3 complete (finish 3,1,4,2; tickets 1001:[3],[2] 1002:[1],[3 transfer]), 4 not yet selling.
+    // 3 complete (finish 3,1,4,2; tickets 1001:[3],[2] 1002:[1],[3 transfer]), 4 not yet selling, 5 past its collect deadline.
     public class RacedayTests : IDisposable
     {
         readonly ServiceHost host;
@@ -160,7 +160,7 @@ namespace Backend.Tests
             Assert.Equal("No selections", handler.IssueTickets(Issue(guest, "K1")).ErrorHint);
             var refused = handler.IssueTickets(Issue(guest, "K1", one));
             Assert.False(refused.Success);
-            Assert.Equal("Failed to take up tickets for slots : [EXCEEDSTICKETSDUE] Ticket takeup failed. Selections exceeds tickets due.", refused.ErrorHint);
+            Assert.Equal("Failed to take up tickets for tables : [EXCEEDSTICKETSDUE] Ticket takeup failed. Selections exceeds tickets due.", refused.ErrorHint);
             Assert.Empty(RacedayInterface.GetPlayerTicketsDue("1003").CurrentSelections);
         }
     }

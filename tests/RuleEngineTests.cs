@@ -151,8 +151,9 @@ namespace Backend.Tests
             Assert.Equal(new[] { 6300 }, result.Where(q => q.Items != null).SelectMany(q => q.Items).Select(i => i.PromotionItem.ID));
         }
 
+        /// 1001 holds a winning ticket of event 3, finished a day ago; 1003 one of event 5, whose collect deadline has passed.
         [Fact]
-        public void Standalone_RacedayCars_PushesTablesPointsAndListsTheOpenEvent()
+        public void Standalone_RacedayCars_PushesTablesPointsListsTheOpenEventAndClaimsUntilTheCollectDeadline()
         {
             string racedayFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "raceday.json");
             int port = CommsTests.FreePort();
@@ -161,7 +162,12 @@ namespace Backend.Tests
             var guest = new GuestInfo { AccountNumber = "1001", FirstName = "Ann", LastName = "Lee", CardTier = "Gold", Tier = new TierDTO { Code = "GOLD" } };
             try
             {
-                var item = new StandaloneRequestHandler().StartOverall(guest, new List<KioskGroupSettingsDTO>()).Single();
+                var items = new StandaloneRequestHandler().StartOverall(guest, new List<KioskGroupSettingsDTO>());
+                var item = items.Single(i => !i.RacedayCars.Claim);
+                var claim = items.Single(i => i.RacedayCars.Claim);
+                Assert.Equal(new object[] { 3, 152m, 152m }, new object[] { claim.RacedayCars.EventID, claim.RacedayCars.Payout, claim.RacedayCars.Entries.Single().PayoutAmount });
+                Assert.DoesNotContain(new StandaloneRequestHandler().StartOverall(new GuestInfo { AccountNumber = "1003", Tier = new TierDTO { Code = "GOLD" } },
+                    new List<KioskGroupSettingsDTO>()), i => i.RacedayCars.Claim);
                 Assert.Equal(new object[] { StandaloneItemType.RacedayCars, 1, "Spring Cup", 6, 2, 2, 45d }, new object[] { item.StandaloneItemType, item.RacedayCars.EventID,
                     item.RacedayCars.Name, item.RacedayCars.Participants.Count, item.TotalAvailableSlots, item.TotalAvailableTables, item.ProviderEnquiryHeader.Points.TablesPoints });
                 Assert.Equal(45, RacedayInterface.GetPlayerTicketsDue("1001").TablesPointsEarned);

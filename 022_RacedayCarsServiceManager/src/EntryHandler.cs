@@ -73,7 +73,7 @@ namespace Raceday.Cars.ServiceManager
                         // out message.
                         if(RacedayInterface.TicketTakeup(request.GuestInfo.AccountNumber, request.RacedayCars.EventID, new int[] { slot }, request.TerminalID, TicketSource.Tables, out lMessage) == null)
                         {
-                            lMessage = "Failed to take up tickets for slots : " + lMessage;
+                            lMessage = "Failed to take up tickets for tables : " + lMessage;
                             lBase.Success = false;
                             lBase.ErrorHint = lMessage;
                         }

@@ -60,9 +60,10 @@ namespace RacedayCarsHost
 
         static FaultException Fault(Enum code) => new FaultException(code.ToString());
         static DateTime SalesClose(Event e) => e.Time.AddMinutes(-5);
-        static DateTime Collect(Event e) => e.Time.AddMinutes(30);
+        // An event runs for 10 minutes from its start; prizes can be collected until 7 days after the start.
+        static DateTime Collect(Event e) => e.Time.AddDays(7);
         static EventStatus Status(Event e) => DateTime.Now < SalesClose(e) ? EventStatus.Open : DateTime.Now < e.Time ? EventStatus.Closed
-            : DateTime.Now < Collect(e) ? EventStatus.Running : EventStatus.Complete;
+            : DateTime.Now < e.Time.AddMinutes(10) ? EventStatus.Running : EventStatus.Complete;
         static int Position(Event e, int draw) => Status(e) == EventStatus.Complete && e.Finish != null ? Array.IndexOf(e.Finish, draw) + 1 : 0;
         static int[] Pools(Event e) => e.BasePrizePools.Select(p => p + e.Tickets.Count).ToArray();
         static decimal Payout(Event e, Ticket t) => t.Draws.Select(x => Position(e, x)).Where(p => p > 0 && p <= e.BasePrizePools.Length)
