@@ -24,15 +24,20 @@ namespace Backend.Tests
     {
         readonly PlayerSystemsRest players;
         readonly IPaymentQualification payments = PaymentFactory.GetPaymentImplementation();
+        readonly int port = CommsTests.FreePort();
 
         public BonusingTests()
         {
             if (!MapData.IsInitialised()) MapData.Initialise();
             SingletonCacheInstance.Initialise();
-            int port = CommsTests.FreePort();
             players = PlayerSystemsRest.Start(port, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "players-rest.json"));
+            UseSite(ProviderType.ACE_CRM);
+        }
+
+        void UseSite(ProviderType type)
+        {
             TestDatabase.Exec("DELETE FROM [Site]; INSERT INTO [Site] (Name, Code, ProviderType, ProviderAddress, ActiveProviderAddress) VALUES ('BP', 'BP', @type, @address, 0)",
-                new { type = (int)ProviderType.ACE_CRM, address = "http://127.0.0.1:" + port });
+                new { type = (int)type, address = "http://127.0.0.1:" + port });
             new Wrapper().ReInitialise();
         }
 
@@ -58,18 +63,23 @@ namespace Backend.Tests
             }
         }
 
-        [Fact]
-        public void ProcessPayment_PaysOnce_ThenARefusalMarksItFailed()
+        /// The second call is refused because the stand-in has taken the first.
+        [Theory]
+        [InlineData(ProviderType.ACE_CRM)]
+        [InlineData(ProviderType.Local)]
+        public void ProcessPayment_PaysOnce_ThenARefusalMarksItFailed(ProviderType type)
         {
-            Payment(6811, "100001", PaymentStatus.Pending);
+            int id = 6810 + (int)type;
+            UseSite(type);
+            Payment(id, "100001", PaymentStatus.Pending);
             using (var db = new DataService(new DbContext()))
             using (var wrapper = new Wrapper())
             {
-                Bonus_PaymentTx payment = db.BonusPaymentTx.Get(6811);
+                Bonus_PaymentTx payment = db.BonusPaymentTx.Get(id);
                 Assert.True(payments.ProcessPayment(db, wrapper, payment, "900001", 7, "K7", "1234").Success);
-                Assert.Equal(new object[] { PaymentStatus.Processing, "900001", 7 }, Row(6811));
+                Assert.Equal(new object[] { PaymentStatus.Processing, "900001", 7 }, Row(id));
                 Assert.False(payments.ProcessPayment(db, wrapper, payment, "100001", 8, "K8", "1234").Success);
-                Assert.Equal(new object[] { PaymentStatus.Failed, "", 0 }, Row(6811));
+                Assert.Equal(new object[] { PaymentStatus.Failed, "", 0 }, Row(id));
             }
         }
 

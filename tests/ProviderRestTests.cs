@@ -173,7 +173,6 @@ namespace Backend.Tests
             Assert.Equal("TestOutlet", w.GetRevenueCenters().Outlets.Single().OutletName);
             Assert.True(w.TestConnection());
             Assert.False(w.GetProviderFeatures().CanSegmentQualifiers);
-            Assert.Null(w.ProcessPayment(13, 0, 0, "1234", 7, "100001", 10, "bonus"));
             Assert.Null(w.QualifierSegmentationPlayerCheck("100001", new QualifierSegmentationPlayerCheckDTO()));
             Unsupported(() => w.GetGuestBalancesByCardNumber(false, "900001"), () => w.GetGuestSummaryByAccountNumber("100001"), () => w.GetJackpotPayouts(Jan, YearEnd, 5),
                 () => w.GetMachineJackpots("B1-S1", 5), () => w.GetPlayerSearch(new SegmentationSearchDTO()));

@@ -1092,8 +1092,8 @@ namespace Provider.Wrapper
         }
 
         /// <summary>
-        /// Only JalleMex, ACE_CRM, VALVIVELNorthWest and SolriDor are routed. Any
-        /// other type, Local included, returns null without contacting a back end.
+        /// Only JalleMex, ACE_CRM, VALVIVELNorthWest, SolriDor and Local are routed. Any
+        /// other type returns null without contacting a back end.
         /// </summary>
         public Base ProcessPayment(int paymentTxID, PaymentDistributionType paymentDistributionType, PaymentTypes paymentType, string strPin, int iTerminalID, string strIdentifier, double amount, string strComments)
         {
@@ -1129,13 +1129,19 @@ namespace Provider.Wrapper
                     {
                         return dh.ProcessPayment(paymentTxID, paymentDistributionType, paymentType, strPin, iTerminalID, strIdentifier, amount, strComments);
                     }
+
+                case ProviderType.Local:
+                    using (Provider.Local.DataHeader dh = new Provider.Local.DataHeader(strProviderAddress))
+                    {
+                        return dh.ProcessPayment(paymentTxID, paymentDistributionType, paymentType, strPin, iTerminalID, strIdentifier, amount, strComments);
+                    }
                 default:
                     return null;
             }
         }
 
         /// <summary>
-        /// Routed to the same four provider types as ProcessPayment; Local and any other type
+        /// Routed to JalleMex, ACE_CRM, VALVIVELNorthWest and SolriDor; Local and any other type
         /// return null.
         /// </summary>
         public QualifierSegmentationPlayerCheck_ResultDTO QualifierSegmentationPlayerCheck(string strAccountNumber, QualifierSegmentationPlayerCheckDTO segmentationRequest)
