@@ -170,6 +170,23 @@ namespace Backend.Tests
                 (int)report["TotalPoints"], (int)report["TotalVouchers"], (int)report["TotalManualDraws"], (int)report["TotalElectronicDraws"], (int)report["TotalIncentivisors"] });
         }
 
+        [Fact]
+        public void ReportAnalyticsWorker_OnANewDatabase_ReportsFrom2018_AndStoresTheDate()
+        {
+            SeedAnalytics(20);
+            TestDatabase.Exec("DELETE FROM LastCheckDate");
+            string dir = Analytics + "-new";
+            using (var host = new TcpHosts.AnalyticsHost())
+            {
+                host.Start(new Uri(System.Configuration.ConfigurationManager.AppSettings["AnalyticsAddress"]).Port, dir);
+                new ReportAnalyticsWorker().StartAsync();
+                CommsTests.WaitFor(() => Count("SELECT COUNT(*) FROM LastCheckDate") == 1, 30000);
+            }
+            JObject report = JObject.Parse(File.ReadAllText(Directory.GetFiles(dir).Single()));
+            Assert.Equal(new DateTime(2018, 1, 1), (DateTime)report["AnalysisStartDate"]);
+            Assert.InRange(LastCheck, DateTime.Now.AddMinutes(-1), DateTime.Now);
+        }
+
         /// Counts the async operations of the async void timer callback, to know when a run is over.
         class Runs : SynchronizationContext
         {

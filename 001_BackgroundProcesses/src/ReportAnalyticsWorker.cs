@@ -49,8 +49,8 @@ namespace BackgroundProcesses
                 LastAnalysisCheck lastCheck = new LastAnalysisCheck();
                 using (var _dataService = new DataService(new DbContext()))
                 {
-                    // First throws when no row has a date, which lands in the outer catch, so the
-                    // null fallback below is not reached in that case.
+                    // First gives null when no row has a date, so the report starts from the
+                    // fallback date below.
                     lastCheck = _dataService.LastCheckDate.First(x => x.LastCheckDate != null);
                 }
                 if (lastCheck == null)

@@ -15,7 +15,7 @@ namespace DataAccess.Repository
         public GenericRepository(DbContext context) { this.context = context; set = context.Set<T>(); }
 
         public IEnumerable<T> Find(Func<T, bool> predicate) => set.Where(predicate).ToList();
-        public T First(Func<T, bool> predicate) => set.AsEnumerable().First(predicate);
+        public T First(Func<T, bool> predicate) => set.AsEnumerable().FirstOrDefault(predicate);
         public T Get(int id) => set.Find(id);
         public IEnumerable<T> GetAll() => set.ToList();
 
