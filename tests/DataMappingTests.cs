@@ -8,13 +8,16 @@ using Xunit;
 
 namespace Backend.Tests
 {
+    // With the database tests, so that no other test maps while Initialise replaces the maps.
+    [Collection("Database")]
     public class DataMappingTests
     {
         [Fact]
         public void Initialise_MapsBothWaysAndIsValid()
         {
-            // AutoMapper 8 refuses a second Initialise in one process; other tests may have run it first.
-            if (!MapData.IsInitialised()) MapData.Initialise();
+            MapData.Initialise();
+            Assert.Equal("Slots", Mapper.Map<PointsTypeDTO>(new PointsType { Name = "Slots" }).Name);
+            MapData.Initialise();
             var entity = new PointsType { ID = 7, UID = Guid.NewGuid(), Name = "Slots", Code = "SLOTS", CanDeduct = true };
 
             PointsTypeDTO dto = Mapper.Map<PointsTypeDTO>(entity);

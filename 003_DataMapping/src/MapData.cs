@@ -21,6 +21,7 @@ namespace DataMapping
         /// </summary>
         public static void Initialise()
         {
+            Mapper.Reset();
             Mapper.Initialize(x =>
             {
                 // Each type gets a forward map and a separate reverse map, because records are

@@ -50,10 +50,14 @@ namespace RNG.MersenneTwister
         }
 
         /// <summary>
-        /// Both ends are included, as with the server RNGs.
+        /// Both ends are included, as with the server RNGs; a reversed range is refused, as they refuse it.
         /// </summary>
         public int Random(int start, int end)
         {
+            if (end < start)
+            {
+                throw new ArgumentOutOfRangeException("end", "The end of the range is below its start");
+            }
             ulong range = (ulong)((long)end - start + 1);
             ulong limit = (0x100000000UL / range) * range;
             ulong n;
