@@ -45,8 +45,8 @@ namespace Backend.Tests
             int id = TestDatabase.Query<int>("INSERT INTO [Group] ([Name], [ExpiryDate]) VALUES (@Name, @Expiry); SELECT CAST(SCOPE_IDENTITY() AS int)",
                 new { Name = "DA raw", Expiry = new DateTime(2030, 1, 2) }).Single();
             TestDatabase.Exec("INSERT INTO GroupMember (GroupID, AccountNumber) VALUES (@id, @AccountNumber)", new { id, AccountNumber = "DA3" });
-            var group = TestDatabase.Query<Group>("SELECT * FROM [Group] INNER JOIN GroupMember ON GroupMember.GroupID = [Group].ID WHERE AccountNumber = @AccountNumber AND [Group].ID = " + id,
-                new { AccountNumber = "DA3" }).Single();
+            var group = TestDatabase.Query<Group>("SELECT * FROM [Group] INNER JOIN GroupMember ON GroupMember.GroupID = [Group].ID WHERE AccountNumber = @AccountNumber AND [Group].ID = @id",
+                new { AccountNumber = "DA3", id }).Single();
             Assert.Equal("DA raw", group.Name);
             Assert.Equal(new DateTime(2030, 1, 2), group.ExpiryDate);
         }

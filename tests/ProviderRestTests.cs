@@ -123,7 +123,7 @@ namespace Backend.Tests
             SpecialDatesDTO dates = w.GetSpecialDates("100002");
             Assert.Equal(new DateTime?[] { new DateTime(1975, 11, 30), new DateTime(2019, 8, 20) }, new[] { dates.BirthDate, dates.SignupDate });
             Assert.Equal(new[] { 8, 20 }, new[] { dates.AniversaryDate.Value.Month, dates.AniversaryDate.Value.Day });
-            Assert.Equal("INCENTI5", w.GetRevenueCenters().Outlets.Single().CMP_RevenueCentre);
+            Assert.Equal("GENERAL", w.GetRevenueCenters().Outlets.Single().OutletName);
             Assert.True(w.TestConnection());
             Assert.True(w.GetProviderFeatures().CanSegmentQualifiers);
             Unsupported(() => w.GetGuestSummaryByAccountNumber("100001"), () => w.GetJackpotPayouts(Jan, YearEnd, 5), () => w.GetMachineJackpots("B1-S1", 5),

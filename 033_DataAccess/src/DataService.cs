@@ -6,14 +6,22 @@ using Models.System.ReportAnalytics;
 
 namespace DataAccess.DataSource
 {
+    /// <summary>
     /// One repository per table its callers use, all on one DbContext.
+    /// </summary>
     public class DataService : IDisposable
     {
         readonly DbContext context;
 
-        public DataService(DbContext context) { this.context = context; }
+        public DataService(DbContext context)
+        {
+            this.context = context;
+        }
 
-        GenericRepository<T> Repo<T>() where T : class => new GenericRepository<T>(context);
+        GenericRepository<T> Repo<T>() where T : class
+        {
+            return new GenericRepository<T>(context);
+        }
 
         public GenericRepository<Area> Area => Repo<Area>();
         public GenericRepository<Bonus_PaymentTx> BonusPaymentTx => Repo<Bonus_PaymentTx>();
@@ -37,6 +45,9 @@ namespace DataAccess.DataSource
         public GenericRepository<Tier> Tier => Repo<Tier>();
         public GenericRepository<VoucherTicket> VoucherTicket => Repo<VoucherTicket>();
 
-        public void Dispose() => context.Dispose();
+        public void Dispose()
+        {
+            context.Dispose();
+        }
     }
 }

@@ -4,12 +4,19 @@ using Models.System.ReportAnalytics;
 
 namespace DataAccess.Context
 {
+    /// <summary>
     /// EF6 context on connection string "DefaultConnection"; the schema comes from Schema.sql, never from EF.
+    /// </summary>
     public class DbContext : System.Data.Entity.DbContext
     {
-        static DbContext() { Database.SetInitializer<DbContext>(null); }
+        static DbContext()
+        {
+            Database.SetInitializer<DbContext>(null);
+        }
 
-        public DbContext() : base("name=DefaultConnection") { }
+        public DbContext() : base("name=DefaultConnection")
+        {
+        }
 
         public DbSet<Area> Area { get; set; }
         public DbSet<Bonus_PaymentTx> BonusPaymentTx { get; set; }

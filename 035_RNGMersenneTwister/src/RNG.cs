@@ -22,7 +22,9 @@ namespace RNG.MersenneTwister
         {
             _mt[0] = seed;
             for (int i = 1; i < 624; i++)
+            {
                 _mt[i] = 1812433253u * (_mt[i - 1] ^ (_mt[i - 1] >> 30)) + (uint)i;
+            }
             _index = 624;
         }
 
@@ -61,7 +63,11 @@ namespace RNG.MersenneTwister
             ulong range = (ulong)((long)end - start + 1);
             ulong limit = (0x100000000UL / range) * range;
             ulong n;
-            do { n = Next(); } while (n >= limit);
+            do
+            {
+                n = Next();
+            }
+            while (n >= limit);
             return (int)(start + (long)(n % range));
         }
 
@@ -69,7 +75,9 @@ namespace RNG.MersenneTwister
         {
             List<int> list = new List<int>();
             for (int i = 0; i < count; i++)
+            {
                 list.Add(Random(start, end));
+            }
             return list;
         }
 
@@ -77,7 +85,9 @@ namespace RNG.MersenneTwister
         {
             List<int> list = request.RandomizeList;
             if (list == null)
+            {
                 return list;
+            }
             for (int i = list.Count - 1; i > -1; i--)
             {
                 int num = Random(0, i);
@@ -90,7 +100,11 @@ namespace RNG.MersenneTwister
         public int GetRandomWithExclusion(RandomizeWithExclusionRequest request)
         {
             int data;
-            do { data = Random(request.Start, request.End); } while (request.ExclusionList.Contains(data));
+            do
+            {
+                data = Random(request.Start, request.End);
+            }
+            while (request.ExclusionList.Contains(data));
             return data;
         }
 

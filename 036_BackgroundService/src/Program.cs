@@ -17,7 +17,11 @@ namespace BackgroundService
         {
             log4net.Config.XmlConfigurator.Configure();
             ManualResetEvent stop = new ManualResetEvent(false);
-            Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
+            Console.CancelKeyPress += (s, e) =>
+            {
+                e.Cancel = true;
+                stop.Set();
+            };
 
             int port = int.Parse(ConfigurationManager.AppSettings["WebsocketPort"]);
             new WebsocketLayer.Server(port).Start();

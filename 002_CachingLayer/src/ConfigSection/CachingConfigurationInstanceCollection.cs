@@ -7,10 +7,22 @@ namespace CachingLayer.ConfigSection
     /// </summary>
     public class CachingConfigurationInstanceCollection : ConfigurationElementCollection
     {
-        public CachingConfigurationInstanceElement this[int index] { get { return (CachingConfigurationInstanceElement)BaseGet(index); } }
+        public CachingConfigurationInstanceElement this[int index]
+        {
+            get
+            {
+                return (CachingConfigurationInstanceElement)BaseGet(index);
+            }
+        }
 
-        protected override ConfigurationElement CreateNewElement() { return new CachingConfigurationInstanceElement(); }
+        protected override ConfigurationElement CreateNewElement()
+        {
+            return new CachingConfigurationInstanceElement();
+        }
 
-        protected override object GetElementKey(ConfigurationElement element) { return ((CachingConfigurationInstanceElement)element).CacheType; }
+        protected override object GetElementKey(ConfigurationElement element)
+        {
+            return ((CachingConfigurationInstanceElement)element).CacheType;
+        }
     }
 }

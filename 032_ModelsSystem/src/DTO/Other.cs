@@ -7,13 +7,16 @@ namespace Models.System.DTO.Bonusing
 {
     public class BonusQualifyingHeader
     {
-        public bool Qualifies { get; set; } public List<BonusQItem> BonusItems { get; set; }
+        public bool Qualifies { get; set; }
+        public List<BonusQItem> BonusItems { get; set; }
     }
 
     public class BonusQItem
     {
-        public ModuleTypes BonusModuleSource { get; set; } public PaymentDistributionType PaymentDistributionType { get; set; }
-        public PaymentTypes PaymentType { get; set; } public Bonus_PaymentTx PaymentRecord { get; set; }
+        public ModuleTypes BonusModuleSource { get; set; }
+        public PaymentDistributionType PaymentDistributionType { get; set; }
+        public PaymentTypes PaymentType { get; set; }
+        public Bonus_PaymentTx PaymentRecord { get; set; }
     }
 }
 
@@ -22,10 +25,18 @@ namespace Models.System.DTO.Reports
     /// <summary>Totals posted to the analytics service by ReportAnalyticsWorker.</summary>
     public class ReportAnalyticsResponseDTO
     {
-        public string PropertyName { get; set; } public string PropertyCode { get; set; } public DateTime AnalysisStartDate { get; set; }
-        public DateTime AnalysisEndDate { get; set; } public int TotalEntries { get; set; } public int TotalUniqueCustomers { get; set; }
-        public decimal TotalRedeemedCost { get; set; } public int TotalPoints { get; set; } public int TotalVouchers { get; set; }
-        public int TotalManualDraws { get; set; } public int TotalElectronicDraws { get; set; } public int TotalIncentivisors { get; set; }
+        public string PropertyName { get; set; }
+        public string PropertyCode { get; set; }
+        public DateTime AnalysisStartDate { get; set; }
+        public DateTime AnalysisEndDate { get; set; }
+        public int TotalEntries { get; set; }
+        public int TotalUniqueCustomers { get; set; }
+        public decimal TotalRedeemedCost { get; set; }
+        public int TotalPoints { get; set; }
+        public int TotalVouchers { get; set; }
+        public int TotalManualDraws { get; set; }
+        public int TotalElectronicDraws { get; set; }
+        public int TotalIncentivisors { get; set; }
     }
 }
 
@@ -35,8 +46,11 @@ namespace Models.System.ReportAnalytics
     [global::System.ComponentModel.DataAnnotations.Schema.Table("LastCheckDate")]
     public class LastAnalysisCheck
     {
-        public int ID { get; set; } public DateTime LastCheckDate { get; set; }
+        public int ID { get; set; }
+        public DateTime LastCheckDate { get; set; }
     }
 
-    public class AnalyticsIncentivisorHeader { }
+    public class AnalyticsIncentivisorHeader
+    {
+    }
 }
