@@ -36,8 +36,8 @@ namespace Backend.Tests
                 Assert.Equal(2000, draws.Count);
                 Assert.Equal(new[] { 1, 2, 3, 4, 5, 6 }, draws.Distinct().OrderBy(x => x));
                 Assert.Equal(5, rng.Random(5, 5));
-                Assert.Throws<ArgumentOutOfRangeException>(() => rng.Random(9, 3));
                 Assert.Throws<ArgumentOutOfRangeException>(() => rng.Random(5, 4));
+                Assert.Throws<ArgumentOutOfRangeException>(() => rng.Random(9, 3));
 
                 List<int> shuffled = rng.RandomizeList(new RandomizeListRequest { RandomizeList = Enumerable.Range(0, 50).ToList() });
                 Assert.Equal(Enumerable.Range(0, 50), shuffled.OrderBy(x => x));
