@@ -167,9 +167,13 @@ namespace Backend.Tests
             {
                 CommsTests.WaitFor(() => pdfs().Length == before.Length + 1, 30000);
                 string pdf = pdfs().Except(before).Single(), read = "";
-                // The file is there before cups-pdf has finished writing it.
-                CommsTests.WaitFor(() => (read = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("pdftotext", "\"" + pdf + "\" -")
-                    { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false }).StandardOutput.ReadToEnd()).Trim() != "", 30000);
+                var pdftotext = new System.Diagnostics.ProcessStartInfo("pdftotext", "\"" + pdf + "\" -") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+                // The file is there before cups-pdf has finished writing it: read until it has text.
+                CommsTests.WaitFor(() =>
+                {
+                    using (var run = System.Diagnostics.Process.Start(pdftotext)) read = run.StandardOutput.ReadToEnd();
+                    return read.Trim() != "";
+                }, 30000);
                 return read;
             };
             string[] start = pdfs();
