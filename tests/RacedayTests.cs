@@ -71,6 +71,7 @@ namespace Backend.Tests
             Assert.Equal(1, RacedayInterface.GetCurrentEventDetails().Participants[4].NumberOfTickets);
             RacedayInterface.TicketCancel("1001", 1, ticket.TicketID);
             Assert.Equal(2, RacedayInterface.GetPlayerTicketsDue("1001").NumberOfSlotsTicketsDue);
+            Assert.ThrowsAny<FaultException>(() => RacedayInterface.TicketCancel("1001", 1, ticket.TicketID));
         }
 
         [Fact]
@@ -113,6 +114,9 @@ namespace Backend.Tests
             RacedayInterface.SetClaimReceiptPrinted("1002", lost, DateTime.Now, "K1", "ops", out error);
             Assert.Equal("Failed to claim Ticket. Ticket could not be found.", error);
             Assert.Equal("Failed to redeem Ticket. Ticket could not be found.", RacedayInterface.SetTicketRedeemed("1001", 999, DateTime.Now, "K1", "ops"));
+            host.Close();
+            RacedayInterface.SetClaimReceiptPrinted("1001", lost, DateTime.Now, "K1", "ops", out error);
+            Assert.Equal("Failed to claim Ticket. Please try again.", error);
         }
 
         [Fact]

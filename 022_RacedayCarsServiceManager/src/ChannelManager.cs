@@ -8,14 +8,15 @@ namespace Raceday.Cars.ServiceManager
     {
         private static readonly ILog pLog = LogManager.GetLogger("raceday");
         /// <summary>
-        /// Creates and opens a proxy. On any failure it logs the error and its inner exception,
-        /// then returns default(T), so callers must check for null rather than catch.
+        /// Creates and opens a proxy. On any failure it aborts the factory, logs the error and its
+        /// inner exception, then returns default(T), so callers must check for null rather than catch.
         /// </summary>
         public static T CreateChannel<T>(System.ServiceModel.Channels.Binding binding, string endpointAddress)
         {
+            ChannelFactory<T> factory = null;
             try
             {
-                ChannelFactory<T> factory = new ChannelFactory<T>
+                factory = new ChannelFactory<T>
                            (binding,
                            endpointAddress);
                 T serviceProxy = factory.CreateChannel();
@@ -24,6 +25,7 @@ namespace Raceday.Cars.ServiceManager
             }
             catch (Exception e)
             {
+                factory?.Abort();
                 pLog.Error("[ChannelManager] CreateChannel", e);
                 if(e.InnerException != null)
                 {
@@ -36,7 +38,8 @@ namespace Raceday.Cars.ServiceManager
 
 
         /// <summary>
-        /// Closes the proxy. A failure to close is logged and swallowed, never rethrown.
+        /// Closes the proxy. A failure to close aborts the proxy and is logged and swallowed, never
+        /// rethrown.
         /// </summary>
         public static void CloseChannel<T>(T channel)
         {
@@ -46,6 +49,7 @@ namespace Raceday.Cars.ServiceManager
             }
             catch (Exception e)
             {
+                (channel as ICommunicationObject)?.Abort();
                 pLog.Error("[ChannelManager] CloseChannel", e);
                 if (e.InnerException != null)
                 {

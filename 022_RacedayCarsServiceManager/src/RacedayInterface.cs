@@ -282,8 +282,7 @@ namespace Raceday.Cars.ServiceManager
         }
 
         /// <summary>
-        /// Failures are logged and swallowed, so the caller gets no sign of whether the cancel
-        /// succeeded.
+        /// Failures are logged and thrown on, so the caller knows the cancel did not happen.
         /// </summary>
         [OperationContract]
         [FaultContract(typeof(FaultException))]
@@ -313,6 +312,7 @@ namespace Raceday.Cars.ServiceManager
             catch (Exception lExc)
             {
                 pLog.Error("[Raceday] Failed to cancel ticket.", lExc);
+                throw;
             }
             finally
             {
@@ -353,8 +353,7 @@ namespace Raceday.Cars.ServiceManager
             }
             catch (Exception lExc)
             {
-                // Same message-to-code matching as in TicketTakeup. strError starts as empty on
-                // entry, so any branch that does not assign it leaves the caller seeing success.
+                // Same message-to-code matching as in TicketTakeup.
                 switch (lExc.Message.ToUpper())
                 {
                     case "OK":
@@ -380,9 +379,10 @@ namespace Raceday.Cars.ServiceManager
                     case "UNKNOWNERROR":
                         strError = "Failed to claim Ticket. Please try again.";
                         pLog.Error(strError, lExc); break;
-                    // Unrecognised messages are logged but strError is left empty, so the caller
-                    // cannot tell this case apart from a successful print.
+                    // Unrecognised messages, including transport failures and timeouts, get a
+                    // generic retry message.
                     default:
+                        strError = "Failed to claim Ticket. Please try again.";
                         pLog.Error("[Raceday] Failed to set claim receipt printed.", lExc);
                         break;
                 }
