@@ -3,6 +3,7 @@ using CachingLayer.DAL;
 using CachingLayer.Enumerations;
 using CachingLayer.Extensions;
 using CachingLayer.Interfaces;
+using CachingLayer.Services;
 using StackExchange.Redis;
 using System;
 using System.Collections.Generic;
@@ -54,13 +55,18 @@ namespace Backend.Tests
 
         static CachingServerType Type => (CachingServerType)AppDomain.CurrentDomain.GetData("type");
 
-        void InDomain(string type, CrossAppDomainDelegate body, bool enabled = true, string server = null)
+        void InDomain(string type, CrossAppDomainDelegate body, bool enabled = true, string server = null, bool section = true)
         {
             XDocument config = XDocument.Load(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
             XElement instance = config.Root.Element("CachingConfiguration").Element("instances").Element("add");
             instance.SetAttributeValue("type", type);
             instance.SetAttributeValue("enabled", enabled);
-            instance.SetAttributeValue("server", server ?? (type == "Redis" ? "127.0.0.1:" + hosts.RedisPort : type == "Mongo" ? "mongodb://127.0.0.1:" + hosts.MongoPort : ""));
+            instance.SetAttributeValue("server", server ?? (type == "Redis" ? "127.0.0.1:" + hosts.RedisPort + ",connectRetry=2" : type == "Mongo" ? "mongodb://127.0.0.1:" + hosts.MongoPort : ""));
+            if (!section)
+            {
+                config.Root.Element("configSections").Remove();
+                config.Root.Element("CachingConfiguration").Remove();
+            }
             string file = Path.GetTempFileName();
             config.Save(file);
             AppDomain domain = AppDomain.CreateDomain(type, null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = file });
@@ -115,13 +121,16 @@ namespace Backend.Tests
             Assert.Null(cache.GetRecord<string>("b"));
             cache.FlushDatabase();
             Assert.Empty(cache.GetAllKeysAsync().Result);
+            cache.CloseConnectionAsync().Wait();
+            Assert.True(cache.ConnectAsync().Result);
+            cache.SetRecord("c", 5);
+            Assert.Equal(5, cache.GetRecord<int>("c"));
         });
 
         [Fact]
         public async Task MongoCRUD_InsertsLoadsUpsertsDeletesAndSweepsExpired()
         {
             MongoCRUD db = new MongoCRUD("crud", "mongodb://127.0.0.1:" + hosts.MongoPort);
-            CommsTests.WaitFor(() => db.IsConnected().Result);
             Record Rec(string key, string data, int minutes) => new Record { Key = key, data = data, expireAt = DateTime.Now.AddMinutes(minutes) };
             await db.InsertRecordAsync("t", Rec("old", "1", -1), null);
             db.InsertRecord("t", Rec("a", "1", 5), null);
@@ -164,6 +173,27 @@ namespace Backend.Tests
         }, enabled: false);
 
         [Fact]
+        public void WithoutTheSection_TheProviderCacheIsOff() => InDomain("InMemoryCache", () =>
+        {
+            IProviderCache cache = new ProviderCachingService();
+            Assert.False(cache.IsConnected().Result);
+            Assert.Null(cache.GetCachedCustomerDetails<string>("1001"));
+        }, section: false);
+
+        [Fact]
+        public void InMemoryCache_ThreadsSettingReadingAndRemovingShareOneLock() => InDomain("InMemoryCache", () =>
+        {
+            ICacheLayer cache = new InMemoryCacheService();
+            Parallel.For(0, 40000, i =>
+            {
+                cache.SetRecord("k" + i, i);
+                cache.GetRecord<int>("k" + (i / 2));
+                if (i % 2 == 1) cache.RemoveRecord("k" + i);
+            });
+            Assert.Equal(20000, cache.GetAllKeys().Count);
+        });
+
+        [Fact]
         public void MissingServer_RedisFailsToConnect_MongoConnectsButKeepsNothing()
         {
             int port = CommsTests.FreePort();
@@ -179,7 +209,7 @@ namespace Backend.Tests
                 Assert.False(cache.IsConnected().Result);
                 cache.CachePointsBalance("1001", 5);
                 Assert.Equal(0, cache.GetCachedPointsBalance<int>("1001"));
-            }, server: "mongodb://127.0.0.1:" + port);
+            }, server: "mongodb://127.0.0.1:" + port + "/?serverSelectionTimeoutMS=500");
         }
 
         [Fact]

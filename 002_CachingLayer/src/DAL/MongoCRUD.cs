@@ -46,11 +46,10 @@ namespace CachingLayer.DAL
                 // The ping is only to check reachability; its reply is not read.
                 var task = db.RunCommandAsync((Command<BsonDocument>)"{ping:1}");
 
-                // pass in an actual timeout number if we're not connected
-                isConnected = task.Wait(250);
+                // Waits as long as the client's own server selection timeout, so a cold connection
+                // has time to open; a server that is down fails the ping within that timeout.
+                isConnected = task.Wait(db.Client.Settings.ServerSelectionTimeout);
 
-                // If the ping takes longer than 250 ms this reports false, even if the server
-                // answers later.
                 return Task.FromResult(isConnected);
             }
             catch (Exception e)
@@ -72,8 +71,8 @@ namespace CachingLayer.DAL
         /// <returns>void</returns>
         public async Task InsertRecordAsync<T>(string table, T record, TimeSpan? absoluteExpireTime)
         {
-            // Every operation first blocks on the ping, so each call adds up to 250 ms and does
-            // nothing silently when the server is slow or down.
+            // Every operation first blocks on the ping and does nothing silently when the server
+            // is down.
             if (!IsConnected().Result)
             {
                 return;

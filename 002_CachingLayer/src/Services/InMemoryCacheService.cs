@@ -18,6 +18,11 @@ namespace CachingLayer.Services
         /// Static, so every instance in the process shares the same records.
         /// </summary>
         private static Dictionary<string, CacheObject> _cacheDB = new Dictionary<string, CacheObject>();
+        /// <summary>
+        /// Every read and write of _cacheDB takes this lock, so threads sharing the records cannot
+        /// corrupt the dictionary; a flush swaps the dictionary but not the lock.
+        /// </summary>
+        private static readonly object _cacheLock = new object();
         private CacheConfig _configuration;
         public CacheConfig Configuration { get => _configuration; private set => _configuration = value; }
 
@@ -47,40 +52,41 @@ namespace CachingLayer.Services
         /// </summary>
         public Task<T> GetRecordAsync<T>(string recordId)
         {
-
-            if (_cacheDB.ContainsKey(recordId))
+            lock (_cacheLock)
             {
-                // Expiry is inclusive: a record whose time equals now counts as expired.
-                if (_cacheDB[recordId].ExpireDateTime != null && _cacheDB[recordId].ExpireDateTime <= DateTime.Now)
+                if (_cacheDB.ContainsKey(recordId))
                 {
-                    _cacheDB.Remove(recordId);
-                    lock (_cacheDB)
+                    // Expiry is inclusive: a record whose time equals now counts as expired.
+                    if (_cacheDB[recordId].ExpireDateTime != null && _cacheDB[recordId].ExpireDateTime <= DateTime.Now)
                     {
-                        // Walks backwards by index so removals do not shift entries still to be
-                        // visited; one expired read sweeps every expired record.
-                        for (int i = _cacheDB.Count - 1; i >= 0; i--)
+                        _cacheDB.Remove(recordId);
+                        lock (_cacheLock)
                         {
-                            KeyValuePair<string, CacheObject> o = _cacheDB.ElementAt(i);
-                            if (o.Value.ExpireDateTime != null && o.Value.ExpireDateTime <= DateTime.Now)
+                            // Walks backwards by index so removals do not shift entries still to be
+                            // visited; one expired read sweeps every expired record.
+                            for (int i = _cacheDB.Count - 1; i >= 0; i--)
                             {
-                                _cacheDB.Remove(o.Key);
+                                KeyValuePair<string, CacheObject> o = _cacheDB.ElementAt(i);
+                                if (o.Value.ExpireDateTime != null && o.Value.ExpireDateTime <= DateTime.Now)
+                                {
+                                    _cacheDB.Remove(o.Key);
 
+                                }
                             }
                         }
+
+
+                        return Task.FromResult(default(T));
                     }
-
-
+                    // Each read deserializes a fresh copy, so caller changes never alter the stored
+                    // entry.
+                    return Task.FromResult(JsonConvert.DeserializeObject<T>(_cacheDB[recordId].JsonData));
+                }
+                else
+                {
                     return Task.FromResult(default(T));
                 }
-                // Each read deserializes a fresh copy, so caller changes never alter the stored
-                // entry.
-                return Task.FromResult(JsonConvert.DeserializeObject<T>(_cacheDB[recordId].JsonData));
             }
-            else
-            {
-                return Task.FromResult(default(T));
-            }
-
         }
 
         /// <summary>
@@ -88,35 +94,36 @@ namespace CachingLayer.Services
         /// </summary>
         public T GetRecord<T>(string recordId)
         {
-
-            if (_cacheDB.ContainsKey(recordId))
+            lock (_cacheLock)
             {
-                if (_cacheDB[recordId].ExpireDateTime != null && _cacheDB[recordId].ExpireDateTime <= DateTime.Now)
+                if (_cacheDB.ContainsKey(recordId))
                 {
-                    _cacheDB.Remove(recordId);
-                    lock (_cacheDB)
+                    if (_cacheDB[recordId].ExpireDateTime != null && _cacheDB[recordId].ExpireDateTime <= DateTime.Now)
                     {
-                        for (int i = _cacheDB.Count - 1; i >= 0; i--)
+                        _cacheDB.Remove(recordId);
+                        lock (_cacheLock)
                         {
-                            KeyValuePair<string, CacheObject> o = _cacheDB.ElementAt(i);
-                            if (o.Value.ExpireDateTime != null && o.Value.ExpireDateTime <= DateTime.Now)
+                            for (int i = _cacheDB.Count - 1; i >= 0; i--)
                             {
-                                _cacheDB.Remove(o.Key);
+                                KeyValuePair<string, CacheObject> o = _cacheDB.ElementAt(i);
+                                if (o.Value.ExpireDateTime != null && o.Value.ExpireDateTime <= DateTime.Now)
+                                {
+                                    _cacheDB.Remove(o.Key);
 
+                                }
                             }
                         }
+
+
+                        return default(T);
                     }
-
-
+                    return JsonConvert.DeserializeObject<T>(_cacheDB[recordId].JsonData);
+                }
+                else
+                {
                     return default(T);
                 }
-                return JsonConvert.DeserializeObject<T>(_cacheDB[recordId].JsonData);
             }
-            else
-            {
-                return default(T);
-            }
-
         }
 
 
@@ -126,19 +133,22 @@ namespace CachingLayer.Services
         /// </summary>
         public Task RefreshRecordAsync<T>(string recordId, T data, TimeSpan? absoluteExpireTime = null, TimeSpan? unusedExpireTime = null)
         {
-            string jsonData = JsonConvert.SerializeObject(data);
-            if (_cacheDB.ContainsKey(recordId))
+            lock (_cacheLock)
             {
-
-                DateTime? expireDateTime = null;
-                if (absoluteExpireTime.HasValue)
+                string jsonData = JsonConvert.SerializeObject(data);
+                if (_cacheDB.ContainsKey(recordId))
                 {
-                    // Expiry is local time plus the span, e.g. 10:00 with 30 minutes gives 10:30.
-                    expireDateTime = DateTime.Now.Add(absoluteExpireTime.Value);
+
+                    DateTime? expireDateTime = null;
+                    if (absoluteExpireTime.HasValue)
+                    {
+                        // Expiry is local time plus the span, e.g. 10:00 with 30 minutes gives 10:30.
+                        expireDateTime = DateTime.Now.Add(absoluteExpireTime.Value);
+                    }
+                    _cacheDB[recordId] = new CacheObject() { ExpireDateTime = expireDateTime, JsonData = jsonData };
                 }
-                _cacheDB[recordId] = new CacheObject() { ExpireDateTime = expireDateTime, JsonData = jsonData };
+                return Task.CompletedTask;
             }
-            return Task.CompletedTask;
         }
 
         /// <summary>
@@ -146,32 +156,41 @@ namespace CachingLayer.Services
         /// </summary>
         public void RefreshRecord<T>(string recordId, T data, TimeSpan? absoluteExpireTime = null, TimeSpan? unusedExpireTime = null)
         {
-            string jsonData = JsonConvert.SerializeObject(data);
-            if (_cacheDB.ContainsKey(recordId))
+            lock (_cacheLock)
             {
-
-                DateTime? expireDateTime = null;
-                if (absoluteExpireTime.HasValue)
+                string jsonData = JsonConvert.SerializeObject(data);
+                if (_cacheDB.ContainsKey(recordId))
                 {
-                    expireDateTime = DateTime.Now.Add(absoluteExpireTime.Value);
+
+                    DateTime? expireDateTime = null;
+                    if (absoluteExpireTime.HasValue)
+                    {
+                        expireDateTime = DateTime.Now.Add(absoluteExpireTime.Value);
+                    }
+                    _cacheDB[recordId] = new CacheObject() { ExpireDateTime = expireDateTime, JsonData = jsonData };
                 }
-                _cacheDB[recordId] = new CacheObject() { ExpireDateTime = expireDateTime, JsonData = jsonData };
             }
         }
         public Task RemoveRecordAsync(string recordId)
         {
-            if (_cacheDB.ContainsKey(recordId))
+            lock (_cacheLock)
             {
-                _cacheDB.Remove(recordId);
+                if (_cacheDB.ContainsKey(recordId))
+                {
+                    _cacheDB.Remove(recordId);
+                }
+                return Task.CompletedTask;
             }
-            return Task.CompletedTask;
         }
 
         public void RemoveRecord(string recordId)
         {
-            if (_cacheDB.ContainsKey(recordId))
+            lock (_cacheLock)
             {
-                _cacheDB.Remove(recordId);
+                if (_cacheDB.ContainsKey(recordId))
+                {
+                    _cacheDB.Remove(recordId);
+                }
             }
         }
 
@@ -180,32 +199,35 @@ namespace CachingLayer.Services
         /// </summary>
         public Task SetRecordAsync<T>(string recordId, T data, TimeSpan? absoluteExpireTime = null, TimeSpan? unusedExpireTime = null)
         {
-            string jsonData = JsonConvert.SerializeObject(data);
-            if (_cacheDB.ContainsKey(recordId))
+            lock (_cacheLock)
             {
-
-                DateTime? expireDateTime = null;
-                if (absoluteExpireTime.HasValue)
+                string jsonData = JsonConvert.SerializeObject(data);
+                if (_cacheDB.ContainsKey(recordId))
                 {
-                    expireDateTime = DateTime.Now.Add(absoluteExpireTime.Value);
+
+                    DateTime? expireDateTime = null;
+                    if (absoluteExpireTime.HasValue)
+                    {
+                        expireDateTime = DateTime.Now.Add(absoluteExpireTime.Value);
+                    }
+                    _cacheDB[recordId] = new CacheObject() { ExpireDateTime = expireDateTime, JsonData = jsonData };
                 }
-                _cacheDB[recordId] = new CacheObject() { ExpireDateTime = expireDateTime, JsonData = jsonData };
-            }
-            else
-            {
-                DateTime? expireDateTime = null;
-                if (absoluteExpireTime.HasValue)
+                else
                 {
-                    expireDateTime = DateTime.Now.Add(absoluteExpireTime.Value);
+                    DateTime? expireDateTime = null;
+                    if (absoluteExpireTime.HasValue)
+                    {
+                        expireDateTime = DateTime.Now.Add(absoluteExpireTime.Value);
+                    }
+                    _cacheDB.Add(recordId, new CacheObject() { ExpireDateTime = expireDateTime, JsonData = jsonData });
                 }
-                _cacheDB.Add(recordId, new CacheObject() { ExpireDateTime = expireDateTime, JsonData = jsonData });
-            }
 
-            foreach (KeyValuePair<string, CacheObject> kvp in _cacheDB)
-            {
-            }
+                foreach (KeyValuePair<string, CacheObject> kvp in _cacheDB)
+                {
+                }
 
-            return Task.CompletedTask;
+                return Task.CompletedTask;
+            }
         }
 
         /// <summary>
@@ -213,29 +235,32 @@ namespace CachingLayer.Services
         /// </summary>
         public void SetRecord<T>(string recordId, T data, TimeSpan? absoluteExpireTime = null, TimeSpan? unusedExpireTime = null)
         {
-            string jsonData = JsonConvert.SerializeObject(data);
-            if (_cacheDB.ContainsKey(recordId))
+            lock (_cacheLock)
             {
-
-                DateTime? expireDateTime = null;
-                if (absoluteExpireTime.HasValue)
+                string jsonData = JsonConvert.SerializeObject(data);
+                if (_cacheDB.ContainsKey(recordId))
                 {
-                    expireDateTime = DateTime.Now.Add(absoluteExpireTime.Value);
-                }
-                _cacheDB[recordId] = new CacheObject() { ExpireDateTime = expireDateTime, JsonData = jsonData };
-            }
-            else
-            {
-                DateTime? expireDateTime = null;
-                if (absoluteExpireTime.HasValue)
-                {
-                    expireDateTime = DateTime.Now.Add(absoluteExpireTime.Value);
-                }
-                _cacheDB.Add(recordId, new CacheObject() { ExpireDateTime = expireDateTime, JsonData = jsonData });
-            }
 
-            foreach (KeyValuePair<string, CacheObject> kvp in _cacheDB)
-            {
+                    DateTime? expireDateTime = null;
+                    if (absoluteExpireTime.HasValue)
+                    {
+                        expireDateTime = DateTime.Now.Add(absoluteExpireTime.Value);
+                    }
+                    _cacheDB[recordId] = new CacheObject() { ExpireDateTime = expireDateTime, JsonData = jsonData };
+                }
+                else
+                {
+                    DateTime? expireDateTime = null;
+                    if (absoluteExpireTime.HasValue)
+                    {
+                        expireDateTime = DateTime.Now.Add(absoluteExpireTime.Value);
+                    }
+                    _cacheDB.Add(recordId, new CacheObject() { ExpireDateTime = expireDateTime, JsonData = jsonData });
+                }
+
+                foreach (KeyValuePair<string, CacheObject> kvp in _cacheDB)
+                {
+                }
             }
         }
 
@@ -245,23 +270,29 @@ namespace CachingLayer.Services
         }
 
         /// <summary>
-        /// Swaps in a new dictionary instead of clearing; later locks use the new instance.
+        /// Swaps in a new dictionary instead of clearing.
         /// </summary>
         public Task FlushDatabaseAsync()
         {
-            lock (_cacheDB)
+            lock (_cacheLock)
             {
-                _cacheDB = new Dictionary<string, CacheObject>();
-            }
+                lock (_cacheLock)
+                {
+                    _cacheDB = new Dictionary<string, CacheObject>();
+                }
 
-            return Task.CompletedTask;
+                return Task.CompletedTask;
+            }
         }
 
         public void FlushDatabase()
         {
-            lock (_cacheDB)
+            lock (_cacheLock)
             {
-                _cacheDB = new Dictionary<string, CacheObject>();
+                lock (_cacheLock)
+                {
+                    _cacheDB = new Dictionary<string, CacheObject>();
+                }
             }
         }
 
@@ -270,11 +301,17 @@ namespace CachingLayer.Services
         /// </summary>
         public Task<List<string>> GetAllKeysAsync()
         {
-            return Task.FromResult(_cacheDB.Keys.ToList());
+            lock (_cacheLock)
+            {
+                return Task.FromResult(_cacheDB.Keys.ToList());
+            }
         }
         public List<string> GetAllKeys()
         {
-            return _cacheDB.Keys.ToList();
+            lock (_cacheLock)
+            {
+                return _cacheDB.Keys.ToList();
+            }
         }
 
         public void ForceReconnect()

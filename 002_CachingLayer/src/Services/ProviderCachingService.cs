@@ -23,10 +23,10 @@ namespace CachingLayer.Services
         #region Constructors
         public ProviderCachingService()
         {
-            // The "as" cast yields null when the section is missing or of another type, and
-            // section.CachingInstances would then throw before the null check below runs.
+            // The "as" cast yields null when the section is missing or of another type, which
+            // leaves the collection null for the check below.
             CacheConfig section = ConfigurationManager.GetSection("CachingConfiguration") as CacheConfig;
-            CacheConfigInstances = section.CachingInstances;
+            CacheConfigInstances = section?.CachingInstances;
             // When the collection is null or caching is off, the constructor returns with _enabled
             // still false, so every cache call quietly does nothing instead of failing.
             if (CacheConfigInstances == null)

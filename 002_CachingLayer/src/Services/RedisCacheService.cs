@@ -189,20 +189,14 @@ namespace CachingLayer.Services
         #region GetAllKeys
         async public Task<List<string>> GetAllKeysAsync()
         {
-            CacheConfig config = ConfigurationManager.GetSection("CachingConfiguration") as CacheConfig;
             List<string> retVal = new List<string>();
 
             await GetDatabaseAsync();
-            string host = "";
-            int port = 5002;
-            // Server must be "host:port"; with no colon splitVals[1] throws, and a non-numeric
-            // port makes Int32.Parse throw, so the 5002 default never survives.
-            string[] splitVals = config.CachingInstances[0].Server.Split(':');
-            host = splitVals[0];
-            port = Int32.Parse(splitVals[1]);
+            // The server is the connection's own endpoint, whatever form the Server setting takes.
+            EndPoint endPoint = (await GetEndPointsAsync())[0];
             // Scans database -1 (the connection default) in pages of 250 with no pattern, so every
             // key is returned and the result can be large.
-            var keys = (await GetServerAsync(host, port)).Keys(-1, default(RedisValue), 250, 0L, 0, CommandFlags.None);
+            var keys = (await GetServerAsync(endPoint)).Keys(-1, default(RedisValue), 250, 0L, 0, CommandFlags.None);
             retVal.AddRange(keys.Select(key => (string)key).ToList());
 
             return retVal;
@@ -210,20 +204,15 @@ namespace CachingLayer.Services
 
         public List<string> GetAllKeys()
         {
-            CacheConfig config = ConfigurationManager.GetSection("CachingConfiguration") as CacheConfig;
             List<string> retVal = new List<string>();
 
             // Called only so the retry and connection path has run before the server is looked up;
             // the result is discarded.
             _ = GetDatabaseAsync().Result;
 
-            string host = "";
-            int port = 5002;
-            string[] splitVals = config.CachingInstances[0].Server.Split(':');
-            host = splitVals[0];
-            port = Int32.Parse(splitVals[1]);
+            EndPoint endPoint = GetEndPointsAsync().Result[0];
 
-            var keys = GetServerAsync(host, port).Result.Keys(-1, default(RedisValue), 250, 0L, 0, CommandFlags.None);
+            var keys = GetServerAsync(endPoint).Result.Keys(-1, default(RedisValue), 250, 0L, 0, CommandFlags.None);
             retVal.AddRange(keys.Select(key => (string)key).ToList());
 
             return retVal;
@@ -248,10 +237,12 @@ namespace CachingLayer.Services
             // Wait to reconnect.
             try
             {
-                // WaitAsync with a timeout returns false rather than throwing on timeout, so this
-                // code continues after 15 seconds even without the lock; the finally below then
-                // releases a slot it never took.
-                await _reconnectSemaphore.WaitAsync(RestartConnectionTimeout);
+                // WaitAsync with a timeout returns false rather than throwing on timeout; another
+                // reconnect still holds the lock, so this one leaves it to that one.
+                if (!await _reconnectSemaphore.WaitAsync(RestartConnectionTimeout))
+                {
+                    return;
+                }
             }
             catch
             {
@@ -323,6 +314,9 @@ namespace CachingLayer.Services
         async public Task CloseConnectionAsync()
         {
             await CloseCurrentConnectionAsync();
+            // Cleared so that a later ConnectAsync opens a new connection.
+            _connection = null;
+            _didInitialize = false;
         }
         #endregion
 
@@ -388,9 +382,12 @@ namespace CachingLayer.Services
 
             try
             {
-                // As with reconnect, a timed-out wait returns false instead of throwing, so the
-                // code goes on without the lock and the finally still releases.
-                await _initSemaphore.WaitAsync(RestartConnectionTimeout);
+                // As with reconnect, a timed-out wait returns false instead of throwing; the
+                // connection stays to the caller that holds the lock.
+                if (!await _initSemaphore.WaitAsync(RestartConnectionTimeout))
+                {
+                    return _connection;
+                }
             }
             catch
             {
@@ -467,9 +464,9 @@ namespace CachingLayer.Services
         }
 
         //Added for testing all keys
-        async private Task<IServer> GetServerAsync(string host, int port)
+        async private Task<IServer> GetServerAsync(EndPoint endPoint)
         {
-            return await BasicRetryAsync(() => Connection.GetServer(host, port));
+            return await BasicRetryAsync(() => Connection.GetServer(endPoint));
         }
 
     }
