@@ -53,7 +53,7 @@ namespace Backend.Tests
 
         public CachingTests(Hosts hosts) { this.hosts = hosts; }
 
-        static CachingServerType Type => (CachingServerType)AppDomain.CurrentDomain.GetData("type");
+        static CachingServerType Type => (CachingServerType)AppDomain.CurrentDomain.GetData("data");
 
         void InDomain(string type, CrossAppDomainDelegate body, bool enabled = true, string server = null, bool section = true)
         {
@@ -67,12 +67,20 @@ namespace Backend.Tests
                 config.Root.Element("configSections").Remove();
                 config.Root.Element("CachingConfiguration").Remove();
             }
+            InDomain(config, Enum.Parse(typeof(CachingServerType), type), body);
+        }
+
+        /// <summary>
+        /// Runs body in its own AppDomain whose config file is the given one; data is there as GetData("data").
+        /// </summary>
+        public static void InDomain(XDocument config, object data, CrossAppDomainDelegate body)
+        {
             string file = Path.GetTempFileName();
             config.Save(file);
-            AppDomain domain = AppDomain.CreateDomain(type, null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = file });
+            AppDomain domain = AppDomain.CreateDomain("config", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = file });
             try
             {
-                domain.SetData("type", Enum.Parse(typeof(CachingServerType), type));
+                domain.SetData("data", data);
                 domain.SetData("body", body);
                 domain.DoCallBack(Run);
                 Assert.True(domain.GetData("error") == null, (string)domain.GetData("error"));

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 using CachingLayer;
 using DataMapping;
 using Models.System.DTO;
@@ -50,6 +52,13 @@ namespace Backend.Tests
         }
 
         protected static double Points(List<PointsTypeDTO> types, string code) => types.First(p => p.Code == code).Value;
+
+        protected static T InGerman<T>(Func<T> call)
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try { return call(); } finally { CultureInfo.CurrentCulture = culture; }
+        }
 
         protected void Unsupported(params Action[] calls)
         {
@@ -117,17 +126,30 @@ namespace Backend.Tests
             GuestBalanceDTO balance = w.GetGuestBalancesByAccountNumber(true, "100002");
             Assert.Equal(new object[] { 200d, "Mary" }, new object[] { Points(balance.PointsTypes, "POINTS"), balance.GuestInfo.FirstName });
             Assert.Equal(1500d, Points(w.GetGuestBalancesByCardNumber(false, "900001").PointsTypes, "POINTS"));
+            Assert.Equal("John", w.GetGuestBalancesByCardNumber(true, "900001").GuestInfo.FirstName);
             Assert.Equal(445d, w.GetGuestPlayByAccountNumber(false, "100001", Jan, YearEnd, new List<string>(), null).SlotsPoints);
+            Assert.Equal(250d, w.GetGuestPlayByAccountNumber(false, "100001", Jan, YearEnd, new List<string> { "VIP" }, null).SlotsPoints);
             Assert.Equal(250d, w.GetGuestPlayByCardNumber(false, "900001", Jan, YearEnd, new List<string> { "VIP" }, null).TotalPoints);
+            Assert.Equal(225d, w.GetGuestPlayByCardNumber(false, "900001", Jan, YearEnd, new List<string> { "MAIN" }, null).TotalPoints);
             Assert.Equal("John", w.GetGuestVisitsByAccount(true, "100001", Jan, JanEnd).GuestInfo.FirstName);
             SpecialDatesDTO dates = w.GetSpecialDates("100002");
             Assert.Equal(new DateTime?[] { new DateTime(1975, 11, 30), new DateTime(2019, 8, 20) }, new[] { dates.BirthDate, dates.SignupDate });
             Assert.Equal(new[] { 8, 20 }, new[] { dates.AniversaryDate.Value.Month, dates.AniversaryDate.Value.Day });
             Assert.Equal("GENERAL", w.GetRevenueCenters().Outlets.Single().OutletName);
             Assert.True(w.TestConnection());
-            Assert.True(w.GetProviderFeatures().CanSegmentQualifiers);
+            Assert.False(w.GetProviderFeatures().CanSegmentQualifiers);
             Unsupported(() => w.GetGuestSummaryByAccountNumber("100001"), () => w.GetJackpotPayouts(Jan, YearEnd, 5), () => w.GetMachineJackpots("B1-S1", 5),
                 () => w.GetPlayerSearch(new SegmentationSearchDTO()), () => w.QualifierSegmentationPlayerCheck("100001", new QualifierSegmentationPlayerCheckDTO()));
+        }
+
+        [Fact]
+        public void TimingsThatCannotBeWritten_AreLoggedNotThrown()
+        {
+            XDocument config = XDocument.Load(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
+            config.Root.Element("appSettings").Add(new XElement("add", new XAttribute("key", "LogServiceTimingsToDatabase"), new XAttribute("value", "1")));
+            config.Root.Element("connectionStrings").Element("add").SetAttributeValue("connectionString",
+                "Data Source=127.0.0.1," + CommsTests.FreePort() + ";Initial Catalog=Backend;User ID=sa;Password=x;Encrypt=False;Enlist=False;Connect Timeout=2");
+            CachingTests.InDomain(config, Address, () => Assert.True(new Provider.VALVIVEL.DataHeader((string)AppDomain.CurrentDomain.GetData("data")).TestConnection()));
         }
 
         [Fact]
@@ -139,12 +161,14 @@ namespace Backend.Tests
             Assert.Equal(new object[] { 50d, false }, new object[] { Points(after.PointsTypes, "POINTS"), after.LoadedFromCache });
             Assert.False(w.DoPointsRedemptionByAccount("1234", 7, "100002", "BAR", 100, 1, "test").Success);
             Assert.True(w.ProcessPayment(12, 0, 0, "1234", 7, "100002", 10, "bonus").Success);
+            Assert.True(InGerman(() => w.ProcessPayment(13, 0, 0, "1234", 7, "100002", 10.5, "bonus")).Success);
         }
 
         [Fact]
         public void UnknownPlayerAndRemoteError()
         {
             Assert.Equal("Player not found", w.GetGuestBalancesByAccountNumber(false, "999999").Errors.Single());
+            Assert.False(w.GetGuestBalancesByAccountNumber(false, "999999").LoadedFromCache);
             Use(ProviderType.VALVIVELNorthWest, Address + "/missing");
             Assert.False(w.TestConnection());
             GuestInfo info = w.GetGuestInfoByAccountNumber("100001");
@@ -166,6 +190,7 @@ namespace Backend.Tests
             Assert.Equal(new object[] { 1500d, "Smith" }, new object[] { balance.PointsTypes.Single().Value, balance.GuestInfo.LastName });
             GuestPoints play = w.GetGuestPlayByAccountNumber(false, "100001", Jan, YearEnd);
             Assert.Equal(new[] { 445d, 30, 475 }, new[] { Points(play.PointsTypes, "SLOTS"), Points(play.PointsTypes, "TABLES"), Points(play.PointsTypes, "TOTAL") });
+            Assert.Equal(250d, Points(w.GetGuestPlayByAccountNumber(false, "100001", Jan, YearEnd, new List<string> { "VIP" }, null).PointsTypes, "SLOTS"));
             Assert.Equal(30d, Points(w.GetGuestPlayByCardNumber(false, "900001", Jan, JanEnd, new List<string> { "MAIN" }, null).PointsTypes, "TABLES"));
             GuestVisits visits = w.GetGuestVisitsByAccount(false, "100002", Jan, YearEnd);
             Assert.Equal(new[] { 1, 0, 1 }, new[] { visits.Visits, visits.SlotsVisits, visits.TablesVisits });
@@ -184,6 +209,7 @@ namespace Backend.Tests
             Assert.True(w.DoPointsRedemptionByCard("1234", 7, "900001", "100001", "Test", 1000, 1, "test").Success);
             Assert.True(w.DoPointsRedemptionByAccount("1234", 7, "100001", "Test", 400, 1, "test").Success);
             Assert.Equal(100d, w.GetGuestBalancesByAccountNumber(false, "100001").PointsTypes.Single().Value);
+            Assert.True(InGerman(() => w.ProcessPayment(14, 0, 0, "1234", 7, "100001", 10.5, "bonus")).Success);
         }
 
         [Fact]
@@ -192,7 +218,8 @@ namespace Backend.Tests
             Assert.False(w.GetGuestInfoByCardNumber("999999").Success);
             Use(ProviderType.Local, Address + "/missing");
             Assert.False(w.TestConnection());
-            Assert.Null(w.GetGuestInfoByAccountNumber("100001").AccountNumber); // Local logs the failure and answers an empty guest
+            Assert.False(w.GetGuestInfoByAccountNumber("100001").Success);
+            Assert.False(w.GetGuestBalancesByAccountNumber(false, "100001").Success);
         }
     }
 
@@ -206,6 +233,7 @@ namespace Backend.Tests
             Assert.Equal("John", w.GetGuestInfoByAccountNumber("100001").FirstName);
             Assert.True(new ProviderFactory().GetProvider().TestConnection());
             Assert.Throws<ArgumentNullException>(() => Use(ProviderType.ACE_CRM, Address, null, ActiveProviderAddress.Secondary));
+            Assert.Throws<ArgumentNullException>(() => ProviderFactory.Initialise());
         }
     }
 }

@@ -63,8 +63,10 @@ namespace Backend.Tests
             Assert.Equal(new[] { 500d, 200d }, new[] { Points(balance.PointsTypes, "LEISURE"), Points(balance.PointsTypes, "CASINO") });
             GuestPoints play = w.GetGuestPlayByAccountNumber(false, "1001", From, To, null, null);
             Assert.Equal(new[] { 120.5, 30, 5, 2, 150.5 }, new[] { play.SlotsPoints, play.TablesPoints, play.BonusPoints, play.AdjustedPoints, Points(play.PointsTypes, "TOTAL") });
+            Assert.Equal(30d, w.GetGuestPlayByAccountNumber(false, "1001", From, To, new[] { "TABLES" }.ToList(), null).TotalPoints);
             GuestPoints tables = w.GetGuestPlayByCardNumber(true, "C1001", From, To, new[] { "TABLES" }.ToList(), Guid.NewGuid());
             Assert.Equal(new object[] { 30d, "Ann" }, new object[] { tables.TotalPoints, tables.GuestInfo.FirstName });
+            Assert.Equal(150.5, Points(w.GetGuestPlayByCardNumber(false, "C1001", From, To, null, null).PointsTypes, "TOTAL"));
             GuestVisits visits = w.GetGuestVisitsByAccount(false, "1001", From, To);
             Assert.Equal(new[] { 2, 1, 2 }, new[] { visits.Visits, visits.SlotsVisits, visits.TablesVisits });
             SpecialDatesDTO dates = w.GetSpecialDates("1001");
@@ -87,7 +89,7 @@ namespace Backend.Tests
             SegmentationResultDTO found = w.GetPlayerSearch(new SegmentationSearchDTO { Start = From, End = To, UseSlotsPoints = true, MinSlotsPoints = 100, MaxSlotsPoints = 1000 });
             Assert.Equal(new[] { "1001", "1002" }, found.Players.Select(p => p.AcctNo));
             Assert.Equal(1, w.GetPlayerSearch(new SegmentationSearchDTO { Start = From, End = To, UseVisits = true, MinVisits = 2, MaxVisits = 9 }).PlayerNum);
-            Assert.True(w.GetProviderFeatures().CanPayout);
+            Assert.Equal(new[] { false, false }, new[] { w.GetProviderFeatures().CanPayout, w.GetProviderFeatures().CanSegmentQualifiers });
         }
 
         [Fact]
@@ -100,6 +102,9 @@ namespace Backend.Tests
             Base refused = w.DoPointsRedemptionByCard("", 7, "C2001", "1002", "RC1", 100, 1, "test");
             Assert.False(refused.Success);
             Assert.Contains("Insufficient points", refused.Errors.Single());
+            TestDatabase.Exec("UPDATE [Site] SET ProviderAddress = @a", new { a = "http://127.0.0.1:" + CommsTests.FreePort() + "/JalleMex" });
+            w.ReInitialise();
+            Assert.All(new Base[] { w.GetJackpotPayouts(From, To, 2), w.GetMachineJackpots("B01-S03", 5), w.GetRevenueCenters() }, r => Assert.False(r.Success));
         }
 
         [Fact]
@@ -112,6 +117,7 @@ namespace Backend.Tests
             Assert.Equal(50d, Points(w.GetGuestBalancesByAccountNumber(true, "1002").PointsTypes, "BALANCE"));
             Assert.Equal(500d, Points(w.GetGuestBalancesByCardNumber(false, "C1002").PointsTypes, "BALANCE"));
             Assert.Equal(600d, w.GetGuestPlayByAccountNumber(false, "1002", From, To, null, null).SlotsPoints);
+            Assert.Equal(0d, w.GetGuestPlayByAccountNumber(false, "1002", From, To, new[] { "TABLES" }.ToList(), null).SlotsPoints);
             Assert.Equal(150.5, Points(w.GetGuestPlayByCardNumber(false, "C1002", From, To, null, null).PointsTypes, "TOTAL"));
             GuestVisits visits = w.GetGuestVisitsByAccount(true, "1001", From, To);
             Assert.Equal(new object[] { 2, 1, 2, "Ann" }, new object[] { visits.Visits, visits.SlotsVisits, visits.TablesVisits, visits.GuestInfo.FirstName });
@@ -122,6 +128,7 @@ namespace Backend.Tests
             var check = new QualifierSegmentationPlayerCheckDTO { StartDate = From, EndDate = To, UseSlotsPoints = true, MinSlotsPoints = 500 };
             Assert.True(w.QualifierSegmentationPlayerCheck("1002", check).Qualifies);
             Assert.False(w.QualifierSegmentationPlayerCheck("1001", check).Qualifies);
+            Assert.False(w.QualifierSegmentationPlayerCheck("9999", check).Qualifies);
             Assert.False(w.GetProviderFeatures().CanPayout);
             Assert.Throws<NotSupportedException>(() => w.GetRevenueCenters());
         }
@@ -136,6 +143,8 @@ namespace Backend.Tests
             GuestPoints play = w.GetGuestPlayByAccountNumber(false, "1001", To, From, null, null);
             Assert.False(play.Success);
             Assert.Contains("End date is before start date", play.Errors.Single());
+            Assert.False(w.GetJackpotPayouts(To, From, 10).Success);
+            Assert.False(w.GetGuestVisitsByAccount(false, "9999", From, To).Success);
         }
 
         [Theory, InlineData(ProviderType.JalleMex), InlineData(ProviderType.SolriDor)]

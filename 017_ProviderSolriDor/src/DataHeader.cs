@@ -218,9 +218,10 @@ namespace Provider.SolriDor
 
             try
             {
-                // Points are cached per account and date range. The areas and game id are not part
-                // of the key, so calls that differ only in those share one entry.
-                GuestPoints cacheGuestPlayInfo = SingletonCacheInstance.ProviderCache.GetCachedPointsEarned<GuestPoints>(strAccountNumber, dtStartDate, dtEndDate);
+                // Points are cached per account, areas, game id and date range, so calls that
+                // differ only in the filters do not share an entry.
+                string cacheKey = strAccountNumber + "-" + String.Join(",", lsAreas ?? new List<string>()) + "-" + gGameUID;
+                GuestPoints cacheGuestPlayInfo = SingletonCacheInstance.ProviderCache.GetCachedPointsEarned<GuestPoints>(cacheKey, dtStartDate, dtEndDate);
                 if (cacheGuestPlayInfo == null)
                 {
                     GetPlayerPlayRequest getPlayerPlayRequest = new GetPlayerPlayRequest()
@@ -254,7 +255,7 @@ namespace Provider.SolriDor
                     }
 
                     MapPlayerPlay(ref guestPlayInfo, playInfoResults);
-                    SingletonCacheInstance.ProviderCache.CachePointsEarned<GuestPoints>(strAccountNumber, dtStartDate, dtEndDate, guestPlayInfo);
+                    SingletonCacheInstance.ProviderCache.CachePointsEarned<GuestPoints>(cacheKey, dtStartDate, dtEndDate, guestPlayInfo);
                 }
                 else
                 {
@@ -286,7 +287,9 @@ namespace Provider.SolriDor
             string strElapsedTime = "";
             try
             {
-                GuestPoints cacheGuestPointsEarned = SingletonCacheInstance.ProviderCache.GetCachedPointsEarned<GuestPoints>(strCardNumber, dtStartDate, dtEndDate);
+                // Keyed as in the account variant, marked as a card.
+                string cacheKey = "card-" + strCardNumber + "-" + String.Join(",", lsAreas ?? new List<string>()) + "-" + gGameUID;
+                GuestPoints cacheGuestPointsEarned = SingletonCacheInstance.ProviderCache.GetCachedPointsEarned<GuestPoints>(cacheKey, dtStartDate, dtEndDate);
                 if (cacheGuestPointsEarned == null)
                 {
                     GetAccountResponse getPlayerId = _client.GetPlayerId(strCardNumber);
@@ -320,7 +323,7 @@ namespace Provider.SolriDor
                     }
 
                     MapPlayerPlay(ref guestPointsEarned, playInfoResults);
-                    SingletonCacheInstance.ProviderCache.CachePointsEarned<GuestPoints>(strCardNumber, dtStartDate, dtEndDate, guestPointsEarned);
+                    SingletonCacheInstance.ProviderCache.CachePointsEarned<GuestPoints>(cacheKey, dtStartDate, dtEndDate, guestPointsEarned);
                 }
                 else
                 {
@@ -535,10 +538,10 @@ namespace Provider.SolriDor
             }
             catch (Exception ex)
             {
-                // Unlike the guest lookups, a failure here only logs. The returned DTO keeps
-                // whatever Success and Errors TestErrors set, or its defaults if the call itself
-                // threw.
+                // As in the guest lookups, a failure is logged and returned on the DTO.
                 log.Error("[Provider.SolriDor] Failed to get Jackpot Payouts", ex);
+                jackpotPayout.Success = false;
+                jackpotPayout.Errors = new List<string> { ex.Message.ToString() };
             }
 
             // The stopwatch is still running here, so the elapsed time read is the time up to this
@@ -572,8 +575,11 @@ namespace Provider.SolriDor
                         throw new FaultException("Player special dates response has errors and failed validation. " + String.Join(",", datesResponse.Errors.Select(t => t.ErrorMessage).ToArray()));
                     
                     // The DTO filled by TestErrors is cached, since that overload sets the dates
-                    // and anniversary on it.
-                    SingletonCacheInstance.ProviderCache.CacheSpecialDates<SpecialDatesDTO>(strAccountNumber, specialDates);
+                    // and anniversary on it; a failed one, such as for a null response, is not.
+                    if (specialDates.Success)
+                    {
+                        SingletonCacheInstance.ProviderCache.CacheSpecialDates<SpecialDatesDTO>(strAccountNumber, specialDates);
+                    }
                 }
                 else
                 {
@@ -642,7 +648,7 @@ namespace Provider.SolriDor
             try
             {
                 // The visit detail response is not checked for errors. A null Detail throws inside
-                // the try and is only logged, leaving Qualifies as true.
+                // the try, and the catch sets Qualifies back to false.
                 var playerVisits = _client.GetPlayerVisitDetail(new PlayerVisitRequest()
                 {
                     AcctNo = strAccountNumber,
@@ -679,8 +685,10 @@ namespace Provider.SolriDor
             }
             catch (Exception ex)
             {
-                // Exceptions here are logged at Debug level and not recorded on the result DTO.
+                // Exceptions here are logged at Debug level, and a player whose check failed does
+                // not qualify.
                 log.Debug("[Provider.SolriDor] QualifierSegmentationPlayerCheck ", ex);
+                _xmlQualifierSegPlayerCheckResult.Qualifies = false;
             }
             return _xmlQualifierSegPlayerCheckResult;
         }
@@ -1172,8 +1180,8 @@ namespace Provider.SolriDor
         }
 
         /// <summary>
-        /// This overload has the same rules as the GuestInfo one, but writes to GuestVisits. The
-        /// visits response type itself is not listed, so it always passes unless it is null.
+        /// This overload has the same rules as the GuestInfo one, but writes to GuestVisits, and
+        /// also checks the visits response type.
         /// </summary>
         private bool TestErrors<T>(ref GuestVisits guestVisits, T objVal)
         {
@@ -1255,6 +1263,20 @@ namespace Provider.SolriDor
                     return false;
                 }
             }
+            else if (objResults.GetType() == typeof(PlayerVisitsResponse))
+            {
+                PlayerVisitsResponse response = objVal as PlayerVisitsResponse;
+                if (!response.Success)
+                {
+                    guestVisits.Success = false;
+                    if (response.Errors != null)
+                    {
+                        guestVisits.Errors = response.Errors.Select(t => t.ErrorMessage).ToList();
+                        log.Debug("[Provider.SolriDor] Enquiry failed. " + string.Join(",", guestVisits.Errors.ToArray()));
+                    }
+                    return false;
+                }
+            }
 
             return true;
         }
@@ -1314,23 +1336,30 @@ namespace Provider.SolriDor
         /// </summary>
         private void LogServiceTiming( Guid gSessionGroup, string module, string section, Stopwatch sw)
         {
-            if (ConfigurationManager.AppSettings["LogServiceTimingsToDatabase"] == "1")
+            try
             {
-                using (DataService ds = new DataService(new DbContext()))
+                if (ConfigurationManager.AppSettings["LogServiceTimingsToDatabase"] == "1")
                 {
-                    ServiceTiming serviceTiming = new ServiceTiming()
+                    using (DataService ds = new DataService(new DbContext()))
                     {
-                        SessionGroup = gSessionGroup,
-                        Module = module,
-                        Section = section,
-                        DateTime = DateTime.Now,
-                        Hours = sw.Elapsed.Hours,
-                        Minutes = sw.Elapsed.Minutes,
-                        Seconds = sw.Elapsed.Seconds,
-                        Milliseconds = sw.Elapsed.Milliseconds
-                    };
-                    ds.ServiceTiming.Add(serviceTiming, true);
+                        ServiceTiming serviceTiming = new ServiceTiming()
+                        {
+                            SessionGroup = gSessionGroup,
+                            Module = module,
+                            Section = section,
+                            DateTime = DateTime.Now,
+                            Hours = sw.Elapsed.Hours,
+                            Minutes = sw.Elapsed.Minutes,
+                            Seconds = sw.Elapsed.Seconds,
+                            Milliseconds = sw.Elapsed.Milliseconds
+                        };
+                        ds.ServiceTiming.Add(serviceTiming, true);
+                    }
                 }
+            }
+            catch (Exception ex)
+            {
+                log.Error("[Provider.SolriDor] Failed to LogServiceTiming", ex);
             }
         }
 

@@ -50,18 +50,20 @@ namespace Provider.VALVIVEL
                 using (var client = new ServiceCaller(this._serverAddress))
                 {
                     // The cache key is the number alone, so includeGuestInfo has no part in it. A
-                    // hit may come from an earlier call that used the other flag value.
+                    // hit without guest info does not answer a call that asks for it.
                     GuestBalanceDTO cacheGBalance = SingletonCacheInstance.ProviderCache.GetCachedPointsBalance<GuestBalanceDTO>(strAccountNumber);
-                    if (cacheGBalance == null)
+                    if (cacheGBalance == null || (includeGuestInfo && cacheGBalance.GuestInfo == null))
                     {
                         // Blocking on .Result wraps a service-side failure in an
                         // AggregateException. The catch below therefore records the wrapper's
                         // message in TechnicalError, not the inner exception's message.
                         retVal = client.GetGuestBalancesByAccountNumber(includeGuestInfo, strAccountNumber).Result;
-                        // Whatever the service returns is stored, including a response that
-                        // reports Success false. Later calls for the same number get that response
-                        // back from the cache.
-                        SingletonCacheInstance.ProviderCache.CachePointsBalance(strAccountNumber, retVal);
+                        // Only a successful response is stored, so a failure is asked again on
+                        // the next call.
+                        if (retVal.Success)
+                        {
+                            SingletonCacheInstance.ProviderCache.CachePointsBalance(strAccountNumber, retVal);
+                        }
                     }
                     else
                     {
@@ -106,10 +108,13 @@ namespace Provider.VALVIVEL
                     // The card number is used directly as the cache key, the same way the account
                     // variant uses the account number.
                     GuestBalanceDTO cacheGBalance = SingletonCacheInstance.ProviderCache.GetCachedPointsBalance<GuestBalanceDTO>(strCardNumber);
-                    if (cacheGBalance == null)
+                    if (cacheGBalance == null || (includeGuestInfo && cacheGBalance.GuestInfo == null))
                     {
                         retVal = client.GetGuestBalancesByCardNumber(includeGuestInfo, strCardNumber).Result;
-                        SingletonCacheInstance.ProviderCache.CachePointsBalance(strCardNumber, retVal);
+                        if (retVal.Success)
+                        {
+                            SingletonCacheInstance.ProviderCache.CachePointsBalance(strCardNumber, retVal);
+                        }
                     }
                     else
                     {
@@ -146,7 +151,10 @@ namespace Provider.VALVIVEL
                     if (cacheGInfo == null)
                     {
                         retVal = client.GetGuestInfoByAccountNumber(strAccountNumber).Result;
-                        SingletonCacheInstance.ProviderCache.CacheCustomerDetails(strAccountNumber, retVal);
+                        if (retVal.Success)
+                        {
+                            SingletonCacheInstance.ProviderCache.CacheCustomerDetails(strAccountNumber, retVal);
+                        }
                     }
                     else
                     {
@@ -183,7 +191,10 @@ namespace Provider.VALVIVEL
                     if (cacheGInfo == null)
                     {
                         retVal = client.GetGuestInfoByCardNumber(strCardNumber).Result;
-                        SingletonCacheInstance.ProviderCache.CacheCustomerDetails(strCardNumber, retVal);
+                        if (retVal.Success)
+                        {
+                            SingletonCacheInstance.ProviderCache.CacheCustomerDetails(strCardNumber, retVal);
+                        }
                     }
                     else
                     {
@@ -219,10 +230,10 @@ namespace Provider.VALVIVEL
             {
                 using (var client = new ServiceCaller(_serverAddress))
                 {
-                    // The cache key is the account number plus the two dates only. lsAreas,
-                    // gGameUID and bIncludeGuestInfo are not part of it, so a hit returns whatever
-                    // was stored for that date range.
-                    GuestPoints cachePoints = SingletonCacheInstance.ProviderCache.GetCachedPointsEarned<GuestPoints>(strAccountNumber, dtStartDate, dtEndDate);
+                    // The cache key is the account number, areas and game plus the two dates.
+                    // bIncludeGuestInfo is not part of it.
+                    string cacheKey = strAccountNumber + "-" + String.Join(",", lsAreas ?? new List<string>()) + "-" + gGameUID;
+                    GuestPoints cachePoints = SingletonCacheInstance.ProviderCache.GetCachedPointsEarned<GuestPoints>(cacheKey, dtStartDate, dtEndDate);
                     if (cachePoints == null)
                     {
 
@@ -237,7 +248,10 @@ namespace Provider.VALVIVEL
                         };
 
                         retVal = client.GetGuestPlayByAccountNumber(request).Result;
-                        SingletonCacheInstance.ProviderCache.CachePointsEarned(strAccountNumber, dtStartDate, dtEndDate, retVal);
+                        if (retVal.Success)
+                        {
+                            SingletonCacheInstance.ProviderCache.CachePointsEarned(cacheKey, dtStartDate, dtEndDate, retVal);
+                        }
                     }
                     else
                     {
@@ -271,9 +285,10 @@ namespace Provider.VALVIVEL
             {
                 using (var client = new ServiceCaller(_serverAddress))
                 {
-                    // As in the account variant, the area list, game id and guest-info flag are
-                    // not part of the cache key.
-                    GuestPoints cachePoints = SingletonCacheInstance.ProviderCache.GetCachedPointsEarned<GuestPoints>(strCardNumber, dtStartDate, dtEndDate);
+                    // As in the account variant, the area list and game id are part of the cache
+                    // key and the guest-info flag is not; the card key is marked as a card.
+                    string cacheKey = "card-" + strCardNumber + "-" + String.Join(",", lsAreas ?? new List<string>()) + "-" + gGameUID;
+                    GuestPoints cachePoints = SingletonCacheInstance.ProviderCache.GetCachedPointsEarned<GuestPoints>(cacheKey, dtStartDate, dtEndDate);
                     if (cachePoints == null)
                     {
 
@@ -288,7 +303,10 @@ namespace Provider.VALVIVEL
                         };
 
                         retVal = client.GetGuestPlayByCardNumber(request).Result;
-                        SingletonCacheInstance.ProviderCache.CachePointsEarned(strCardNumber, dtStartDate, dtEndDate, retVal);
+                        if (retVal.Success)
+                        {
+                            SingletonCacheInstance.ProviderCache.CachePointsEarned(cacheKey, dtStartDate, dtEndDate, retVal);
+                        }
                     }
                     else
                     {
@@ -338,7 +356,10 @@ namespace Provider.VALVIVEL
                             Identifier = strAccountNumber
                         };
                         retVal = client.GetGuestVisitsByAccount(request).Result;
-                        SingletonCacheInstance.ProviderCache.CacheVisit(strAccountNumber, dtStartDate, dtEndDate, retVal);
+                        if (retVal.Success)
+                        {
+                            SingletonCacheInstance.ProviderCache.CacheVisit(strAccountNumber, dtStartDate, dtEndDate, retVal);
+                        }
                     }
                     else
                     {
@@ -377,7 +398,10 @@ namespace Provider.VALVIVEL
                     if (gCacheSpecialDates == null)
                     {
                         retVal = client.GetSpecialDates(strAccountNumber).Result;
-                        SingletonCacheInstance.ProviderCache.CacheSpecialDates(strAccountNumber, retVal);
+                        if (retVal.Success)
+                        {
+                            SingletonCacheInstance.ProviderCache.CacheSpecialDates(strAccountNumber, retVal);
+                        }
                     }
                     else
                     {
@@ -449,7 +473,10 @@ namespace Provider.VALVIVEL
                     if (gCacheRevs == null)
                     {
                         retVal = client.GetRevenueCenters().Result;
-                        SingletonCacheInstance.ProviderCache.CacheRevenueCenters(retVal);
+                        if (retVal.Success)
+                        {
+                            SingletonCacheInstance.ProviderCache.CacheRevenueCenters(retVal);
+                        }
                     }
                     else
                     {
@@ -552,27 +579,34 @@ namespace Provider.VALVIVEL
         {
             // Timings are written only when the setting is exactly "1". A missing key or any other
             // value turns database logging off.
-            if (System.Configuration.ConfigurationManager.AppSettings["LogServiceTimingsToDatabase"] == "1")
+            try
             {
-                // Each timing opens and disposes its own context, so every service call costs one
-                // extra database write when logging is on. An exception raised here is not caught
-                // in this method.
-                using (DataService d = new DataService(new DbContext()))
+                if (System.Configuration.ConfigurationManager.AppSettings["LogServiceTimingsToDatabase"] == "1")
                 {
-                    ServiceTiming st = new ServiceTiming()
+                    // Each timing opens and disposes its own context, so every service call costs
+                    // one extra database write when logging is on. A failed write is logged, not
+                    // thrown.
+                    using (DataService d = new DataService(new DbContext()))
                     {
-                        SessionGroup = gSessionGroup,
-                        Module = module,
-                        Section = section,
-                        DateTime = DateTime.Now,
-                        Hours = sw.Elapsed.Hours,
-                        Minutes = sw.Elapsed.Minutes,
-                        Seconds = sw.Elapsed.Seconds,
-                        Milliseconds = sw.Elapsed.Milliseconds
-                    };
+                        ServiceTiming st = new ServiceTiming()
+                        {
+                            SessionGroup = gSessionGroup,
+                            Module = module,
+                            Section = section,
+                            DateTime = DateTime.Now,
+                            Hours = sw.Elapsed.Hours,
+                            Minutes = sw.Elapsed.Minutes,
+                            Seconds = sw.Elapsed.Seconds,
+                            Milliseconds = sw.Elapsed.Milliseconds
+                        };
 
-                    d.ServiceTiming.Add(st, true);
+                        d.ServiceTiming.Add(st, true);
+                    }
                 }
+            }
+            catch (Exception ex)
+            {
+                log.Error("[Provider.VALVIVEL] Failed to LogServiceTiming", ex);
             }
         }
         /// <summary>
@@ -650,7 +684,7 @@ namespace Provider.VALVIVEL
                 CanPointsEarn = true,
                 CanPurchase = true,
                 CanVisitEarn = true,
-                CanSegmentQualifiers = true
+                CanSegmentQualifiers = false
             };
         }
     }

@@ -3,6 +3,7 @@ using Models.System.Enumerations.Payments;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
@@ -343,9 +344,9 @@ namespace Provider.VALVIVEL
             try
             {
                 // The enums are written by their names, not their numbers, because string.Format
-                // calls ToString on them. The double is formatted with the current culture, so
-                // 12.5 can go out as "12,5" where the decimal separator is a comma.
-                string address = m_address + string.Format("/PlayerInfo/ProcessPayment?paymentTxID={0}&paymentDistributionType={1}&paymentType={2}&strPin={3}&iTerminalID={4}&strIdentifier={5}&amount={6}&strComments={7}", paymentTxID, paymentDistributionType, paymentType, EncodeQueryValue(strPin), iTerminalID, EncodeQueryValue(strIdentifier), amount, EncodeQueryValue(strComments));
+                // calls ToString on them. The double is formatted with the invariant culture, so
+                // 12.5 goes out as "12.5" whatever the machine's culture.
+                string address = m_address + string.Format(CultureInfo.InvariantCulture, "/PlayerInfo/ProcessPayment?paymentTxID={0}&paymentDistributionType={1}&paymentType={2}&strPin={3}&iTerminalID={4}&strIdentifier={5}&amount={6}&strComments={7}", paymentTxID, paymentDistributionType, paymentType, EncodeQueryValue(strPin), iTerminalID, EncodeQueryValue(strIdentifier), amount, EncodeQueryValue(strComments));
 
                 using (var client = new HttpClient())
                 {

@@ -60,7 +60,8 @@ namespace Provider.Local
                 {
                     var cachedValue = SingletonCacheInstance.ProviderCache.GetCachedPointsBalance<GuestBalanceDTO>(strAccountNumber);
 
-                    if (cachedValue == null)
+                    // A cached balance without guest info does not answer a call that asks for it.
+                    if (cachedValue == null || (includeGuestInfo && cachedValue.GuestInfo == null))
                     {
                         // Blocks on the async call. The using scope keeps serviceCaller alive
                         // until Result returns.
@@ -100,9 +101,8 @@ namespace Provider.Local
                                 }
                             }
 
-                            // Here the result is still cached below with Success false, so later
-                            // calls within the cache lifetime return this failure marked as loaded
-                            // from cache.
+                            // A result with Success false is not cached below, so the next call
+                            // asks the back end again.
                             if (!hasPointsBalance)
                             {
                                 retVal.Success = false;
@@ -111,7 +111,10 @@ namespace Provider.Local
                             }
                         }
 
-                        SingletonCacheInstance.ProviderCache.CachePointsBalance<GuestBalanceDTO>(strAccountNumber, retVal);
+                        if (retVal.Success)
+                        {
+                            SingletonCacheInstance.ProviderCache.CachePointsBalance<GuestBalanceDTO>(strAccountNumber, retVal);
+                        }
 
                     }
                     else
@@ -125,6 +128,9 @@ namespace Provider.Local
             }
             catch (Exception ex)
             {
+                retVal.Success = false;
+                retVal.Errors = new List<string>() { "Failed to GetGuestBalancesByAccountNumber" };
+                retVal.TechnicalError = ex.Message;
                 log.Error("[Provider.LOCAL] Failed to GetGuestBalancesByAccountNumber", ex);
             }
 
@@ -158,11 +164,14 @@ namespace Provider.Local
                         {
                             // Tier is matched by name ignoring case. First throws when no local
                             // tier matches, and the catch then returns the back-end result with no
-                            // tier and without caching it.
+                            // tier, marked as failed and not cached.
                             retVal.Tier = Mapper.Map<TierDTO>(dataService.Tier.Find(x => x.Name.ToLower() == retVal.CardTier.ToLower()).First());
                         }
 
-                        SingletonCacheInstance.ProviderCache.CacheCustomerDetails<GuestInfo>(strAccountNumber, retVal);
+                        if (retVal.Success)
+                        {
+                            SingletonCacheInstance.ProviderCache.CacheCustomerDetails<GuestInfo>(strAccountNumber, retVal);
+                        }
 
                     }
                     else
@@ -174,6 +183,9 @@ namespace Provider.Local
             }
             catch (Exception ex)
             {
+                retVal.Success = false;
+                retVal.Errors = new List<string>() { "Failed to GetGuestInfoByAccountNumber" };
+                retVal.TechnicalError = ex.Message;
                 log.Error("[Provider.LOCAL] Failed to GetGuestInfoByAccountNumber", ex);
             }
 
@@ -209,7 +221,10 @@ namespace Provider.Local
                             retVal.Tier = Mapper.Map<TierDTO>(dataService.Tier.Find(x => x.Name.ToLower() == retVal.CardTier.ToLower()).FirstOrDefault());
                         }
 
-                        SingletonCacheInstance.ProviderCache.CacheCustomerDetails<GuestInfo>(strCardNumber, retVal);
+                        if (retVal.Success)
+                        {
+                            SingletonCacheInstance.ProviderCache.CacheCustomerDetails<GuestInfo>(strCardNumber, retVal);
+                        }
 
                     }
                     else
@@ -221,6 +236,9 @@ namespace Provider.Local
             }
             catch (Exception ex)
             {
+                retVal.Success = false;
+                retVal.Errors = new List<string>() { "Failed to GetGuestInfoByCardNumber" };
+                retVal.TechnicalError = ex.Message;
                 log.Error("[Provider.LOCAL] Failed to GetGuestInfoByCardNumber", ex);
             }
 
@@ -252,10 +270,11 @@ namespace Provider.Local
                         StartDateTime = dtStartDate
                     };
 
-                    // The cache key is only identifier, start and end. Requests that differ only
-                    // in areas, game or IncludeGuestInfo share one cached entry. The same key
-                    // space is used by the card-number variant.
-                    var cachedValue = SingletonCacheInstance.ProviderCache.GetCachedPointsEarned<GuestPoints>(request.Identifier, request.StartDateTime, request.EndDateTime);
+                    // The cache key is identifier, areas, game, start and end. Requests that differ
+                    // only in IncludeGuestInfo share one cached entry. The card-number variant
+                    // marks its keys as cards.
+                    var cacheKey = request.Identifier + "-" + string.Join(",", lsAreas ?? new List<string>()) + "-" + request.GameIdentifier;
+                    var cachedValue = SingletonCacheInstance.ProviderCache.GetCachedPointsEarned<GuestPoints>(cacheKey, request.StartDateTime, request.EndDateTime);
 
                     if (cachedValue == null)
                     {
@@ -287,7 +306,10 @@ namespace Provider.Local
                             }
                         }
 
-                        SingletonCacheInstance.ProviderCache.CachePointsEarned<GuestPoints>(request.Identifier, request.StartDateTime, request.EndDateTime, retVal);
+                        if (retVal.Success)
+                        {
+                            SingletonCacheInstance.ProviderCache.CachePointsEarned<GuestPoints>(cacheKey, request.StartDateTime, request.EndDateTime, retVal);
+                        }
 
                     }
                     else
@@ -299,6 +321,9 @@ namespace Provider.Local
             }
             catch (Exception ex)
             {
+                retVal.Success = false;
+                retVal.Errors = new List<string>() { "Failed to GetGuestPlayByAccountNumber" };
+                retVal.TechnicalError = ex.Message;
                 log.Error("[Provider.LOCAL] Failed to GetGuestPlayByAccountNumber", ex);
             }
 
@@ -330,9 +355,10 @@ namespace Provider.Local
                         StartDateTime = dtStartDate
                     };
 
-                    // Same key shape as the account variant. An identifier used as both a card and
-                    // an account number maps to one entry.
-                    var cachedValue = SingletonCacheInstance.ProviderCache.GetCachedPointsEarned<GuestPoints>(request.Identifier, request.StartDateTime, request.EndDateTime);
+                    // Same key shape as the account variant, marked as a card, so an identifier used
+                    // as both a card and an account number maps to two entries.
+                    var cacheKey = "card-" + request.Identifier + "-" + string.Join(",", lsAreas ?? new List<string>()) + "-" + request.GameIdentifier;
+                    var cachedValue = SingletonCacheInstance.ProviderCache.GetCachedPointsEarned<GuestPoints>(cacheKey, request.StartDateTime, request.EndDateTime);
 
                     if (cachedValue == null)
                     {
@@ -363,7 +389,10 @@ namespace Provider.Local
                             }
                         }
 
-                        SingletonCacheInstance.ProviderCache.CachePointsEarned<GuestPoints>(request.Identifier, request.StartDateTime, request.EndDateTime, retVal);
+                        if (retVal.Success)
+                        {
+                            SingletonCacheInstance.ProviderCache.CachePointsEarned<GuestPoints>(cacheKey, request.StartDateTime, request.EndDateTime, retVal);
+                        }
 
                     }
                     else
@@ -375,6 +404,9 @@ namespace Provider.Local
             }
             catch (Exception ex)
             {
+                retVal.Success = false;
+                retVal.Errors = new List<string>() { "Failed to GetGuestPlayByCardNumber" };
+                retVal.TechnicalError = ex.Message;
                 log.Error("[Provider.LOCAL] Failed to GetGuestPlayByCardNumber", ex);
             }
 
@@ -410,8 +442,11 @@ namespace Provider.Local
                     {
                         retVal = serviceCaller.GetGuestVisitsByAccount(request).Result;
 
-                        // The back-end result is cached without checking Success.
-                        SingletonCacheInstance.ProviderCache.CacheVisit<GuestVisits>(request.Identifier, request.StartDateTime, request.EndDateTime, retVal);
+                        // Only a successful back-end result is cached.
+                        if (retVal.Success)
+                        {
+                            SingletonCacheInstance.ProviderCache.CacheVisit<GuestVisits>(request.Identifier, request.StartDateTime, request.EndDateTime, retVal);
+                        }
 
                     }
                     else
@@ -423,6 +458,9 @@ namespace Provider.Local
             }
             catch (Exception ex)
             {
+                retVal.Success = false;
+                retVal.Errors = new List<string>() { "Failed to GetGuestVisitsByAccount" };
+                retVal.TechnicalError = ex.Message;
                 log.Error("[Provider.LOCAL] Failed to GetGuestVisitsByAccount", ex);
             }
 
@@ -470,27 +508,34 @@ namespace Provider.Local
         /// <summary>
         /// Writes a timing row only when the LogServiceTimingsToDatabase app setting is exactly
         /// "1". A missing key or any other value skips it. Callers run this outside their try
-        /// blocks, so a database failure here reaches the caller.
+        /// blocks, so a database failure here is logged, not thrown.
         /// </summary>
         private void LogServiceTiming(Guid gSessionGroup, string module, string section, Stopwatch sw)
         {
-            if (ConfigurationManager.AppSettings["LogServiceTimingsToDatabase"] == "1")
+            try
             {
-                using (var dataService = new DataAccess.DataSource.DataService(new DataAccess.Context.DbContext()))
+                if (ConfigurationManager.AppSettings["LogServiceTimingsToDatabase"] == "1")
                 {
-                    var serviceTiming = new ServiceTiming()
+                    using (var dataService = new DataAccess.DataSource.DataService(new DataAccess.Context.DbContext()))
                     {
-                        SessionGroup = gSessionGroup,
-                        Module = module,
-                        Section = section,
-                        DateTime = DateTime.Now,
-                        Hours = sw.Elapsed.Hours,
-                        Minutes = sw.Elapsed.Minutes,
-                        Seconds = sw.Elapsed.Seconds,
-                        Milliseconds = sw.Elapsed.Milliseconds
-                    };
-                    dataService.ServiceTiming.Add(serviceTiming, true);
+                        var serviceTiming = new ServiceTiming()
+                        {
+                            SessionGroup = gSessionGroup,
+                            Module = module,
+                            Section = section,
+                            DateTime = DateTime.Now,
+                            Hours = sw.Elapsed.Hours,
+                            Minutes = sw.Elapsed.Minutes,
+                            Seconds = sw.Elapsed.Seconds,
+                            Milliseconds = sw.Elapsed.Milliseconds
+                        };
+                        dataService.ServiceTiming.Add(serviceTiming, true);
+                    }
                 }
+            }
+            catch (Exception ex)
+            {
+                log.Error("[Provider.LOCAL] Failed to LogServiceTiming", ex);
             }
         }
 
@@ -524,9 +569,11 @@ namespace Provider.Local
                     {
                         retVal = serviceCaller.GetSpecialDates(strAccountNumber).Result;
 
-                        // Cached without checking Success, so a failed lookup is replayed until it
-                        // expires.
-                        SingletonCacheInstance.ProviderCache.CacheSpecialDates<SpecialDatesDTO>(strAccountNumber, retVal);
+                        // Only a successful lookup is cached, so a failure is asked again.
+                        if (retVal.Success)
+                        {
+                            SingletonCacheInstance.ProviderCache.CacheSpecialDates<SpecialDatesDTO>(strAccountNumber, retVal);
+                        }
 
                     }
                     else

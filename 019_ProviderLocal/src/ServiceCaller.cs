@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
@@ -321,7 +322,7 @@ namespace Provider.Local
                 // Card is sent as "paymentType=Card".
                 string request = m_address + @"/PlayerInfo/ProcessPayment?paymentTxID=" + paymentTxID + "&paymentDistributionType=" + paymentDistributionType + "&paymentType=" + paymentType + 
                                     "&strPin=" + Encode(strPin) +  "&iTerminalID=" + iTerminalID + "&strIdentifier=" + Encode(strIdentifier) +
-                    "&amount=" + amount + "&strComments=" + Encode(strComments);
+                    "&amount=" + amount.ToString(CultureInfo.InvariantCulture) + "&strComments=" + Encode(strComments);
 
                 using (var client = new HttpClient())
                 {

@@ -410,10 +410,10 @@ namespace Provider.JalleMex
 
             try
             {
-                // The points cache key is the identifier plus the start and end dates only. Area
-                // list and game id are not part of the key. A second call with the same range but
-                // different filters therefore returns the first cached result.
-                var cachedPoints = CachingLayer.SingletonCacheInstance.ProviderCache.GetCachedPointsEarned<GuestPoints>(strAccountNumber, dtStartDate, dtEndDate);
+                // The points cache key is the identifier, area list and game id plus the start and
+                // end dates, so calls with other filters do not share an entry.
+                var cacheKey = strAccountNumber + "-" + String.Join(",", lsAreas ?? new List<string>()) + "-" + gGameUID;
+                var cachedPoints = CachingLayer.SingletonCacheInstance.ProviderCache.GetCachedPointsEarned<GuestPoints>(cacheKey, dtStartDate, dtEndDate);
                 if (cachedPoints == null)
                 {
                     var playerRequest = new GetPlayerPlayRequest
@@ -452,7 +452,7 @@ namespace Provider.JalleMex
                     }
                     // Mapping reads points-type rows from the database on every cache miss.
                     MapPlayerPlay(ref guestPoints, playerResponse, balanceResponse);
-                    CachingLayer.SingletonCacheInstance.ProviderCache.CachePointsEarned(strAccountNumber, dtStartDate, dtEndDate, guestPoints);
+                    CachingLayer.SingletonCacheInstance.ProviderCache.CachePointsEarned(cacheKey, dtStartDate, dtEndDate, guestPoints);
                 }
                 else
                 {
@@ -491,9 +491,10 @@ namespace Provider.JalleMex
 
             try
             {
-                // Keyed by card number, so points fetched by card and by account for the same
-                // player are cached separately.
-                var cachedPoints = CachingLayer.SingletonCacheInstance.ProviderCache.GetCachedPointsEarned<GuestPoints>(strCardNumber, dtStartDate, dtEndDate);
+                // Keyed by card number, area list and game id, marked as a card, so points fetched
+                // by card and by account for the same player are cached separately.
+                var cacheKey = "card-" + strCardNumber + "-" + String.Join(",", lsAreas ?? new List<string>()) + "-" + gGameUID;
+                var cachedPoints = CachingLayer.SingletonCacheInstance.ProviderCache.GetCachedPointsEarned<GuestPoints>(cacheKey, dtStartDate, dtEndDate);
                 if (cachedPoints == null)
                 {
                     var accountRequest = new GetAccountRequest
@@ -535,7 +536,7 @@ namespace Provider.JalleMex
                         guestPoints.GuestInfo = GetGuestInfoByCardNumber(strCardNumber);
                     }
                     MapPlayerPlay(ref guestPoints, playerResponse, balanceResponse);
-                    CachingLayer.SingletonCacheInstance.ProviderCache.CachePointsEarned(strCardNumber, dtStartDate, dtEndDate, guestPoints);
+                    CachingLayer.SingletonCacheInstance.ProviderCache.CachePointsEarned(cacheKey, dtStartDate, dtEndDate, guestPoints);
                 }
                 else
                 {
@@ -681,8 +682,7 @@ namespace Provider.JalleMex
         }
 
         /// <summary>
-        /// Errors are only logged here. The returned DTO carries what the validation helper set,
-        /// and on other exceptions it holds no error text.
+        /// Errors are logged and returned on the DTO with Success false.
         /// </summary>
         public JackpotPayoutDTO GetJackpotPayouts(DateTime dtStart, DateTime dtEnd, int numberOfLines)
         {
@@ -713,6 +713,8 @@ namespace Provider.JalleMex
             catch (Exception ex)
             {
                 log.Error("[Provider.JalleMex] Failed to get Jackpot Payouts", ex);
+                jackpotPayout.Success = false;
+                jackpotPayout.Errors = new List<string>() { ex.Message };
             }
 
             var timeReport = String.Format("{0:00}:{1:00}:{2:00}.{3:00}",
@@ -749,6 +751,8 @@ namespace Provider.JalleMex
             catch (Exception ex)
             {
                 log.Error("[Provider.JalleMex] Failed to get Machine Jackpot Payouts", ex);
+                jackpotResponse.Success = false;
+                jackpotResponse.Errors = new List<string>() { ex.Message };
             }
 
             var timeReport = String.Format("{0:00}:{1:00}:{2:00}.{3:00}",
@@ -794,6 +798,8 @@ namespace Provider.JalleMex
             catch (Exception ex)
             {
                 log.Error("[Provider.JalleMex] Failed to get Outlet List", ex);
+                revenueCenters.Success = false;
+                revenueCenters.Errors = new List<string>() { ex.Message };
             }
 
             var timeReport = String.Format("{0:00}:{1:00}:{2:00}.{3:00}",
@@ -1691,27 +1697,33 @@ namespace Provider.JalleMex
         {
             //First Check whether these things are enabled
 
-            if (System.Configuration.ConfigurationManager.AppSettings["LogServiceTimingsToDatabase"] == "1")
+            try
             {
-
-                using (var dataContext = new DataService(new DbContext()))
+                if (System.Configuration.ConfigurationManager.AppSettings["LogServiceTimingsToDatabase"] == "1")
                 {
-                    var logData = new ServiceTiming
-                    {
-                        SessionGroup = gSessionGroup,
-                        Module = module,
-                        Section = section,
-                        DateTime = DateTime.Now,
-                        Hours = sw.Elapsed.Hours,
-                        Minutes = sw.Elapsed.Minutes,
-                        Seconds = sw.Elapsed.Seconds,
-                        Milliseconds = sw.Elapsed.Milliseconds
-                    };
 
-                    dataContext.ServiceTiming.Add(logData, true);
+                    using (var dataContext = new DataService(new DbContext()))
+                    {
+                        var logData = new ServiceTiming
+                        {
+                            SessionGroup = gSessionGroup,
+                            Module = module,
+                            Section = section,
+                            DateTime = DateTime.Now,
+                            Hours = sw.Elapsed.Hours,
+                            Minutes = sw.Elapsed.Minutes,
+                            Seconds = sw.Elapsed.Seconds,
+                            Milliseconds = sw.Elapsed.Milliseconds
+                        };
+
+                        dataContext.ServiceTiming.Add(logData, true);
+                    }
                 }
             }
-
+            catch (Exception ex)
+            {
+                log.Error("[Provider.JalleMex] Failed to LogServiceTiming", ex);
+            }
         }
 
         #region DISPOSE
@@ -1738,8 +1750,8 @@ namespace Provider.JalleMex
         }
 
         /// <summary>
-        /// Advertises every feature as available, including payment and qualifier features whose
-        /// methods here throw NotSupportedException.
+        /// Payment and qualifier checks are not offered; their methods here throw
+        /// NotSupportedException.
         /// </summary>
         public ProviderFeatureDTO GetProviderFeatures()
         {
@@ -1747,11 +1759,11 @@ namespace Provider.JalleMex
             {
                 CanBalance = true,
                 CanFree = true,
-                CanPayout = true,
+                CanPayout = false,
                 CanPointsEarn = true,
                 CanPurchase = true,
                 CanVisitEarn = true,
-                CanSegmentQualifiers = true
+                CanSegmentQualifiers = false
             };
         }
 

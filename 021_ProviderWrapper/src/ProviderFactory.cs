@@ -19,10 +19,14 @@ namespace Provider.Wrapper
 
     public static void Initialise(Site site = null)
     {
-      Site = site;
-      if (Site.ActiveProviderAddress == Models.System.Enumerations.ActiveProviderAddress.Primary)
+      if (site == null)
+        throw new ArgumentNullException("[PROVIDER-FACTORY] There is no site in the site settings");
+
+      // Site is set only after its address, so GetProvider never sees a site without one.
+      if (site.ActiveProviderAddress == Models.System.Enumerations.ActiveProviderAddress.Primary)
       {
-        ProviderAddress = Site.ProviderAddress;
+        ProviderAddress = site.ProviderAddress;
+        Site = site;
         return;
       }
 
@@ -31,7 +35,8 @@ namespace Provider.Wrapper
       if (String.IsNullOrEmpty(site.SecondaryProviderAddress))
         throw new ArgumentNullException("[PROVIDER-FACTORY] Site secondary provider address is null or empty");
 
-      ProviderAddress = Site.SecondaryProviderAddress;
+      ProviderAddress = site.SecondaryProviderAddress;
+      Site = site;
     }
 
     public IProviderHeader GetProvider()

@@ -7,6 +7,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -55,7 +56,7 @@ namespace PlayerSystems
             // The account redemption sends the account number under strCardNumber.
             Route("/PlayerInfo/DoPointsRedemptionByAccount", "POST", (q, b) => Redeem(ByAccount(q["strCardNumber"]), int.Parse(q["pointsAmount"])));
             Route("/PlayerInfo/DoPointsRedemptionByCard", "GET POST", (q, b) => Redeem(ByCard(q["strCardNumber"]), int.Parse(q["pointsAmount"])));
-            Route("/PlayerInfo/ProcessPayment", "GET", (q, b) => Pay(int.Parse(q["paymentTxID"]), ByAccount(q["strIdentifier"]) ?? ByCard(q["strIdentifier"])));
+            Route("/PlayerInfo/ProcessPayment", "GET", (q, b) => Pay(int.Parse(q["paymentTxID"]), q["amount"], ByAccount(q["strIdentifier"]) ?? ByCard(q["strIdentifier"])));
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             listener.Start();
             new Thread(Serve) { IsBackground = true }.Start();
@@ -117,8 +118,10 @@ namespace PlayerSystems
             return new Base();
         });
 
-        Base Pay(int paymentTxID, Player p) => Found(p, x =>
-            payments.Add(paymentTxID) ? new Base() : new Base { Success = false, Errors = new List<string> { "Payment " + paymentTxID + " already processed" } });
+        // The amount must be a plain invariant number such as 12.5.
+        Base Pay(int paymentTxID, string amount, Player p) => Found(p, x =>
+            !double.TryParse(amount, NumberStyles.Float, CultureInfo.InvariantCulture, out _) ? new Base { Success = false, Errors = new List<string> { "Invalid amount " + amount } }
+            : payments.Add(paymentTxID) ? new Base() : new Base { Success = false, Errors = new List<string> { "Payment " + paymentTxID + " already processed" } });
 
         void Serve()
         {
