@@ -9,7 +9,9 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading.Tasks;
 using TcpHosts;
 using TCPIP.Comms.Consumer;
@@ -53,6 +55,18 @@ namespace Backend.Tests
                 Assert.Contains("range of numbers", Assert.Throws<Exception>(() => rng.RandomFrequency(4, 1, 3)).Message);
                 Assert.True(rng.Disconnect());
             }
+            DirngHost first = Up(new DirngHost(), out string firstPort);
+            Assert.True(rng.Connect(false, "K1", "127.0.0.1", firstPort));
+            Assert.InRange(rng.RandomFrequency(1, 1, 10).Single(), 1, 10);
+            first.Dispose();
+            CommsTests.WaitFor(() => Assert.ThrowsAny<Exception>(() => rng.Random(1, 6)).Message.Contains("Not connected"));
+            ((IDisposable)rng).Dispose();
+            using (Up(new DirngHost(), out string port))
+            {
+                Assert.True(rng.Connect(false, "K1", "127.0.0.1", port));
+                Assert.InRange(rng.Random(1, 6), 1, 6);
+                Assert.True(rng.Disconnect());
+            }
         }
 
         [Fact]
@@ -79,6 +93,29 @@ namespace Backend.Tests
                 Assert.Equal(5, deck.Distinct().Count());
                 Assert.All(deck, card => Assert.InRange(card, 1, 52));
             }
+        }
+
+        [Fact]
+        public void RngRandom_ConnectsAgainAfterTheServerClosedTheConnection()
+        {
+            TcpListener server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            Task serve = Task.Run(() =>
+            {
+                foreach (string reply in new[] { "4|Ed", "5|Ed" })
+                    using (TcpClient c = server.AcceptTcpClient())
+                    {
+                        c.GetStream().Read(new byte[256], 0, 256);
+                        c.GetStream().Write(Encoding.ASCII.GetBytes(reply), 0, reply.Length);
+                    }
+            });
+            using (RNG_Random rng = new RNG_Random("127.0.0.1", ((IPEndPoint)server.LocalEndpoint).Port.ToString()))
+            {
+                Assert.Equal(4, rng.RNG_Next(1, 6));
+                CommsTests.WaitFor(() => !rng.IsOK());
+                Assert.Equal(5, rng.RNG_Next(1, 6));
+            }
+            server.Stop();
         }
 
         [Fact]

@@ -9,7 +9,7 @@ namespace RNG.VelmeRo
 {
   /// <summary>
   /// The connection and its flag are static, so every instance shares one socket. A second Connect
-  /// returns at once, before its source is stored.
+  /// stores its source and returns at once while that socket is still connected.
   /// </summary>
   public class DIRNG : IRNG, IDisposable
   {
@@ -20,10 +20,10 @@ namespace RNG.VelmeRo
     {
       try
       {
-        if (_isConnected)
-          return true;
         // The source is sent in SRC and RNGNAME, with a prefix, on every request.
         _src = source;
+        if (_isConnected && _client.Connected)
+          return true;
 
         int iPort = 0;
         if(!int.TryParse(port, out iPort))
@@ -125,7 +125,10 @@ namespace RNG.VelmeRo
     public bool Disconnect()
     {
       // The deregister result is ignored, so this always reports true unless the call throws.
+      // The connection is then closed, so the next Connect opens a new one.
       DeregisterRange();
+      _client.Close();
+      _isConnected = false;
       return true;
     }
 
@@ -230,8 +233,8 @@ namespace RNG.VelmeRo
       flag = System.Text.Encoding.ASCII.GetString(inData, 0, buffer);
 
       string responseRange = ProcessParameter("NUMBERS", flag);
-      // A single number has no comma, so a count of 1 always ends up here.
-      if(!responseRange.Contains(","))
+      // A single number has no comma, so only a count above 1 needs one.
+      if(count > 1 && !responseRange.Contains(","))
         throw new Exception("DI RNG Failed to return a range of numbers in its response");
       foreach (var element in responseRange.Split(',').ToList())
       {
@@ -281,9 +284,9 @@ namespace RNG.VelmeRo
     {
       if (_client == null)
         return;
-      // Disposing after the socket has closed throws instead of returning quietly.
+      // Disposing after the socket has closed returns quietly.
       if(!_client.Connected)
-       throw new Exception("DI RNG Not connected. Call connect first");
+       return;
       else
         Disconnect();
     }

@@ -92,6 +92,9 @@ namespace RNGClient_Lib.RNGClient_TCP
             {
                 Subscribe(this);
 
+                // A socket from an earlier connect is closed before its replacement is made.
+                _mClientSocket?.Close();
+
                 //Initialise the Socket
                 _mClientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
@@ -198,12 +201,20 @@ namespace RNGClient_Lib.RNGClient_TCP
             {
                 var theSockId = (SocketPacket) asyn.AsyncState;
 
-                // After Disconnect or a remote close the socket reports not connected. The loop
-                // then ends without calling WaitForData again.
+                // After Disconnect the socket reports not connected. The loop then ends without
+                // calling WaitForData again.
                 if (theSockId.m_thisSocket.Connected)
                 {
                     //end receive...
                     int iRx = theSockId.m_thisSocket.EndReceive(asyn);
+
+                    // Zero bytes means the server closed the connection: the socket is closed and
+                    // the loop ends, so the next request connects again.
+                    if (iRx == 0)
+                    {
+                        theSockId.m_thisSocket.Close();
+                        return;
+                    }
 
                     char[] chars;
                     if (theSockId.m_thisSocket.Available == 0)
@@ -258,8 +269,8 @@ namespace RNGClient_Lib.RNGClient_TCP
                 if (se.ErrorCode == 10054    )
                 {
                     _mOLogFile.ErrorLog("", "RNGTCPClient - OnDataReceived(SocketException): ReConnect ");
-                    // Connect creates a new socket and starts a new receive loop. The old socket
-                    // is not closed here.
+                    // Connect closes the old socket, creates a new one and starts a new receive
+                    // loop.
                     Connect();
                 }
             }
