@@ -34,6 +34,7 @@ namespace Backend.Tests
         [InlineData("RAW", "\u0002A\u0003\u0002B", new[] { "\u0002A\u0003\u0002B" })]
         [InlineData("STXETX", "<?xml version=\"1.0\" encoding=\"utf-16\"?>\u0002A\u0003\u0002B\u0003", new[] { "\u0002A\u0003", "\u0002B\u0003" })]
         [InlineData("RN", "one\r\rtwo\r", new[] { "one", "", "two" })]
+        [InlineData("RN", "one\r\ntwo\r\n", new[] { "one", "two" })]
         public void ClientAndServer_ExchangeMessages_WithEachFraming(string processType, string sent, string[] expected)
         {
             int port = FreePort();
@@ -68,6 +69,38 @@ namespace Backend.Tests
             finally
             {
                 client.Disconnect();
+                server.Destroy();
+                server.Stop();
+            }
+        }
+
+        [Fact]
+        public void Client_ConnectThatFailsBeforeItStarts_CanBeTriedAgain()
+        {
+            Client client = new Client("127.0.0.1", 70000, 5000, false);
+            client.OnTCIPIPClientEvent += (c, type, count, message) => { };
+            client.BeginConnect();
+            Assert.False(client.m_socketConnecting);
+        }
+
+        [Fact]
+        public void Server_WhoseListenerFailed_IsStartedAgainByTheReconnectTimer()
+        {
+            TcpListener busy = new TcpListener(IPAddress.Loopback, 0);
+            busy.Start();
+            int port = ((IPEndPoint)busy.LocalEndpoint).Port;
+            Server server = new Server("test", "127.0.0.1", port, 5000, false, "1");
+            bool stopped = false;
+            server.OnTCIPIPServerEvent += (s, c, e) => stopped |= e == ServerEventType.ServerStoped;
+            try
+            {
+                server.Start();
+                WaitFor(() => stopped);
+                busy.Stop();
+                WaitFor(() => { try { new TcpClient("127.0.0.1", port).Close(); return true; } catch (SocketException) { return false; } }, 15000);
+            }
+            finally
+            {
                 server.Destroy();
                 server.Stop();
             }

@@ -176,6 +176,8 @@ namespace TCPIP.Comms
 
 			try
 			{
+				// A connect that failed before it was made leaves no connection, but its flag is cleared too.
+				m_socketConnecting = false;
 				if (m_socketConnected)
 				{
 					m_socketConnected = false;
@@ -231,6 +233,7 @@ namespace TCPIP.Comms
 					log.Info($"[TCPIP CLIENT] End Connect. Socket Disconnected {ClientEventType.Connected.ToString()}");
 					m_socketConnected = false;
 					m_socketConnecting = false;
+					m_socket.Close();
 				}
 			}
 			catch (ObjectDisposedException)
@@ -430,7 +433,8 @@ namespace TCPIP.Comms
 				}
 				else
 				{
-					string message = localStringBuffer.Substring(0, pos);
+					// The line feed of a CR LF ending is left after the CR, so it is trimmed from the next message.
+					string message = localStringBuffer.Substring(0, pos).TrimStart('\n');
 					concatinatedMessage = concatinatedMessage + message;
 					messageQueue.Enqueue(message);
 					stringBuffer.Remove(0, pos + 1);

@@ -223,7 +223,10 @@ namespace TCPIP.Comms
 
 				clientSocket.OnTCIPIPClientEvent += new TCPIPClientEvent(OnTCIPIPClientEvent);
 				clientSocket.m_socketConnected = true;
-				m_connectedClients.Add(clientSocket);
+				lock (m_connectedClients)
+				{
+					m_connectedClients.Add(clientSocket);
+				}
 				clientSocket.BeginReceive();
 				OnTCIPIPServerEvent(this, clientSocket, ServerEventType.ClientConnected);
 			}
@@ -314,10 +317,8 @@ namespace TCPIP.Comms
 			{
 				m_timerReconnect.Stop();
 
-				if (m_threadListener != null)
-				{
-					Start();
-				}
+				// Start polls a running listener and starts one that has stopped.
+				Start();
 
 				m_timerReconnect.Start();
 			}
@@ -333,7 +334,13 @@ namespace TCPIP.Comms
 			try
 			{
 				bool sent = false;
-				foreach (Client clientSocket in m_connectedClients)
+				// A copy is sent to, so clients connecting or leaving meanwhile do not change the list being read.
+				Client[] clients;
+				lock (m_connectedClients)
+				{
+					clients = m_connectedClients.ToArray();
+				}
+				foreach (Client clientSocket in clients)
 				{
 					if (!ValidClient(clientSocket))
 					{
