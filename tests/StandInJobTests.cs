@@ -200,16 +200,16 @@ namespace Backend.Tests
         {
             string dir = "/var/spool/cups-pdf/" + Environment.UserName;
             Func<string[]> pdfs = () => Directory.Exists(dir) ? Directory.GetFiles(dir, "*.pdf") : new string[0];
-            Func<string[], string> text = before =>
+            Func<string[], string, string> text = (before, args) =>
             {
                 CommsTests.WaitFor(() => pdfs().Length == before.Length + 1, 30000);
                 string pdf = pdfs().Except(before).Single(), read = "";
-                var pdftotext = new System.Diagnostics.ProcessStartInfo("pdftotext", "\"" + pdf + "\" -") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+                var pdftotext = new System.Diagnostics.ProcessStartInfo("pdftotext", args + " \"" + pdf + "\" -") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
                 // The file is there before cups-pdf has finished writing it: read until it has text.
                 CommsTests.WaitFor(() =>
                 {
                     using (var run = System.Diagnostics.Process.Start(pdftotext)) read = run.StandardOutput.ReadToEnd();
-                    return read.Trim() != "";
+                    return read.Contains("</word>") || args == "" && read.Trim() != "";
                 }, 30000);
                 return read;
             };
@@ -220,12 +220,17 @@ namespace Backend.Tests
                 {""text"":""Prize: Dinner for two"",""fontSize"":9,""fontFamily"":""DejaVu Sans"",""fontStyle"":""bold""},
                 {""text"":""Ticket 1024"",""fontSize"":9,""fontFamily"":""DejaVu Sans"",""horizontalAlignment"":""right"",""borderBox"":true},
                 {""text"":""Good luck"",""fontSize"":9,""fontFamily"":""DejaVu Sans"",""fontStyle"":""italic""}]", 72);
-            string receipt = text(start);
-            Assert.All(new[] { "RECEIPT", "Guest: Ann Lee", "Prize: Dinner for two", "Ticket 1024", "Good luck" }, t => Assert.Contains(t, receipt));
-            Assert.DoesNotContain("Logo", receipt);
+            // Each word with its box in the page's units: one item's words share a line, and each item starts below the last.
+            var words = System.Text.RegularExpressions.Regex.Matches(text(start, "-bbox"), "xMin=\"([\\d.]+)\" yMin=\"([\\d.]+)\" xMax=\"([\\d.]+)\" yMax=\"([\\d.]+)\">([^<]*)<")
+                .Cast<System.Text.RegularExpressions.Match>().Select(m => new { Text = m.Groups[5].Value, Box = Enumerable.Range(1, 4).Select(g => double.Parse(m.Groups[g].Value, System.Globalization.CultureInfo.InvariantCulture)).ToArray() }).ToList();
+            var lines = words.GroupBy(w => w.Box[1]).ToList();
+            Assert.Equal(new[] { "RECEIPT", "Guest: Ann Lee", "Prize: Dinner for two", "Ticket 1024", "Good luck" }, lines.Select(l => string.Join(" ", l.Select(w => w.Text))));
+            Assert.All(lines.Skip(1).Zip(lines, (line, above) => line.Key - above.First().Box[3]), gap => Assert.True(gap >= 0, "lines overlap by " + -gap));
+            // The right-aligned item ends at the paper's width: 72 mm is 283 hundredths of an inch.
+            Assert.InRange(words.Single(w => w.Text == "1024").Box[2] - words.Single(w => w.Text == "Guest:").Box[0], 280, 286);
             start = pdfs();
             new PrinterSimulator(80).SimulateReceipts(1);
-            string simulated = text(start);
+            string simulated = text(start, "");
             Assert.All(new[] { "SIMULATED RECEIPT", "Promotion: Test Draw", "Entries: 3", "Thank you" }, t => Assert.Contains(t, simulated));
         }
     }

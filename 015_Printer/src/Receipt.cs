@@ -22,7 +22,7 @@ namespace Printer
             _printItems = Newtonsoft.Json.JsonConvert.DeserializeObject<List<DTO.PrintItem>>(_JSON);
             pd.PrintPage += new PrintPageEventHandler(pd_PrintPage);            
             pd.Print();
-            return false;
+            return true;
         }
 
         /// <summary>

@@ -87,7 +87,15 @@ namespace Printer.HelperClasses
         /// </summary>
         SizeF GetStringSize()
         {
-            return _g.MeasureString(_item.text, GetFont(), _paperWidth, GetFormat());
+            return _g.MeasureString(_item.text, GetFont(), GetWidth(), GetFormat());
+        }
+
+        /// <summary>
+        /// The paper width in millimetres, in the page's hundredths of an inch: 72 mm gives 283.
+        /// </summary>
+        int GetWidth()
+        {
+            return (int)(_paperWidth * 100 / 25.4);
         }
 
         Rectangle GetPosition()
@@ -102,7 +110,7 @@ namespace Printer.HelperClasses
                 _y += _item.margin.top;
             }
 
-            return new Rectangle(_x, _y, 250, (int)GetStringSize().Height);
+            return new Rectangle(_x, _y, GetWidth(), (int)GetStringSize().Height);
         }
 
         StringFormat GetFormat()
@@ -134,11 +142,11 @@ namespace Printer.HelperClasses
 
         /// <summary>
         /// The top margin is added here as well as in GetPosition. For example, height 20, top 4
-        /// and bottom 6 move y by 10 + 4 + 6 = 20.
+        /// and bottom 6 move y by 20 + 4 + 6 = 30.
         /// </summary>
         void SetLastY()
         {
-            _y += (int)GetStringSize().Height/2;
+            _y += (int)GetStringSize().Height;
             if (_item.margin != null)
             {
                 _y += _item.margin.top;
