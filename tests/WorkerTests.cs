@@ -104,6 +104,10 @@ namespace Backend.Tests
             // The worker takes every open authorised promotion: other tests' ones are hidden from it for the run.
             int[] others = TestDatabase.Query<int>("SELECT ID FROM Promotion WHERE Authorised = 1 AND Complete = 0").ToArray();
             TestDatabase.Exec("UPDATE Promotion SET Authorised = 0 WHERE ID IN @others", new { others });
+            // First an open promotion whose running voucher item has no voucher config: it fails alone.
+            int broken = Insert("INSERT INTO Promotion (Name, PromotionStatus, Authorised) VALUES ('PC broken', 1, 1)");
+            int brokenItem = Insert("INSERT INTO PromotionItem (PromotionID, Type, Status) VALUES (@broken, 1, 1)", new { broken });
+            TestDatabase.Exec("INSERT INTO PromotionItemPeriod (PromotionItemID, StartDateTime, EndDateTime, EarnStartDateTime, EarnEndDateTime) VALUES (@brokenItem, '2020-01-01', @end, '2020-01-01', @end)", new { brokenItem, end = DateTime.Now.AddDays(5) });
             int[] promotions = { Insert("INSERT INTO Promotion (Name, PromotionStatus, Authorised) VALUES ('PC done', 1, 1)"),
                 Insert("INSERT INTO Promotion (Name, PromotionStatus, Authorised) VALUES ('PC running', 1, 1)") };
             // Items: ended; running but its 2 vouchers are all issued; running with 1 of 2 issued.
@@ -118,13 +122,14 @@ namespace Backend.Tests
             }
 
             try { Run(new PromotionCompleteRefresh()); }
-            finally { TestDatabase.Exec("UPDATE Promotion SET Authorised = 1 WHERE ID IN @others", new { others }); }
+            finally { TestDatabase.Exec("UPDATE Promotion SET Authorised = 1 WHERE ID IN @others; UPDATE Promotion SET Authorised = 0 WHERE ID = @broken", new { others, broken }); }
             Assert.Equal(new[] { true, true, false }, items.Select(id => TestDatabase.Query<bool>("SELECT Complete FROM PromotionItem WHERE ID = @id", new { id }).Single()));
             Assert.Equal(new[] { true, false }, promotions.Select(id => TestDatabase.Query<bool>("SELECT Complete FROM Promotion WHERE ID = @id", new { id }).Single()));
         }
 
-        /// A voucher item (3 tickets, 2 redeemed at 5, 2 customers, points criteria 100 x 3) and a manual draw item (4 tickets,
-        /// 1 customer, a confirmed winner of a 20 prize) ending 5 days after the last check date, set that many days ahead.
+        /// A voucher item (3 tickets, 2 redeemed under costs 5 and 10, 2 customers, points criteria 100 x 3) and a manual draw item
+        /// (4 tickets, 1 customer, a confirmed winner of a 20 prize, two periods) ending 5 days after the last check date, set that
+        /// many days ahead.
         static DateTime SeedAnalytics(int days)
         {
             foreach (int game in new[] { 1, 3 }) TestDatabase.Exec("INSERT INTO Games (ID, Type) SELECT @game, @game WHERE NOT EXISTS (SELECT 1 FROM Games WHERE ID = @game)", new { game });
@@ -137,7 +142,8 @@ namespace Backend.Tests
             int draw = Insert("INSERT INTO PromotionItem (PromotionID, Type, Status, GameID) VALUES (@promotion, 3, 1, 3)", new { promotion });
             foreach (int id in new[] { voucher, draw })
                 TestDatabase.Exec("INSERT INTO PromotionItemPeriod (PromotionItemID, StartDateTime, EndDateTime, EarnStartDateTime, EarnEndDateTime) VALUES (@id, '2020-01-01', @end, '2020-01-01', @end)", new { id, end = last.AddDays(5) });
-            TestDatabase.Exec("INSERT INTO VoucherConfig (PromotionItemID, Cost) VALUES (@voucher, 5)", new { voucher });
+            TestDatabase.Exec("INSERT INTO PromotionItemPeriod (PromotionItemID, StartDateTime, EndDateTime, EarnStartDateTime, EarnEndDateTime) VALUES (@draw, '2020-01-01', @end, '2020-01-01', @end)", new { draw, end = last.AddDays(6) });
+            TestDatabase.Exec("INSERT INTO VoucherConfig (PromotionItemID, Cost) VALUES (@voucher, 5), (@voucher, 10)", new { voucher });
             TestDatabase.Exec("INSERT INTO VoucherTicket (PromotionItemID, EntryDetailTxID, Redeemed) VALUES (@voucher, 0, 1), (@voucher, 0, 1), (@voucher, 0, 0)", new { voucher });
             TestDatabase.Exec("INSERT INTO EntryHeaderTx (PromotionItemID, AccountNumber, FullName, CardTier, Entries, IssueDateTime) VALUES (@voucher, '1001', 'Ann', 'GOLD', 2, GETDATE()), (@voucher, '1002', 'Bob', 'SILVER', 1, GETDATE()), (@voucher, '1001', 'Ann', 'GOLD', 1, GETDATE())", new { voucher });
             int header = Insert("INSERT INTO PointsCriteriaHeader (PromotionItemID, PointsTypeID) VALUES (@voucher, 1)", new { voucher });
@@ -165,7 +171,7 @@ namespace Backend.Tests
             }
             Assert.InRange(LastCheck, start.AddSeconds(-1), DateTime.Now);
             JObject report = JObject.Parse(File.ReadAllText(Directory.GetFiles(Analytics).Single()));
-            Assert.Equal(new object[] { "Casino", "C1", last, 7, 3, 30m, 300, 1, 1, 0, 0 }, new object[] { (string)report["PropertyName"], (string)report["PropertyCode"],
+            Assert.Equal(new object[] { "Casino", "C1", last, 7, 3, 50m, 300, 1, 1, 0, 0 }, new object[] { (string)report["PropertyName"], (string)report["PropertyCode"],
                 (DateTime)report["AnalysisStartDate"], (int)report["TotalEntries"], (int)report["TotalUniqueCustomers"], (decimal)report["TotalRedeemedCost"],
                 (int)report["TotalPoints"], (int)report["TotalVouchers"], (int)report["TotalManualDraws"], (int)report["TotalElectronicDraws"], (int)report["TotalIncentivisors"] });
         }
@@ -195,19 +201,31 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void ReportAnalyticsWorker_FailedPostKeepsTheDate_AndOffStartsNothing()
+        public void ReportAnalyticsWorker_FailedPostKeepsTheDate_AFailedRunIsLogged_AndOffStartsNothing()
         {
+            void RunOnce()
+            {
+                var runs = new Runs();
+                var thread = new Thread(() =>
+                {
+                    SynchronizationContext.SetSynchronizationContext(runs);
+                    typeof(ReportAnalyticsWorker).GetMethod("DoWork", Private).Invoke(new ReportAnalyticsWorker(), new object[] { null });
+                });
+                thread.Start();
+                Assert.True(runs.Over.Wait(30000));
+            }
             DateTime last = SeedAnalytics(10);
             // Nothing listens on AnalyticsAddress here: its run ends without an answer.
-            var runs = new Runs();
-            var thread = new Thread(() =>
-            {
-                SynchronizationContext.SetSynchronizationContext(runs);
-                typeof(ReportAnalyticsWorker).GetMethod("DoWork", Private).Invoke(new ReportAnalyticsWorker(), new object[] { null });
-            });
-            thread.Start();
-            Assert.True(runs.Over.Wait(30000));
+            RunOnce();
             Assert.Equal(last, LastCheck);
+
+            // With no Site row the run fails, and the failure is logged.
+            TestDatabase.Exec("DELETE FROM [Site]");
+            var appender = new log4net.Appender.MemoryAppender();
+            log4net.Config.BasicConfigurator.Configure(log4net.LogManager.GetRepository(Assembly.GetExecutingAssembly()), appender);
+            try { RunOnce(); }
+            finally { log4net.LogManager.ResetConfiguration(Assembly.GetExecutingAssembly()); }
+            Assert.Contains(appender.GetEvents(), e => e.LoggerName == "backgroundworker" && e.ExceptionObject is NullReferenceException);
 
             InDomain(() =>
             {

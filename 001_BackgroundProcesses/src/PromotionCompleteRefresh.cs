@@ -78,45 +78,53 @@ namespace BackgroundProcesses
                     {
                         foreach (var promotion in promotions)
                         {
-                            var itemCount = promotion.PromotionItems.Count;
-                            var completeCount = 0;
-                            var incompleteItems = new List<PromotionItem>();
-
-                            // The same item can pass both checks in one loop and is then updated
-                            // twice. Both checks are still evaluated for items marked complete by
-                            // the first.
-                            foreach (var promotionItem in promotion.PromotionItems.Where(x => !x.Complete))
+                            try
                             {
-                                if (IsPromotionItemComplete(promotionItem))
-                                {
-                                    promotionItem.Complete = true;
-                                    ds.PromotionItem.Update(promotionItem, true);
-                                }
+                                var itemCount = promotion.PromotionItems.Count;
+                                var completeCount = 0;
+                                var incompleteItems = new List<PromotionItem>();
 
-                                if (IsLimitReached(promotionItem))
+                                // The same item can pass both checks in one loop and is then updated
+                                // twice. Both checks are still evaluated for items marked complete by
+                                // the first.
+                                foreach (var promotionItem in promotion.PromotionItems.Where(x => !x.Complete))
                                 {
-                                    promotionItem.Complete = true;
-                                    ds.PromotionItem.Update(promotionItem, true);
+                                    if (IsPromotionItemComplete(promotionItem))
+                                    {
+                                        promotionItem.Complete = true;
+                                        ds.PromotionItem.Update(promotionItem, true);
+                                    }
+
+                                    if (IsLimitReached(promotionItem))
+                                    {
+                                        promotionItem.Complete = true;
+                                        ds.PromotionItem.Update(promotionItem, true);
+                                    }
+                                }
+                                // Counts complete items across all items, including ones that were
+                                // already complete before this run, so itemCount == completeCount
+                                // means the whole promotion is done.
+                                completeCount = (promotion.PromotionItems.Where(t => t.Complete)).Count();
+                                // A promotion with no items has itemCount 0 == 0, so it is marked
+                                // complete straight away.
+                                if (itemCount == completeCount)
+                                {
+                                    promotion.Complete = true;
+                                    ds.Promotion.Update(promotion, true);
                                 }
                             }
-                            // Counts complete items across all items, including ones that were
-                            // already complete before this run, so itemCount == completeCount
-                            // means the whole promotion is done.
-                            completeCount = (promotion.PromotionItems.Where(t => t.Complete)).Count();
-                            // A promotion with no items has itemCount 0 == 0, so it is marked
-                            // complete straight away.
-                            if (itemCount == completeCount)
+                            catch (Exception ex)
                             {
-                                promotion.Complete = true;
-                                ds.Promotion.Update(promotion, true);
+                                // One promotion that fails is logged and the others are still refreshed.
+                                pLog.Error("[PromotionCompleteRefresh] Failed to refresh promotion " + promotion.ID, ex);
                             }
                         }
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-               
+                pLog.Error("[PromotionCompleteRefresh] Failed to refresh promotions", ex);
             }
         }
 

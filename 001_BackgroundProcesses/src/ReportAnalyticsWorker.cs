@@ -22,6 +22,7 @@ namespace BackgroundProcesses
         private int executionCount = 0;
         private Timer _timer;
         private HttpClient _httpClient = new HttpClient();
+        private static readonly ILog pLog = LogManager.GetLogger("backgroundworker");
 
         public Task StartAsync()
         {
@@ -82,9 +83,8 @@ namespace BackgroundProcesses
                 using (var conn = new SqlConnection(ConfigurationManager.ConnectionStrings["DefaultConnection"].ConnectionString))
                 {
                     // Picks promotion items with a period ending after the last run and before one
-                    // month from now. An item with several such periods appears once per period,
-                    // so its totals are added more than once.
-                    string query = @"SELECT [PI].ID, GameID FROM PromotionItem [PI]
+                    // month from now. An item with several such periods appears once.
+                    string query = @"SELECT DISTINCT [PI].ID, GameID FROM PromotionItem [PI]
                                     INNER JOIN PromotionItemPeriod [PIP] ON [PI].ID = [PIP].PromotionItemID
                                     WHERE [PIP].EndDateTime > @LastCheckDate AND ([PIP].EndDateTime < DATEADD(month, 1, GETDATE()))";
                     listOfIDList = conn.Query<PromoItemList>(query, new { LastCheckDate = lastCheck.LastCheckDate }).ToList();
@@ -122,15 +122,14 @@ namespace BackgroundProcesses
                                     toSend.TotalUniqueCustomers += (int)totalEntries;
                                 }
 
-                                // Grouping by Cost gives one row per cost value; FirstOrDefault
-                                // keeps only the first, so with two costs such as 5 and 10 only
-                                // one group's count times cost is added. With no redeemed tickets
-                                // no row comes back and nothing is added.
+                                // Grouping by Cost gives one row per cost value, and the rows are
+                                // summed, so with two costs such as 5 and 10 both groups' count
+                                // times cost are added. With no redeemed tickets the sum is 0.
                                 query = @"SELECT (COUNT(VoucherTicket.ID) * VoucherConfig.Cost) AS TotalCost FROM VoucherTicket
                                         INNER JOIN VoucherConfig ON VoucherTicket.PromotionItemID = VoucherConfig.PromotionItemID
                                         WHERE VoucherTicket.PromotionItemID = @PromotionItemID AND Redeemed = 1
                                         GROUP BY VoucherConfig.Cost";
-                                decimal? totalCost = conn.Query<decimal?>(query, promotionItemParam).FirstOrDefault();
+                                decimal? totalCost = conn.Query<decimal?>(query, promotionItemParam).Sum();
                                 if (totalCost != null)
                                 {
                                     toSend.TotalRedeemedCost += (decimal)totalCost;
@@ -300,6 +299,7 @@ namespace BackgroundProcesses
             }
             catch (Exception ex)
             {
+                pLog.Error("[ReportAnalyticsWorker] Failed to report analytics", ex);
             }
         }
 
