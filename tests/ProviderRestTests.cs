@@ -53,7 +53,7 @@ namespace Backend.Tests
 
         protected static double Points(List<PointsTypeDTO> types, string code) => types.First(p => p.Code == code).Value;
 
-        protected static T InGerman<T>(Func<T> call)
+        internal static T InGerman<T>(Func<T> call)
         {
             CultureInfo culture = CultureInfo.CurrentCulture;
             CultureInfo.CurrentCulture = new CultureInfo("de-DE");

@@ -42,7 +42,10 @@ namespace Backend.Tests
             var data = new PS.PlayerData { Players = new List<PS.Player> {
                 player("RE1001", "male", DateTime.Today.AddYears(-30), new[] { Play(new DateTime(2024, 1, 5), "SLOTS", 100), Play(new DateTime(2024, 2, 10), "SLOTS", 200), Play(new DateTime(2024, 2, 10), "TABLES", 50) }),
                 player("RE1002", "female", DateTime.Today.AddYears(-40).AddMonths(-2), new PS.Play[0]),
-                player("1001", "female", new DateTime(1990, 1, 1), new[] { Play(DateTime.Now.AddHours(-1), "TABLES", 45) }) } };
+                player("1001", "female", new DateTime(1990, 1, 1), new[] { Play(DateTime.Now.AddHours(-1), "TABLES", 45) }),
+                player("RE1003", "male", BornInAnotherWeekNumbering(), new PS.Play[0]) } };
+            data.Players[0].SignupDate = DateTime.Today.AddYears(-5);
+            data.Players[1].SignupDate = DateTime.Today.AddYears(-5).AddMonths(-2);
             string file = Path.Combine(Path.GetTempPath(), "re-players.json");
             File.WriteAllText(file, JsonConvert.SerializeObject(data));
             int port = CommsTests.FreePort();
@@ -59,6 +62,13 @@ namespace Backend.Tests
         }
 
         public void Dispose() => players.Dispose();
+
+        /// Today's date in an earlier year whose Monday-first week number differs from this year's (none on 1 January).
+        static DateTime BornInAnotherWeekNumbering()
+        {
+            Func<DateTime, int> week = d => System.Globalization.CultureInfo.CurrentCulture.Calendar.GetWeekOfYear(d, System.Globalization.CalendarWeekRule.FirstDay, DayOfWeek.Monday);
+            return Enumerable.Range(31, 20).Select(y => DateTime.Today.AddYears(-y)).Where(d => week(d) != week(DateTime.Today)).DefaultIfEmpty(DateTime.Today.AddYears(-31)).First();
+        }
 
         static PS.Play Play(DateTime date, string game, double points) => new PS.Play { Date = date, Area = "MAIN", Game = game, Points = points };
         static int Sql(string sql, object param = null) => TestDatabase.Exec(sql, param);
@@ -134,6 +144,9 @@ namespace Backend.Tests
                   INSERT INTO VoucherTicket (PromotionItemID, EntryDetailTxID, VoucherNumber) VALUES (6210, 0, 'V6210A')");
 
             Assert.Null(Single(6200, Guest("RE1001", 6001), diagnose: true));
+            Item(6200, 6220, PromotionItemType.Vouchers, "F", "TierID", 6001);
+            Sql("DELETE FROM PromotionItemDetail WHERE PromotionItemID = 6220");
+            Assert.Null(Single(6220, Guest("RE1001", 6001)));
             QItemDTO limited = Single(6210, Guest("RE1001", 6001));
             Assert.True(limited.LimitReached && limited.Qualified);
             Assert.StartsWith("Limit Reached: This is a limited voucher.", limited.Reasons.Single());
@@ -146,8 +159,11 @@ namespace Backend.Tests
             Item(6300, 6300, PromotionItemType.Vouchers, "F", "TierID", 6003);
             Item(6300, 6301, PromotionItemType.ElectronicDraw, "F", "TierID", 6003);
 
-            List<QualifyingDTO> result = engine.GetQualifedPromotions(1, new KioskGroupLink { KioskGroupID = 6300 }, true, Guest("RE1003", 6003));
+            List<QualifyingDTO> result = RestProviderTests.InGerman(() => engine.GetQualifedPromotions(1, new KioskGroupLink { KioskGroupID = 6300 }, true, Guest("RE1003", 6003)));
 
+            Assert.Equal(new[] { 6300 }, result.Where(q => q.Items != null).SelectMany(q => q.Items).Select(i => i.PromotionItem.ID));
+            // A kiosk group with no setting for an item's type does not show it.
+            result = engine.StartOverall(Guest("RE1003", 6003), new List<KioskGroupSettingsDTO> { new KioskGroupSettingsDTO { GameType = PromotionItemType.Vouchers, Show = true } }, useKioskGroup: true);
             Assert.Equal(new[] { 6300 }, result.Where(q => q.Items != null).SelectMany(q => q.Items).Select(i => i.PromotionItem.ID));
         }
 
@@ -208,6 +224,19 @@ namespace Backend.Tests
 
             Assert.True(Single(6500, Guest("RE1001", 6001)).Qualified);
             Assert.Null(Single(6500, Guest("RE1002", 6001, "female")));
+
+            // Birthday on the day, in the week, and the signup anniversary on the day: RE1002's fall on today's day of another month.
+            Item(6500, 6520, PromotionItemType.Vouchers, "F", "TierID", 6001);
+            Item(6500, 6530, PromotionItemType.Vouchers, "F", "TierID", 6001);
+            Item(6500, 6540, PromotionItemType.Vouchers, "F", "TierID", 6001);
+            Sql(@"INSERT INTO PromotionItemSpecialFilter (PromotionItemID, UseBirthday, BirthDayType, AgeStart, AgeEnd, AniversaryDayType) VALUES (6520, 1, 1, 0, 0, 1), (6530, 1, 2, 0, 0, 1);
+                  INSERT INTO PromotionItemSpecialFilter (PromotionItemID, UseAniversary, BirthDayType, AgeStart, AgeEnd, AniversaryDayType) VALUES (6540, 1, 1, 0, 0, 1)");
+            Assert.True(Single(6520, Guest("RE1001", 6001)).Qualified);
+            Assert.Null(Single(6520, Guest("RE1002", 6001, "female")));
+            Assert.True(Single(6530, Guest("RE1003", 6001)).Qualified);
+            Assert.True(Single(6540, Guest("RE1001", 6001)).Qualified);
+            Assert.Null(Single(6540, Guest("RE1002", 6001, "female")));
+
             Assert.Null(Single(6510, Guest("RE1001", 6001))); // a Local site's guests never pass a gender filter
             Sql("UPDATE [Site] SET ProviderType = @nrma", new { nrma = (int)ProviderType.NRMA });
             new Wrapper().ReInitialise();
@@ -234,6 +263,32 @@ namespace Backend.Tests
             Assert.Equal(new[] { 2, 6600, 3, 2, 4, 6601 }, new[] { q.SpecialDayBonus.Single().Total, q.SpecialDayBonus.Single().SpecialDayID.Value, q.ScheduledBonus.Single().Total,
                 q.ScheduledBonus.Single().TotalAvailable, q.ContributingBonus.Single().Total, q.ContributingBonus.Single().ContributedFromPromotionItemID.Value });
             Assert.Equal(new[] { 9, 1, 8 }, new[] { q.Total, q.TotalIssued, q.TotalAvailable });
+
+            // A visit contribution of all entries: 2 draw entries over two ticket rows, with 1 already contributed, still entitles to 2.
+            Item(6600, 6605, PromotionItemType.Vouchers, "B", "TierID", 6001);
+            Item(6600, 6606, PromotionItemType.ElectronicDraw, "F", "TierID", 6001);
+            Sql(@"INSERT INTO ContributingBonusCriteriaHeader (PromotionItemID, ContributeToPromotionItemID, ContributingCriteriaType, ContributingEntryType, EntryCount) VALUES (6606, 6605, 3, 1, 0);
+                  INSERT INTO ElectronicDrawTicket (PromotionItemID, EntryDetailTxID, StartTicketNumber, EndTicketNumber, TicketCount) VALUES (6606, 6606, 1, 1, 1), (6606, 6606, 2, 2, 1)");
+            Issued(6606, "RE1001", EntryDetailType.Visits, 2);
+            Issued(6605, "RE1001", EntryDetailType.Contributing, 1);
+            Sql("UPDATE EntryDetailTx SET FromPromotionItemID = 6606 WHERE ID = 6605");
+            Assert.Equal(2, Single(6605, Guest("RE1001", 6001)).ContributingBonus.Single().Total);
+        }
+
+        [Fact]
+        public void Incentivisor_PrizeDetailsFromEveryPointsHeaderTheGuestHasCriteriaFor()
+        {
+            // Headers: a points type the provider does not return, one without criteria for tier 6001, then SLOTS 100.
+            Item(6800, 6800, PromotionItemType.Incentivisor, "P", "TierID", 6001);
+            Sql(@"INSERT INTO PromotionItemPrize (ID, PromotionItemID, Name, Stock, Cost) VALUES (6800, 6800, 'Mug', 5, 10);
+                  INSERT INTO IncentivisorConfig (ID, PromotionItemID) VALUES (6800, 6800);
+                  INSERT INTO IncentivisorPrize (IncentivisorConfigID, PromotionItemPrizeID, Position) VALUES (6800, 6800, 1);
+                  INSERT INTO PointsCriteriaHeader (ID, PromotionItemID, PointsTypeID) VALUES (6800, 6800, 6899), (6801, 6800, @tables), (6802, 6800, @slots);
+                  INSERT INTO PointsCriteriaDetail (PointsCriteriaHeaderID, TierID, PromotionItemPrizeID, PointsRequired, EntryCount) VALUES (6800, 6001, 6800, 10, 1), (6801, 6002, 6800, 10, 1), (6802, 6001, 6800, 100, 1)",
+                new { slots = PointsType("SLOTS"), tables = PointsType("TABLES") });
+
+            PrizeDetailDTO prize = Single(6800, Guest("RE1001", 6001)).PromotionItem.IncentivisorConfigs.Single().IncentivisorPrizes.Single().PrizeDetails.Single();
+            Assert.Equal(new object[] { "SLOTS", 100, true }, new object[] { prize.Code, prize.AmountRequired, prize.IsAvailable });
         }
 
         [Fact]

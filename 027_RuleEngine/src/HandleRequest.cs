@@ -185,10 +185,8 @@ namespace RuleEngine
 
                             if (useKioskGroup)
                             {
-                                // This needs a kiosk group setting for every item type. A missing
-                                // GameType makes Find return null and throws on .Show, which ends
-                                // the whole request.
-                                var showPromotionItem = lsKioskGroupsSettings.Find(m => m.GameType == promoItem.Type).Show;
+                                // An item type with no kiosk group setting is not shown.
+                                var showPromotionItem = lsKioskGroupsSettings.Find(m => m.GameType == promoItem.Type)?.Show ?? false;
                                 if (!showPromotionItem)
                                     continue;
                             }
@@ -405,10 +403,9 @@ namespace RuleEngine
                         }
                     }
 
-                    // This overwrites the Qualified value set by the participation check. In
-                    // diagnose mode, a failed participation followed by passing filters ends up
-                    // Qualified true.
-                    qualifiedItem.Qualified = result1;
+                    // This keeps a failed participation check: in diagnose mode, a failed
+                    // participation followed by passing filters stays Qualified false.
+                    qualifiedItem.Qualified = qualifiedItem.Qualified && result1;
                 }
 
 
@@ -597,6 +594,12 @@ namespace RuleEngine
             catch (Exception ex)
             {
                 pLog.Error($"[QUALIFICATIONS-SINGLE] Failed to process qualification single", ex);
+                // A qualification that failed part way does not qualify: it is dropped, or kept
+                // with the reason in diagnose mode.
+                qualifiedItem.Qualified = false;
+                qualifiedItem.Reasons?.Add("Failed to process the qualification: " + ex.Message);
+                if (!diagnose)
+                    return null;
             }
 
             return qualifiedItem;
@@ -700,9 +703,8 @@ namespace RuleEngine
                         var now = DateTime.Now;
 
                         // Unlike StartOverall, this query also filters by item period. It uses the
-                        // application server's local time, formatted into the SQL text, rather
-                        // than GETDATE(), so the result depends on how the server culture formats
-                        // DateTime.
+                        // application server's local time, passed as a parameter, rather than
+                        // GETDATE().
                         var sql = string.Format(@"SELECT 
                                                 P.[ID]
                                                 ,P.[UID]
@@ -718,9 +720,9 @@ namespace RuleEngine
                                                 INNER JOIN PromotionItem ON P.ID = PromotionItem.PromotionID AND PromotionItem.[Status] = {0}
                                                 INNER JOIN PromotionItemPeriod PIP ON PromotionItem.ID = PIP.PromotionItemID
                                                 WHERE 
-                                                    PIP.StartDateTime <= '{1}' AND PIP.EndDateTime >= '{2}'
+                                                    PIP.StartDateTime <= @Now AND PIP.EndDateTime >= @Now
                                                     AND P.Authorised = 1 
-                                                    AND P.PromotionStatus = {3} 
+                                                    AND P.PromotionStatus = {1} 
                                                     AND P.Complete = 0 
                                                     AND PromotionItem.Complete = 0
                                                 GROUP BY
@@ -734,7 +736,7 @@ namespace RuleEngine
                                                 ,P.[Authorised]
                                                 ,P.[AuthorisedByUserID]
                                                 ,P.[LastUpdatedDateTime]
-                                                HAVING COUNT(PromotionItem.ID) > 0", (int)PromotionItemStatus.Active, now, now, (int)PromotionStatus.Active);
+                                                HAVING COUNT(PromotionItem.ID) > 0", (int)PromotionItemStatus.Active, (int)PromotionStatus.Active);
 
                         if (useKioskGroup)
                         {
@@ -744,7 +746,7 @@ namespace RuleEngine
                             lsKioskGroupsSettings = dapperCon.Query<KioskGroupSettings>(string.Format("SELECT * FROM KioskGroupSettings WHERE KioskGroupID = {0}", kioskGroup.KioskGroupID)).ToList();
                         }
 
-                        lsActivePromotions = dapperCon.Query<Promotion>(sql).ToList();
+                        lsActivePromotions = dapperCon.Query<Promotion>(sql, new { Now = now }).ToList();
 
                         foreach (var item in lsActivePromotions)
                         {
@@ -785,8 +787,8 @@ namespace RuleEngine
                                                                     AND
                                                                     PromotionItem.PromotionID = {1}
 											                            AND 
-											                            PIPE.StartDateTime <= '{2}' AND 
-											                            PIPE.EndDateTime >= '{3}'
+											                            PIPE.StartDateTime <= @Now AND 
+											                            PIPE.EndDateTime >= @Now
 										                            )
 										                            OR PromotionItem.ID IN (
 											                            SELECT PIP.PromotionItemID FROM PromotionItemParticipant PIP
@@ -797,25 +799,25 @@ namespace RuleEngine
 											                            PIP.TierID IS NOT NULL 
 											                            AND Tier.Code = @TierCode
 											                            AND
-											                            PromotionItem.[Status] = {4}
+											                            PromotionItem.[Status] = {2}
 											                            AND
 											                            PromotionItem.Complete = 0
                                                                     AND
-										                            PromotionItem.PromotionID = {5}
+										                            PromotionItem.PromotionID = {3}
 											                            AND
-											                            PIPE.StartDateTime <= '{6}' AND 
-											                            PIPE.EndDateTime >= '{7}'
+											                            PIPE.StartDateTime <= @Now AND 
+											                            PIPE.EndDateTime >= @Now
 										                            )",
                                                         (int)PromotionItemStatus.Active,
-                                                        item.ID, now, now,
+                                                        item.ID,
                                                         (int)PromotionItemStatus.Active,
-                                                         item.ID, now, now
+                                                         item.ID
                                                         );
 
                             // Distinct here compares PromotionItem instances by reference unless
                             // the class overrides equality, so one item reached through both a
                             // group and a tier may not collapse.
-                            lsQualifyingItems = dapperCon.Query<PromotionItem>(qualificationsSql, new { AccountNumber = guestInfo.AccountNumber, TierCode = guestInfo.Tier.Code }).ToList().Concat(lsQualifyingItems).Distinct().ToList();
+                            lsQualifyingItems = dapperCon.Query<PromotionItem>(qualificationsSql, new { AccountNumber = guestInfo.AccountNumber, TierCode = guestInfo.Tier.Code, Now = now }).ToList().Concat(lsQualifyingItems).Distinct().ToList();
 
                             foreach (var pi in lsQualifyingItems)
                             {
@@ -823,7 +825,7 @@ namespace RuleEngine
 
                                 if (useKioskGroup)
                                 {
-                                    var showPromotionItem = lsKioskGroupsSettings.Find(m => m.GameType == pi.Type).Show;
+                                    var showPromotionItem = lsKioskGroupsSettings.Find(m => m.GameType == pi.Type)?.Show ?? false;
                                     if (!showPromotionItem)
                                         continue;
                                 }
@@ -1213,6 +1215,14 @@ namespace RuleEngine
                     var pointsType = qualification.ProviderEnquiryHeader.Points.PointsTypes
                         .Where(m => m.ID == pointsHeader.PointsTypeID).FirstOrDefault();
 
+                    // A header whose points type the provider did not return gives no prize
+                    // details; the other headers are still processed.
+                    if (pointsType == null)
+                    {
+                        pLog.Debug($"[HandleIncentivisorObject] Points type not returned by the provider : {pointsHeader.PointsTypeID}");
+                        continue;
+                    }
+
                     var pointsCriteriaDetails = new List<PointsCriteriaDetailDTO>();
                     // A null groupApplied means the tier path called this, so criteria are matched
                     // on the guest's tier ID. Otherwise they are matched on the applied group's
@@ -1228,12 +1238,12 @@ namespace RuleEngine
                             m => m.GroupID == groupApplied.ID).ToList();
                     }
 
-                    // A guest with no criteria for one points header ends the whole method, so any
-                    // points headers after it are never processed, not merely skipped.
+                    // A guest with no criteria for one points header skips that header; the
+                    // points headers after it are still processed.
                     if (pointsCriteriaDetails == null || pointsCriteriaDetails.Count == 0)
                     {
                         pLog.Debug("[HandleIncentivisorObject] PointsCriteriaDetails object not set or empty for guest.");
-                        return;
+                        continue;
                     }
 
                     // This overwrites the config's prize list with only the enabled prizes. It

@@ -696,7 +696,7 @@ namespace RuleEngine.Implementations
                                     totalEntries = entryImp.HasAnyEntries(dapperCon, type, header.PromotionItemID, accountNumber) ? header.EntryCount : 0;
                                     break;
                                 case ContributingEntryType.AllEntries:
-                                    totalEntries += entryImp.GetTotalVisitEntries(dapperCon, type, header.PromotionItemID, accountNumber);
+                                    totalEntries = entryImp.GetTotalVisitEntries(dapperCon, type, header.PromotionItemID, accountNumber);
                                     break;
                                 default:
                                     totalEntries = entryImp.HasAnyEntries(dapperCon, type, header.PromotionItemID, accountNumber) ? header.EntryCount : 0;

@@ -562,9 +562,8 @@ namespace RuleEngine.Implementations
 
                 List<int> manualDraws = new List<int>();
 
-                // Unlike the range queries, this lookup does not filter on Cancelled, so the
-                // expanded ticket list can include tickets that the range list omits.
-                manualDraws = dapperCon.Query<int>("SELECT ID FROM ManualDrawTicket WHERE EntryDetailTxID IN (" + string.Join(",", entryDetailIDs) + ")").ToList();
+                // As in the range queries, cancelled tickets are left out.
+                manualDraws = dapperCon.Query<int>("SELECT ID FROM ManualDrawTicket WHERE EntryDetailTxID IN (" + string.Join(",", entryDetailIDs) + ") AND Cancelled = 0").ToList();
 
                 if (manualDraws != null && manualDraws.Count > 0)
                 {
@@ -1049,10 +1048,9 @@ namespace RuleEngine.Implementations
                     break;
 
                 case PromotionItemType.ElectronicDraw:
-                    // SUM(EDTx.Entries) adds a detail's Entries once for each of its uncancelled
-                    // ticket rows. A detail of 10 entries split over two range rows therefore adds
-                    // 20.
-                    query = @"SELECT SUM(EDTx.Entries) AS Entries
+                    // The uncancelled ticket rows' counts are summed, so a detail of 10 entries
+                    // split over two range rows adds 10.
+                    query = @"SELECT SUM(EDT.TicketCount) AS Entries
                             FROM EntryHeaderTx EHTx
                             INNER JOIN EntryDetailTx EDTx ON EHTx.ID = EDTx.EntryHeaderTxID
                             INNER JOIN ElectronicDrawTicket EDT ON EDT.EntryDetailTxID = EDTx.ID
@@ -1066,7 +1064,7 @@ namespace RuleEngine.Implementations
                     break;
 
                 case PromotionItemType.ManualDraw:
-                    query = @"SELECT SUM(EDTx.Entries) AS Entries
+                    query = @"SELECT SUM(MDT.TicketCount) AS Entries
                             FROM EntryHeaderTx EHTx
                             INNER JOIN EntryDetailTx EDTx ON EHTx.ID = EDTx.EntryHeaderTxID
                             INNER JOIN ManualDrawTicket MDT ON MDT.EntryDetailTxID = EDTx.ID
@@ -1135,9 +1133,8 @@ namespace RuleEngine.Implementations
                     break;
 
                 case PromotionItemType.ElectronicDraw:
-                    // As in GetTotalEntries, a detail's Entries is added once for each matching
-                    // draw ticket row.
-                    query = string.Format(@"SELECT SUM(EDTx.Entries) AS Entries
+                    // As in GetTotalEntries, the uncancelled draw ticket rows' counts are summed.
+                    query = string.Format(@"SELECT SUM(EDT.TicketCount) AS Entries
                             FROM EntryHeaderTx EHTx
                             INNER JOIN EntryDetailTx EDTx ON EHTx.ID = EDTx.EntryHeaderTxID
                             INNER JOIN ElectronicDrawTicket EDT ON EDT.EntryDetailTxID = EDTx.ID
@@ -1151,7 +1148,7 @@ namespace RuleEngine.Implementations
                     break;
 
                 case PromotionItemType.ManualDraw:
-                    query = string.Format(@"SELECT SUM(EDTx.Entries) AS Entries
+                    query = string.Format(@"SELECT SUM(MDT.TicketCount) AS Entries
                             FROM EntryHeaderTx EHTx
                             INNER JOIN EntryDetailTx EDTx ON EHTx.ID = EDTx.EntryHeaderTxID
                             INNER JOIN ManualDrawTicket MDT ON MDT.EntryDetailTxID = EDTx.ID
@@ -1215,8 +1212,8 @@ namespace RuleEngine.Implementations
                     break;
 
                 case PromotionItemType.ElectronicDraw:
-                    // The detail's Entries is summed once per draw ticket row joined to it.
-                    query = string.Format(@"SELECT SUM(EDTx.Entries) AS Entries
+                    // The uncancelled draw ticket rows' counts are summed.
+                    query = string.Format(@"SELECT SUM(EDT.TicketCount) AS Entries
                             FROM EntryHeaderTx EHTx
                             INNER JOIN EntryDetailTx EDTx ON EHTx.ID = EDTx.EntryHeaderTxID
                             INNER JOIN ElectronicDrawTicket EDT ON EDT.EntryDetailTxID = EDTx.ID
@@ -1230,7 +1227,7 @@ namespace RuleEngine.Implementations
                     break;
 
                 case PromotionItemType.ManualDraw:
-                    query = string.Format(@"SELECT SUM(EDTx.Entries) AS Entries
+                    query = string.Format(@"SELECT SUM(MDT.TicketCount) AS Entries
                             FROM EntryHeaderTx EHTx
                             INNER JOIN EntryDetailTx EDTx ON EHTx.ID = EDTx.EntryHeaderTxID
                             INNER JOIN ManualDrawTicket MDT ON MDT.EntryDetailTxID = EDTx.ID
@@ -1294,8 +1291,8 @@ namespace RuleEngine.Implementations
                     break;
 
                 case PromotionItemType.ElectronicDraw:
-                    // The detail's Entries is summed once per draw ticket row joined to it.
-                    query = string.Format(@"SELECT SUM(EDTx.Entries) AS Entries
+                    // The uncancelled draw ticket rows' counts are summed.
+                    query = string.Format(@"SELECT SUM(EDT.TicketCount) AS Entries
                             FROM EntryHeaderTx EHTx
                             INNER JOIN EntryDetailTx EDTx ON EHTx.ID = EDTx.EntryHeaderTxID
                             INNER JOIN ElectronicDrawTicket EDT ON EDT.EntryDetailTxID = EDTx.ID
@@ -1309,7 +1306,7 @@ namespace RuleEngine.Implementations
                     break;
 
                 case PromotionItemType.ManualDraw:
-                    query = string.Format(@"SELECT SUM(EDTx.Entries) AS Entries
+                    query = string.Format(@"SELECT SUM(MDT.TicketCount) AS Entries
                             FROM EntryHeaderTx EHTx
                             INNER JOIN EntryDetailTx EDTx ON EHTx.ID = EDTx.EntryHeaderTxID
                             INNER JOIN ManualDrawTicket MDT ON MDT.EntryDetailTxID = EDTx.ID
@@ -1373,8 +1370,8 @@ namespace RuleEngine.Implementations
                     break;
 
                 case PromotionItemType.ElectronicDraw:
-                    // The detail's Entries is summed once per draw ticket row joined to it.
-                    query = string.Format(@"SELECT SUM(EDTx.Entries) AS Entries
+                    // The uncancelled draw ticket rows' counts are summed.
+                    query = string.Format(@"SELECT SUM(EDT.TicketCount) AS Entries
                             FROM EntryHeaderTx EHTx
                             INNER JOIN EntryDetailTx EDTx ON EHTx.ID = EDTx.EntryHeaderTxID
                             INNER JOIN ElectronicDrawTicket EDT ON EDT.EntryDetailTxID = EDTx.ID
@@ -1388,7 +1385,7 @@ namespace RuleEngine.Implementations
                     break;
 
                 case PromotionItemType.ManualDraw:
-                    query = string.Format(@"SELECT SUM(EDTx.Entries) AS Entries
+                    query = string.Format(@"SELECT SUM(MDT.TicketCount) AS Entries
                             FROM EntryHeaderTx EHTx
                             INNER JOIN EntryDetailTx EDTx ON EHTx.ID = EDTx.EntryHeaderTxID
                             INNER JOIN ManualDrawTicket MDT ON MDT.EntryDetailTxID = EDTx.ID
@@ -1452,8 +1449,8 @@ namespace RuleEngine.Implementations
                     break;
 
                 case PromotionItemType.ElectronicDraw:
-                    // The detail's Entries is summed once per draw ticket row joined to it.
-                    query = string.Format(@"SELECT SUM(EDTx.Entries) AS Entries
+                    // The uncancelled draw ticket rows' counts are summed.
+                    query = string.Format(@"SELECT SUM(EDT.TicketCount) AS Entries
                             FROM EntryHeaderTx EHTx
                             INNER JOIN EntryDetailTx EDTx ON EHTx.ID = EDTx.EntryHeaderTxID
                             INNER JOIN ElectronicDrawTicket EDT ON EDT.EntryDetailTxID = EDTx.ID
@@ -1467,7 +1464,7 @@ namespace RuleEngine.Implementations
                     break;
 
                 case PromotionItemType.ManualDraw:
-                    query = string.Format(@"SELECT SUM(EDTx.Entries) AS Entries
+                    query = string.Format(@"SELECT SUM(MDT.TicketCount) AS Entries
                             FROM EntryHeaderTx EHTx
                             INNER JOIN EntryDetailTx EDTx ON EHTx.ID = EDTx.EntryHeaderTxID
                             INNER JOIN ManualDrawTicket MDT ON MDT.EntryDetailTxID = EDTx.ID

@@ -124,12 +124,12 @@ namespace RuleEngine.Implementations
             // Determine the group.....
             string str = @"SELECT TOP(1) GroupID FROM GroupMember 
                                         WHERE AccountNumber = @AccountNumber 
-                                        AND GroupID IN (" + String.Join<int?>(",", promotionItem.PromotionItemParticipants.Where(x => x.GroupID != null).Select(t => t.GroupID)) + ")";
+                                        AND GroupID IN @GroupIDs";
 
-            // Participants with a null GroupID are left out of the IN list. With TOP(1) and no
-            // ORDER BY, the database picks the row when the guest is in several of the listed
-            // groups.
-            int? groupID = dapperCon.Query<int?>(str, new { AccountNumber = guestInfo.AccountNumber }).FirstOrDefault();
+            // Participants with a null GroupID are left out of the IN list, which may then be
+            // empty and match nothing. With TOP(1) and no ORDER BY, the database picks the row
+            // when the guest is in several of the listed groups.
+            int? groupID = dapperCon.Query<int?>(str, new { AccountNumber = guestInfo.AccountNumber, GroupIDs = promotionItem.PromotionItemParticipants.Where(x => x.GroupID != null).Select(t => t.GroupID).ToList() }).FirstOrDefault();
 
             if (groupID != null)
             {
@@ -321,9 +321,9 @@ namespace RuleEngine.Implementations
                 switch (sd)
                 {
                     case Enumerations.SpecialDayType.Day:
-                        // Only the day of the month is compared, not the month. A birth date on
-                        // the 15th matches the 15th of any month.
-                        if (res.BirthDate.Value.Day == cDt.Day)
+                        // The day and the month are compared, not the year. A birth date on 15
+                        // March matches 15 March of any year.
+                        if (res.BirthDate.Value.Day == cDt.Day && res.BirthDate.Value.Month == cDt.Month)
                         {
                             Stop_DebugSectionTimings("DetermineBirthdaySpecialFilter");
                             return true;
@@ -340,11 +340,11 @@ namespace RuleEngine.Implementations
                     case Enumerations.SpecialDayType.Weekly:
                         System.Globalization.CultureInfo cul = System.Globalization.CultureInfo.CurrentCulture;
                         // Week numbers use a Monday start and the FirstDay rule: week 1 is the
-                        // week that holds 1 January. Each date is numbered within its own year,
-                        // and the birth year is not moved to the current year. So the same
-                        // calendar day can get different week numbers in different years.
+                        // week that holds 1 January. The birthday is moved to the current year
+                        // first (29 February to 28 February), so both dates are numbered within
+                        // the same year.
                         int weekNow = cul.Calendar.GetWeekOfYear(cDt, System.Globalization.CalendarWeekRule.FirstDay, DayOfWeek.Monday);
-                        int weekDate = cul.Calendar.GetWeekOfYear(res.BirthDate.Value, System.Globalization.CalendarWeekRule.FirstDay, DayOfWeek.Monday);
+                        int weekDate = cul.Calendar.GetWeekOfYear(res.BirthDate.Value.AddYears(cDt.Year - res.BirthDate.Value.Year), System.Globalization.CalendarWeekRule.FirstDay, DayOfWeek.Monday);
 
                         if (weekNow == weekDate)
                         {
@@ -706,7 +706,7 @@ namespace RuleEngine.Implementations
 
         /// <summary>
         /// Same scheme as DetermineBirthdaySpecialFilter, applied to the provider's anniversary
-        /// date and the first filter with UseAniversary. The same day-of-month, week-number and
+        /// date and the first filter with UseAniversary. The same day, week-number and
         /// month rules apply.
         /// </summary>
         public bool DetermineAniversarySpecialFilter(DataService db, PromotionItem promotionItem, GuestInfo guestInfo)
@@ -754,7 +754,8 @@ namespace RuleEngine.Implementations
                 switch (sd)
                 {
                     case Enumerations.SpecialDayType.Day:
-                        if (res.AniversaryDate.Value.Day == cDt.Day)
+                        // The day and the month are compared, as for the birthday.
+                        if (res.AniversaryDate.Value.Day == cDt.Day && res.AniversaryDate.Value.Month == cDt.Month)
                         {
                             Stop_DebugSectionTimings("DetermineAniversarySpecialFilter");
                             return true;
@@ -771,7 +772,7 @@ namespace RuleEngine.Implementations
                     case Enumerations.SpecialDayType.Weekly:
                         System.Globalization.CultureInfo cul = System.Globalization.CultureInfo.CurrentCulture;
                         int weekNow = cul.Calendar.GetWeekOfYear(cDt, System.Globalization.CalendarWeekRule.FirstDay, DayOfWeek.Monday);
-                        int weekDate = cul.Calendar.GetWeekOfYear(res.AniversaryDate.Value, System.Globalization.CalendarWeekRule.FirstDay, DayOfWeek.Monday);
+                        int weekDate = cul.Calendar.GetWeekOfYear(res.AniversaryDate.Value.AddYears(cDt.Year - res.AniversaryDate.Value.Year), System.Globalization.CalendarWeekRule.FirstDay, DayOfWeek.Monday);
 
                         if (weekNow == weekDate)
                         {

@@ -21,12 +21,11 @@ namespace RuleEngine.Implementations
 
             Start_DebugSectionTimings();
 
-            // A null period list returns false without stopping the stopwatch, so no timing is
-            // logged for this path.
             if (promotionItem.PromotionItemPeriods == null)
             {
                 pLog.Error("[PARTICIPANTS] There are no periods for the promotion item ID: "+ promotionItem.ID);
                 message = "No periods set";
+                Stop_DebugSectionTimings("DetermineValidIssuePeriod");
                 return isValidPeriod;
             }
 

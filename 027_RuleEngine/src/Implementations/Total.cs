@@ -273,8 +273,7 @@ namespace RuleEngine.Implementations
                 if (excludedConfig != null && excludedConfig.Limited == true)
                 {
                     qualification.LimitApplied = true;
-                    // The tier path records the same limit name as the group path.
-                    qualification.LimitName = "Group Limit";
+                    qualification.LimitName = "Tier Limit";
                     qualification.LimitValue = excludedConfig.Limit.Value;
 
                     if (qualification.TierTotalAvailable >= excludedConfig.Limit)
@@ -391,7 +390,9 @@ namespace RuleEngine.Implementations
             }
             catch (Exception e)
             {
+                // Zero totals would read as real counts, so the failure is thrown on.
                 pLog.Error("[FAILED TO CALCULATE ISSUED AMOUNT]", e);
+                throw;
             }
 
             Stop_DebugSectionTimings("TotalIssued");
