@@ -147,6 +147,12 @@ namespace Backend.Tests
             Item(6200, 6220, PromotionItemType.Vouchers, "F", "TierID", 6001);
             Sql("DELETE FROM PromotionItemDetail WHERE PromotionItemID = 6220");
             Assert.Null(Single(6220, Guest("RE1001", 6001)));
+            // A manual draw whose second ticket row was cancelled lists the first row's tickets only.
+            Item(6200, 6230, PromotionItemType.ManualDraw, "F", "TierID", 6001);
+            Free(6230, "TierID", 6001, 4);
+            Sql("INSERT INTO ManualDrawTicket (PromotionItemID, EntryDetailTxID, StartTicketNumber, EndTicketNumber, TicketCount, Cancelled) VALUES (6230, 6230, 1, 2, 2, 0), (6230, 6230, 3, 4, 2, 1)");
+            Issued(6230, "RE1001", EntryDetailType.Free, 4);
+            Assert.Equal(2, Single(6230, Guest("RE1001", 6001)).EntryList.Single().Entries.Count);
             QItemDTO limited = Single(6210, Guest("RE1001", 6001));
             Assert.True(limited.LimitReached && limited.Qualified);
             Assert.StartsWith("Limit Reached: This is a limited voucher.", limited.Reasons.Single());
