@@ -60,18 +60,15 @@ namespace CachingLayer.Services
                     if (_cacheDB[recordId].ExpireDateTime != null && _cacheDB[recordId].ExpireDateTime <= DateTime.Now)
                     {
                         _cacheDB.Remove(recordId);
-                        lock (_cacheLock)
+                        // Walks backwards by index so removals do not shift entries still to be
+                        // visited; one expired read sweeps every expired record.
+                        for (int i = _cacheDB.Count - 1; i >= 0; i--)
                         {
-                            // Walks backwards by index so removals do not shift entries still to be
-                            // visited; one expired read sweeps every expired record.
-                            for (int i = _cacheDB.Count - 1; i >= 0; i--)
+                            KeyValuePair<string, CacheObject> o = _cacheDB.ElementAt(i);
+                            if (o.Value.ExpireDateTime != null && o.Value.ExpireDateTime <= DateTime.Now)
                             {
-                                KeyValuePair<string, CacheObject> o = _cacheDB.ElementAt(i);
-                                if (o.Value.ExpireDateTime != null && o.Value.ExpireDateTime <= DateTime.Now)
-                                {
-                                    _cacheDB.Remove(o.Key);
+                                _cacheDB.Remove(o.Key);
 
-                                }
                             }
                         }
 
@@ -101,16 +98,13 @@ namespace CachingLayer.Services
                     if (_cacheDB[recordId].ExpireDateTime != null && _cacheDB[recordId].ExpireDateTime <= DateTime.Now)
                     {
                         _cacheDB.Remove(recordId);
-                        lock (_cacheLock)
+                        for (int i = _cacheDB.Count - 1; i >= 0; i--)
                         {
-                            for (int i = _cacheDB.Count - 1; i >= 0; i--)
+                            KeyValuePair<string, CacheObject> o = _cacheDB.ElementAt(i);
+                            if (o.Value.ExpireDateTime != null && o.Value.ExpireDateTime <= DateTime.Now)
                             {
-                                KeyValuePair<string, CacheObject> o = _cacheDB.ElementAt(i);
-                                if (o.Value.ExpireDateTime != null && o.Value.ExpireDateTime <= DateTime.Now)
-                                {
-                                    _cacheDB.Remove(o.Key);
+                                _cacheDB.Remove(o.Key);
 
-                                }
                             }
                         }
 
@@ -276,23 +270,17 @@ namespace CachingLayer.Services
         {
             lock (_cacheLock)
             {
-                lock (_cacheLock)
-                {
-                    _cacheDB = new Dictionary<string, CacheObject>();
-                }
-
-                return Task.CompletedTask;
+                _cacheDB = new Dictionary<string, CacheObject>();
             }
+
+            return Task.CompletedTask;
         }
 
         public void FlushDatabase()
         {
             lock (_cacheLock)
             {
-                lock (_cacheLock)
-                {
-                    _cacheDB = new Dictionary<string, CacheObject>();
-                }
+                _cacheDB = new Dictionary<string, CacheObject>();
             }
         }
 
