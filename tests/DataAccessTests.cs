@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Backend.Tests
 {
-    /// DataAccess (EF6) and raw Dapper SQL on the SQL Server stand-in with 033's Schema.sql.
+    /// DataAccess (EF6) and raw Dapper SQL on the SQL Server stand-in with DataAccess/Schema.sql.
     [Collection("Database")]
     public class DataAccessTests
     {

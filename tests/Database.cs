@@ -17,7 +17,7 @@ namespace Backend.Tests
     [CollectionDefinition("Database", DisableParallelization = true)]
     public class DatabaseCollection { }
 
-    /// The SQL Server stand-in (stubs/SqlServer) in this process, once per run, on DefaultConnection's port with 033's Schema.sql.
+    /// The SQL Server stand-in (stubs/SqlServer) in this process, once per run, on DefaultConnection's port with DataAccess/Schema.sql.
     /// The database is shared by every test: insert rows with IDs/names of your own and don't expect tables to be empty.
     public static class TestDatabase
     {

@@ -1,4 +1,4 @@
-// Raceday Cars game server stand-in: implements IRaceday (023) on a WCF ServiceHost, BasicHttpBinding, 127.0.0.1.
+// Raceday Cars game server stand-in: implements IRaceday (RacedayPromoExecInterface) on a WCF ServiceHost, BasicHttpBinding, 127.0.0.1.
 // Events, players and earlier tickets are seeded from a JSON file (event times in minutes from start); the rest is kept in
 // memory and computed from the calls: points, tickets due, takeups, prize pools, payouts, claims and redemptions.
 // Refusals are FaultExceptions whose reason is the IRaceday fault code name. Usage: mono RacedayCarsHost.exe [port] [data file]
