@@ -586,9 +586,9 @@ namespace Provider.VALVIVEL
                     // Each timing opens and disposes its own context, so every service call costs
                     // one extra database write when logging is on. A failed write is logged, not
                     // thrown.
-                    using (DataService d = new DataService(new DbContext()))
+                    using (DataService dataContext = new DataService(new DbContext()))
                     {
-                        ServiceTiming st = new ServiceTiming()
+                        ServiceTiming logData = new ServiceTiming()
                         {
                             SessionGroup = gSessionGroup,
                             Module = module,
@@ -600,7 +600,7 @@ namespace Provider.VALVIVEL
                             Milliseconds = sw.Elapsed.Milliseconds
                         };
 
-                        d.ServiceTiming.Add(st, true);
+                        dataContext.ServiceTiming.Add(logData, true);
                     }
                 }
             }
