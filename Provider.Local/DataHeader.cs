@@ -137,8 +137,8 @@ namespace Provider.Local
             stopWatch.Stop();
             // Shows elapsed time as hh:mm:ss plus hundredths. For example, 1.234 s gives
             // "00:00:01.23", because Milliseconds / 10 turns 234 into 23.
-            var serviceOutput = string.Format("{0:00}:{1:00}:{2:00}.{3:00}", stopWatch.Elapsed.Hours, stopWatch.Elapsed.Minutes, stopWatch.Elapsed.Seconds, stopWatch.Elapsed.Milliseconds / 10);
-            log.Debug("[Provider.LOCAL] GetGuestBalancesByAccountNumber : " + serviceOutput);
+            var elapsedTime = string.Format("{0:00}:{1:00}:{2:00}.{3:00}", stopWatch.Elapsed.Hours, stopWatch.Elapsed.Minutes, stopWatch.Elapsed.Seconds, stopWatch.Elapsed.Milliseconds / 10);
+            log.Debug("[Provider.LOCAL] GetGuestBalancesByAccountNumber : " + elapsedTime);
             this.LogServiceTiming(this._sessionGroup, this._module, "BALANCE-ACCOUNT", stopWatch);
 
             return retVal;
@@ -190,8 +190,8 @@ namespace Provider.Local
             }
 
             stopWatch.Stop();
-            var serviceOutput = string.Format("{0:00}:{1:00}:{2:00}.{3:00}", stopWatch.Elapsed.Hours, stopWatch.Elapsed.Minutes, stopWatch.Elapsed.Seconds, stopWatch.Elapsed.Milliseconds / 10);
-            log.Debug("[Provider.LOCAL] GetGuestInfoByAccountNumber : " + serviceOutput);
+            var elapsedTime = string.Format("{0:00}:{1:00}:{2:00}.{3:00}", stopWatch.Elapsed.Hours, stopWatch.Elapsed.Minutes, stopWatch.Elapsed.Seconds, stopWatch.Elapsed.Milliseconds / 10);
+            log.Debug("[Provider.LOCAL] GetGuestInfoByAccountNumber : " + elapsedTime);
             this.LogServiceTiming(this._sessionGroup, this._module, "INFO-ACCOUNT", stopWatch);
 
             return retVal;
@@ -243,8 +243,8 @@ namespace Provider.Local
             }
 
             stopWatch.Stop();
-            var serviceOutput = string.Format("{0:00}:{1:00}:{2:00}.{3:00}", stopWatch.Elapsed.Hours, stopWatch.Elapsed.Minutes, stopWatch.Elapsed.Seconds, stopWatch.Elapsed.Milliseconds / 10);
-            log.Debug("[Provider.LOCAL] GetGuestInfoByCardNumber : " + serviceOutput);
+            var elapsedTime = string.Format("{0:00}:{1:00}:{2:00}.{3:00}", stopWatch.Elapsed.Hours, stopWatch.Elapsed.Minutes, stopWatch.Elapsed.Seconds, stopWatch.Elapsed.Milliseconds / 10);
+            log.Debug("[Provider.LOCAL] GetGuestInfoByCardNumber : " + elapsedTime);
             this.LogServiceTiming(this._sessionGroup, this._module, "INFO-CARD", stopWatch);
 
             return retVal;
@@ -328,8 +328,8 @@ namespace Provider.Local
             }
 
             stopWatch.Stop();
-            var serviceOutput = string.Format("{0:00}:{1:00}:{2:00}.{3:00}", stopWatch.Elapsed.Hours, stopWatch.Elapsed.Minutes, stopWatch.Elapsed.Seconds, stopWatch.Elapsed.Milliseconds / 10);
-            log.Debug("[Provider.LOCAL] GetGuestPlayByAccountNumber : " + serviceOutput);
+            var elapsedTime = string.Format("{0:00}:{1:00}:{2:00}.{3:00}", stopWatch.Elapsed.Hours, stopWatch.Elapsed.Minutes, stopWatch.Elapsed.Seconds, stopWatch.Elapsed.Milliseconds / 10);
+            log.Debug("[Provider.LOCAL] GetGuestPlayByAccountNumber : " + elapsedTime);
             this.LogServiceTiming(this._sessionGroup, this._module, "PLAY-ACCOUNT", stopWatch);
 
             return retVal;
@@ -411,8 +411,8 @@ namespace Provider.Local
             }
 
             stopWatch.Stop();
-            var serviceOutput = string.Format("{0:00}:{1:00}:{2:00}.{3:00}", stopWatch.Elapsed.Hours, stopWatch.Elapsed.Minutes, stopWatch.Elapsed.Seconds, stopWatch.Elapsed.Milliseconds / 10);
-            log.Debug("[Provider.LOCAL] GetGuestPlayByCardNumber : " + serviceOutput);
+            var elapsedTime = string.Format("{0:00}:{1:00}:{2:00}.{3:00}", stopWatch.Elapsed.Hours, stopWatch.Elapsed.Minutes, stopWatch.Elapsed.Seconds, stopWatch.Elapsed.Milliseconds / 10);
+            log.Debug("[Provider.LOCAL] GetGuestPlayByCardNumber : " + elapsedTime);
             this.LogServiceTiming(this._sessionGroup, this._module, "PLAY-CARD", stopWatch);
 
             return retVal;
@@ -465,8 +465,8 @@ namespace Provider.Local
             }
 
             stopWatch.Stop();
-            var serviceOutput = string.Format("{0:00}:{1:00}:{2:00}.{3:00}", stopWatch.Elapsed.Hours, stopWatch.Elapsed.Minutes, stopWatch.Elapsed.Seconds, stopWatch.Elapsed.Milliseconds / 10);
-            log.Debug("[Provider.LOCAL] GetGuestVisitsByAccount : " + serviceOutput);
+            var elapsedTime = string.Format("{0:00}:{1:00}:{2:00}.{3:00}", stopWatch.Elapsed.Hours, stopWatch.Elapsed.Minutes, stopWatch.Elapsed.Seconds, stopWatch.Elapsed.Milliseconds / 10);
+            log.Debug("[Provider.LOCAL] GetGuestVisitsByAccount : " + elapsedTime);
             this.LogServiceTiming(this._sessionGroup, this._module, "VISITS-ACCOUNT", stopWatch);
 
             return retVal;
@@ -494,8 +494,8 @@ namespace Provider.Local
             }
 
             stopWatch.Stop();
-            var serviceOutput = string.Format("{0:00}:{1:00}:{2:00}.{3:00}", stopWatch.Elapsed.Hours, stopWatch.Elapsed.Minutes, stopWatch.Elapsed.Seconds, stopWatch.Elapsed.Milliseconds / 10);
-            log.Debug("[Provider.LOCAL] Open Connection Time : " + serviceOutput);
+            var elapsedTime = string.Format("{0:00}:{1:00}:{2:00}.{3:00}", stopWatch.Elapsed.Hours, stopWatch.Elapsed.Minutes, stopWatch.Elapsed.Seconds, stopWatch.Elapsed.Milliseconds / 10);
+            log.Debug("[Provider.LOCAL] Open Connection Time : " + elapsedTime);
             this.LogServiceTiming(this._sessionGroup, this._module, "CONNECTION", stopWatch);
 
             return result;
@@ -592,8 +592,8 @@ namespace Provider.Local
             }
 
             stopWatch.Stop();
-            var serviceOutput = string.Format("{0:00}:{1:00}:{2:00}.{3:00}", stopWatch.Elapsed.Hours, stopWatch.Elapsed.Minutes, stopWatch.Elapsed.Seconds, stopWatch.Elapsed.Milliseconds / 10);
-            log.Debug("[Provider.Local] GetSpecialDates : " + serviceOutput);
+            var elapsedTime = string.Format("{0:00}:{1:00}:{2:00}.{3:00}", stopWatch.Elapsed.Hours, stopWatch.Elapsed.Minutes, stopWatch.Elapsed.Seconds, stopWatch.Elapsed.Milliseconds / 10);
+            log.Debug("[Provider.Local] GetSpecialDates : " + elapsedTime);
             this.LogServiceTiming(this._sessionGroup, this._module, "SPECIAL-DATES-ACCOUNT", stopWatch);
 
             return retVal;
@@ -644,8 +644,8 @@ namespace Provider.Local
             }
 
             stopWatch.Stop();
-            var serviceOutput = string.Format("{0:00}:{1:00}:{2:00}.{3:00}", stopWatch.Elapsed.Hours, stopWatch.Elapsed.Minutes, stopWatch.Elapsed.Seconds, stopWatch.Elapsed.Milliseconds / 10);
-            log.Debug("[Provider.Local] DoPointsRedemptionByCard : " + serviceOutput);
+            var elapsedTime = string.Format("{0:00}:{1:00}:{2:00}.{3:00}", stopWatch.Elapsed.Hours, stopWatch.Elapsed.Minutes, stopWatch.Elapsed.Seconds, stopWatch.Elapsed.Milliseconds / 10);
+            log.Debug("[Provider.Local] DoPointsRedemptionByCard : " + elapsedTime);
             this.LogServiceTiming(this._sessionGroup, this._module, "REDEEM-POINTS-CARD", stopWatch);
 
             return retVal;
@@ -680,8 +680,8 @@ namespace Provider.Local
             }
 
             stopWatch.Stop();
-            var serviceOutput = string.Format("{0:00}:{1:00}:{2:00}.{3:00}", stopWatch.Elapsed.Hours, stopWatch.Elapsed.Minutes, stopWatch.Elapsed.Seconds, stopWatch.Elapsed.Milliseconds / 10);
-            log.Debug("[Provider.Local] DoPointsRedemptionByAccount : " + serviceOutput);
+            var elapsedTime = string.Format("{0:00}:{1:00}:{2:00}.{3:00}", stopWatch.Elapsed.Hours, stopWatch.Elapsed.Minutes, stopWatch.Elapsed.Seconds, stopWatch.Elapsed.Milliseconds / 10);
+            log.Debug("[Provider.Local] DoPointsRedemptionByAccount : " + elapsedTime);
             this.LogServiceTiming(this._sessionGroup, this._module, "REDEEM-POINTS-ACCOUNT", stopWatch);
 
             return retVal;
@@ -711,8 +711,8 @@ namespace Provider.Local
             }
 
             stopWatch.Stop();
-            var serviceOutput = string.Format("{0:00}:{1:00}:{2:00}.{3:00}", stopWatch.Elapsed.Hours, stopWatch.Elapsed.Minutes, stopWatch.Elapsed.Seconds, stopWatch.Elapsed.Milliseconds / 10);
-            log.Debug("[Provider.VALVIVEL] ProcessPayment : " + serviceOutput);
+            var elapsedTime = string.Format("{0:00}:{1:00}:{2:00}.{3:00}", stopWatch.Elapsed.Hours, stopWatch.Elapsed.Minutes, stopWatch.Elapsed.Seconds, stopWatch.Elapsed.Milliseconds / 10);
+            log.Debug("[Provider.VALVIVEL] ProcessPayment : " + elapsedTime);
             this.LogServiceTiming(this._sessionGroup, this._module, "ProcessPayment", stopWatch);
 
             return retVal;

@@ -300,8 +300,7 @@ namespace Provider.Local
                     HttpResponseMessage response = await client.GetAsync(request).ConfigureAwait(false);
                     response.EnsureSuccessStatusCode();
 
-                    Models.System.DTO.Provider.Base result = JsonConvert.DeserializeObject<Models.System.DTO.Provider.Base>(await response.Content.ReadAsStringAsync());
-                    return result;
+                    return JsonConvert.DeserializeObject<Models.System.DTO.Provider.Base>(await response.Content.ReadAsStringAsync());
                 }
             }
             catch (Exception ex)
