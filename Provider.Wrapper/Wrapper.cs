@@ -1190,8 +1190,7 @@ namespace Provider.Wrapper
         public ProviderFeatureDTO GetProviderFeatures()
         {
             IProviderHeader server = new ProviderFactory().GetProvider();
-            var features = server.GetProviderFeatures();
-            return features;
+            return server.GetProviderFeatures();
         }
     }
 }
