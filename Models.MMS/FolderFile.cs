@@ -1,7 +1,7 @@
 using System;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
-using global::Models.MMS.Enumerations;
+using Models.MMS.Enumerations;
 
 namespace Models.MMS
 {
