@@ -305,12 +305,12 @@ namespace RuleEngine
                 if (!groupRuleApplies && participationImp.ApplySpecialFilterParticipation(db, promotionItem, guestInfo))
                 {
 
-                    var result1 = true;
+                    var filtersPassed = true;
                     if (participationImp.DoesBirthdaySpecialFilterApply(promotionItem))
                     {
                         if (!participationImp.DetermineBirthdaySpecialFilter(db, promotionItem, guestInfo))
                         {
-                            result1 = false;
+                            filtersPassed = false;
                             qualifiedItem.Qualified = false;
                             qualifiedItem.Reasons.Add("Customer does not form part of the birthday filter rules");
 
@@ -319,9 +319,9 @@ namespace RuleEngine
                         }
                         else
                         {
-                            if (result1)
+                            if (filtersPassed)
                             {
-                                result1 = true;
+                                filtersPassed = true;
                             }
                         }
                     }
@@ -330,7 +330,7 @@ namespace RuleEngine
                     {
                         if (!participationImp.DetermineAgeSpecialFilter(db, promotionItem, guestInfo))
                         {
-                            result1 = false;
+                            filtersPassed = false;
                             qualifiedItem.Qualified = false;
                             qualifiedItem.Reasons.Add("Customer does not form part of the age filter rules");
 
@@ -339,9 +339,9 @@ namespace RuleEngine
                         }
                         else
                         {
-                            if (result1)
+                            if (filtersPassed)
                             {
-                                result1 = true;
+                                filtersPassed = true;
                             }
                         }
                     }
@@ -350,7 +350,7 @@ namespace RuleEngine
                     {
                         if (!participationImp.DetermineGenderSpecialFilter(db, promotionItem, guestInfo))
                         {
-                            result1 = false;
+                            filtersPassed = false;
                             qualifiedItem.Qualified = false;
                             qualifiedItem.Reasons.Add("Customer does not form part of the gender filter rules");
                             if (!diagnose)
@@ -358,9 +358,9 @@ namespace RuleEngine
                         }
                         else
                         {
-                            if (result1)
+                            if (filtersPassed)
                             {
-                                result1 = true;
+                                filtersPassed = true;
                             }
                         }
                     }
@@ -369,7 +369,7 @@ namespace RuleEngine
                     {
                         if (!participationImp.DetermineAniversarySpecialFilter(db, promotionItem, guestInfo))
                         {
-                            result1 = false;
+                            filtersPassed = false;
                             qualifiedItem.Qualified = false;
                             qualifiedItem.Reasons.Add("Customer does not form part of the aniversary filter rules");
                             if (!diagnose)
@@ -377,9 +377,9 @@ namespace RuleEngine
                         }
                         else
                         {
-                            if (result1)
+                            if (filtersPassed)
                             {
-                                result1 = true;
+                                filtersPassed = true;
                             }
                         }
                     }
@@ -388,7 +388,7 @@ namespace RuleEngine
                     {
                         if (!participationImp.DetermineSignupSpecialFilter(db, promotionItem, guestInfo))
                         {
-                            result1 = false;
+                            filtersPassed = false;
                             qualifiedItem.Qualified = false;
                             qualifiedItem.Reasons.Add("Customer does not form part of the signup filter rules");
                             if (!diagnose)
@@ -396,16 +396,16 @@ namespace RuleEngine
                         }
                         else
                         {
-                            if (result1)
+                            if (filtersPassed)
                             {
-                                result1 = true;
+                                filtersPassed = true;
                             }
                         }
                     }
 
                     // This keeps a failed participation check: in diagnose mode, a failed
                     // participation followed by passing filters stays Qualified false.
-                    qualifiedItem.Qualified = qualifiedItem.Qualified && result1;
+                    qualifiedItem.Qualified = qualifiedItem.Qualified && filtersPassed;
                 }
 
 
@@ -845,20 +845,20 @@ namespace RuleEngine
 
                                 if (!groupRuleApplies && participationImp.ApplySpecialFilterParticipation(db, promoItem, guestInfo))
                                 {
-                                    var result = true;
+                                    var filtersPassed = true;
                                     if (participationImp.DoesBirthdaySpecialFilterApply(promoItem))
                                     {
                                         if (!participationImp.DetermineBirthdaySpecialFilter(db, promoItem, guestInfo))
                                         {
-                                            result = false;
+                                            filtersPassed = false;
                                             qualificationItem.Qualified = false;
                                             qualificationItem.Reasons.Add("Customer does not form part of the birthday filter rules");
                                         }
                                         else
                                         {
-                                            if (result)
+                                            if (filtersPassed)
                                             {
-                                                result = true;
+                                                filtersPassed = true;
                                             }
                                         }
                                     }
@@ -867,15 +867,15 @@ namespace RuleEngine
                                     {
                                         if (!participationImp.DetermineAgeSpecialFilter(db, promoItem, guestInfo))
                                         {
-                                            result = false;
+                                            filtersPassed = false;
                                             qualificationItem.Qualified = false;
                                             qualificationItem.Reasons.Add("Customer does not form part of the age filter rules");
                                         }
                                         else
                                         {
-                                            if (result)
+                                            if (filtersPassed)
                                             {
-                                                result = true;
+                                                filtersPassed = true;
                                             }
                                         }
                                     }
@@ -884,15 +884,15 @@ namespace RuleEngine
                                     {
                                         if (!participationImp.DetermineGenderSpecialFilter(db, promoItem, guestInfo))
                                         {
-                                            result = false;
+                                            filtersPassed = false;
                                             qualificationItem.Qualified = false;
                                             qualificationItem.Reasons.Add("Customer does not form part of the gender filter rules");
                                         }
                                         else
                                         {
-                                            if (result)
+                                            if (filtersPassed)
                                             {
-                                                result = true;
+                                                filtersPassed = true;
                                             }
                                         }
                                     }
@@ -901,15 +901,15 @@ namespace RuleEngine
                                     {
                                         if (!participationImp.DetermineAniversarySpecialFilter(db, promoItem, guestInfo))
                                         {
-                                            result = false;
+                                            filtersPassed = false;
                                             qualificationItem.Qualified = false;
                                             qualificationItem.Reasons.Add("Customer does not form part of the aniversary filter rules");
                                         }
                                         else
                                         {
-                                            if (result)
+                                            if (filtersPassed)
                                             {
-                                                result = true;
+                                                filtersPassed = true;
                                             }
                                         }
                                     }
@@ -918,20 +918,20 @@ namespace RuleEngine
                                     {
                                         if (!participationImp.DetermineSignupSpecialFilter(db, promoItem, guestInfo))
                                         {
-                                            result = false;
+                                            filtersPassed = false;
                                             qualificationItem.Qualified = false;
                                             qualificationItem.Reasons.Add("Customer does not form part of the signup filter rules");
                                         }
                                         else
                                         {
-                                            if (result)
+                                            if (filtersPassed)
                                             {
-                                                result = true;
+                                                filtersPassed = true;
                                             }
                                         }
                                     }
 
-                                    qualificationItem.Qualified = result;
+                                    qualificationItem.Qualified = filtersPassed;
                                 }
 
                                 if (qualificationItem.Qualified)
@@ -945,8 +945,8 @@ namespace RuleEngine
                         }
 
                         sw.Stop();
-                        var result2 = String.Format("{0:00}:{1:00}:{2:00}.{3:00} - AccNo: {4}", sw.Elapsed.Hours, sw.Elapsed.Minutes, sw.Elapsed.Seconds, sw.Elapsed.Milliseconds / 10, guestInfo.AccountNumber);
-                        tLog.Debug($"[PROMOTION QUALIFICATIONS] StartOverall Time : {result2}; PromotionItems: {lsActivePromotions.Count}");
+                        var resultPromotions = String.Format("{0:00}:{1:00}:{2:00}.{3:00} - AccNo: {4}", sw.Elapsed.Hours, sw.Elapsed.Minutes, sw.Elapsed.Seconds, sw.Elapsed.Milliseconds / 10, guestInfo.AccountNumber);
+                        tLog.Debug($"[PROMOTION QUALIFICATIONS] StartOverall Time : {resultPromotions}; PromotionItems: {lsActivePromotions.Count}");
                     }
 
                     // The same stopwatch is reused for the standalone and bonus timings, so each
@@ -1079,25 +1079,25 @@ namespace RuleEngine
             {
                 case PromotionItemType.ElectronicDraw:
 
-                    var qualifiedItem = qualification;
+                    var electronicDrawItem = qualification;
 
                     // Only one header per draw item is wanted, so it is created only when none
                     // exists. Two requests running at the same time can both see none and both
                     // insert.
-                    var electronicDraw = db.ElectronicDrawTicketHeader.Find(x => x.PromotionItemID == qualifiedItem.PromotionItem.ID).FirstOrDefault();
+                    var electronicDraw = db.ElectronicDrawTicketHeader.Find(x => x.PromotionItemID == electronicDrawItem.PromotionItem.ID).FirstOrDefault();
                     if (electronicDraw == null)
                     {
-                        CreateElectronicDrawHeader(qualifiedItem);
+                        CreateElectronicDrawHeader(electronicDrawItem);
                     }
 
                     break;
                 case PromotionItemType.ManualDraw:
-                    var qualifiedItem2 = qualification;
+                    var manualDrawItem = qualification;
 
-                    var manualDraw = db.ManualDrawTicketHeader.Find(x => x.PromotionItemID == qualifiedItem2.PromotionItem.ID).FirstOrDefault();
+                    var manualDraw = db.ManualDrawTicketHeader.Find(x => x.PromotionItemID == manualDrawItem.PromotionItem.ID).FirstOrDefault();
                     if (manualDraw == null)
                     {
-                        CreateManualDrawHeader(qualifiedItem2);
+                        CreateManualDrawHeader(manualDrawItem);
                     }
 
                     break;
