@@ -77,8 +77,8 @@ namespace RuleEngine.Implementations
             _sectionStopWatch.Stop();
             TimeSpan ts = _sectionStopWatch.Elapsed;
             // Shows hundredths of a second, e.g. 345 ms gives ".34".
-            string includeColonString = $"{ts.Hours:00}:{ts.Minutes:00}:{ts.Seconds:00}.{ts.Milliseconds / 10:00}";
-            tLog.Debug("[SECTION TIMING] - " + section + " --> " + includeColonString);
+            string elapsedTime = $"{ts.Hours:00}:{ts.Minutes:00}:{ts.Seconds:00}.{ts.Milliseconds / 10:00}";
+            tLog.Debug("[SECTION TIMING] - " + section + " --> " + elapsedTime);
         }
 
         #endregion

@@ -231,22 +231,22 @@ namespace RuleEngine.Implementations
                 {
                     // Takes the first participant row for the group; any duplicate rows for the
                     // same group are ignored.
-                    PromotionItemParticipant excludedConfig = promotionItem.PromotionItemParticipants
+                    PromotionItemParticipant participantConfig = promotionItem.PromotionItemParticipants
                         .Where(m => m.GroupID == groupApplied.ID).FirstOrDefault();
 
-                    if (excludedConfig != null && excludedConfig.Limited == true)
+                    if (participantConfig != null && participantConfig.Limited == true)
                     {
                         qualification.LimitApplied = true;
                         qualification.LimitName = "Group Limit";
                         // Limit.Value throws when Limited is true but no limit is stored.
-                        qualification.LimitValue = excludedConfig.Limit.Value;
+                        qualification.LimitValue = participantConfig.Limit.Value;
                         
                         // Availability is trimmed only when it reaches the limit. Example: limit
                         // 10, issued 7, available 12 gives available 3; available 5 stays 5.
-                        if (qualification.GroupTotalAvailable >= excludedConfig.Limit)
+                        if (qualification.GroupTotalAvailable >= participantConfig.Limit)
                         {
                             qualification.GroupTotalAvailable =
-                                    (excludedConfig.Limit.Value - qualification.GroupTotalIssued);
+                                    (participantConfig.Limit.Value - qualification.GroupTotalIssued);
 
                             if (qualification.GroupTotalAvailable < 0)
                             {
@@ -255,7 +255,7 @@ namespace RuleEngine.Implementations
                         }
 
                         // If Total Issued is = to the available, set available to zero
-                        if ((qualification.GroupTotalIssued + qualification.BonusTotalIssued) >= excludedConfig.Limit)
+                        if ((qualification.GroupTotalIssued + qualification.BonusTotalIssued) >= participantConfig.Limit)
                         {
                             qualification.GroupTotalAvailable = 0;
                             qualification.BonusTotalAvailable = 0;
@@ -267,18 +267,18 @@ namespace RuleEngine.Implementations
             {
                 // Limited By Tier
 
-                PromotionItemParticipant excludedConfig =
+                PromotionItemParticipant participantConfig =
                     promotionItem.PromotionItemParticipants.Where(m => m.TierID == guestInfo.Tier.ID).FirstOrDefault();
 
-                if (excludedConfig != null && excludedConfig.Limited == true)
+                if (participantConfig != null && participantConfig.Limited == true)
                 {
                     qualification.LimitApplied = true;
                     qualification.LimitName = "Tier Limit";
-                    qualification.LimitValue = excludedConfig.Limit.Value;
+                    qualification.LimitValue = participantConfig.Limit.Value;
 
-                    if (qualification.TierTotalAvailable >= excludedConfig.Limit)
+                    if (qualification.TierTotalAvailable >= participantConfig.Limit)
                     {
-                        qualification.TierTotalAvailable = (excludedConfig.Limit.Value - qualification.TierTotalIssued);
+                        qualification.TierTotalAvailable = (participantConfig.Limit.Value - qualification.TierTotalIssued);
 
                         if (qualification.TierTotalAvailable < 0)
                         {
@@ -287,7 +287,7 @@ namespace RuleEngine.Implementations
                     }
 
                     // If Total Issued is = to the available, set available to zero
-                    if ((qualification.TierTotalIssued + qualification.BonusTotalIssued) >= excludedConfig.Limit)
+                    if ((qualification.TierTotalIssued + qualification.BonusTotalIssued) >= participantConfig.Limit)
                     {
                         qualification.TierTotalAvailable = 0;
                         qualification.BonusTotalAvailable = 0;
