@@ -115,12 +115,12 @@ namespace Printer.HelperClasses
 
         StringFormat GetFormat()
         {            
-            StringFormat _fCenter = new StringFormat(StringFormatFlags.FitBlackBox | StringFormatFlags.NoClip);
-            StringFormat _fLeft = new StringFormat(_fCenter);
-            StringFormat _fRight = new StringFormat(_fCenter);
-            _fLeft.Alignment = StringAlignment.Center;
+            StringFormat _fLeft = new StringFormat(StringFormatFlags.FitBlackBox | StringFormatFlags.NoClip);
+            StringFormat _fCenter = new StringFormat(_fLeft);
+            StringFormat _fRight = new StringFormat(_fLeft);
+            _fCenter.Alignment = StringAlignment.Center;
             _fRight.Alignment = StringAlignment.Far;
-            _fCenter.Alignment = StringAlignment.Near;
+            _fLeft.Alignment = StringAlignment.Near;
 
             // Alignment matching is case sensitive. Any other value, null or empty returns null,
             // and DrawString then uses its default format.
@@ -129,9 +129,9 @@ namespace Printer.HelperClasses
                 switch (_item.horizontalAlignment)
                 {
                     case "center":
-                        return _fLeft;
-                    case "left":
                         return _fCenter;
+                    case "left":
+                        return _fLeft;
                     case "right":
                         return _fRight;
                 }
