@@ -11,9 +11,7 @@ namespace Module.Bonusing.Factory
         /// </summary>
         public static IPaymentQualification GetPaymentImplementation()
         {
-            IPaymentQualification processor;
-            processor = new BonusPaymentHandler();
-            return processor;
+            return new BonusPaymentHandler();
         }
     }
 }
