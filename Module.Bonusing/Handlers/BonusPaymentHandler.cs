@@ -27,15 +27,15 @@ namespace Module.Bonusing.Handlers
         public BonusQualifyingHeader GetQualifications(DataService db, GuestInfo guestInfo)
         {
             // Qualifies stays false and BonusItems stays null when nothing is waiting.
-            BonusQualifyingHeader bpm = new BonusQualifyingHeader();
+            BonusQualifyingHeader qualifyingHeader = new BonusQualifyingHeader();
             //Check if the guest has specified available lines of payment that can be used in Bonusing
             List<Models.System.Bonus_PaymentTx> payments = db.BonusPaymentTx.Find(m => m.AccountNumber == guestInfo.AccountNumber 
             && (m.PaymentStatus == PaymentStatus.Pending || m.PaymentStatus == PaymentStatus.Failed)).ToList();
 
             if (payments != null && payments.Count > 0)
             {
-                bpm.Qualifies = true;
-                bpm.BonusItems = new List<BonusQItem>();
+                qualifyingHeader.Qualifies = true;
+                qualifyingHeader.BonusItems = new List<BonusQItem>();
 
                 // One item per waiting payment, so duplicates in the database show up as separate
                 // items.
@@ -49,14 +49,14 @@ namespace Module.Bonusing.Handlers
                          PaymentType = payment.PaymentType
                     };
 
-                    bpm.BonusItems.Add(bqi);
+                    qualifyingHeader.BonusItems.Add(bqi);
                 }
             }
             else
             {
-                bpm.Qualifies = false;
+                qualifyingHeader.Qualifies = false;
             }
-            return bpm;
+            return qualifyingHeader;
         }
 
         /// <summary>
