@@ -59,19 +59,19 @@ namespace Raceday.Cars.ServiceManager
 
                 // Source is matched ignoring case, and selections with any other source are
                 // skipped. A null Source throws here and is handled by the catch.
-                var lTablesSlots = request.Selections.Where(m => m.Source.ToUpper() == "T").Select(t => t.Draw).ToList();
-                var lSlots = request.Selections.Where(m => m.Source.ToUpper() == "S").Select(t => t.Draw).ToList();
+                var lTablesDraws = request.Selections.Where(m => m.Source.ToUpper() == "T").Select(t => t.Draw).ToList();
+                var lSlotsDraws = request.Selections.Where(m => m.Source.ToUpper() == "S").Select(t => t.Draw).ToList();
 
-                if (lTablesSlots != null && lTablesSlots.Count > 0)
+                if (lTablesDraws != null && lTablesDraws.Count > 0)
                 {
                     // Each draw is claimed in its own call, so one failed draw does not stop the
                     // rest. Draws already claimed stay claimed, and ErrorHint keeps only the last
                     // failure.
-                    foreach (int slot in lTablesSlots)
+                    foreach (int draw in lTablesDraws)
                     {
                         // A null result means the take-up failed. lMessage then holds the engine's
                         // out message.
-                        if(RacedayInterface.TicketTakeup(request.GuestInfo.AccountNumber, request.RacedayCars.EventID, new int[] { slot }, request.TerminalID, TicketSource.Tables, out lMessage) == null)
+                        if(RacedayInterface.TicketTakeup(request.GuestInfo.AccountNumber, request.RacedayCars.EventID, new int[] { draw }, request.TerminalID, TicketSource.Tables, out lMessage) == null)
                         {
                             lMessage = "Failed to take up tickets for tables : " + lMessage;
                             lBase.Success = false;
@@ -81,11 +81,11 @@ namespace Raceday.Cars.ServiceManager
                     }
                 }
 
-                if (lSlots != null && lSlots.Count > 0)
+                if (lSlotsDraws != null && lSlotsDraws.Count > 0)
                 {
-                    foreach (int slot in lSlots)
+                    foreach (int draw in lSlotsDraws)
                     {
-                        if (RacedayInterface.TicketTakeup(request.GuestInfo.AccountNumber, request.RacedayCars.EventID, new int[] { slot }, request.TerminalID, TicketSource.Slots, out lMessage) == null)
+                        if (RacedayInterface.TicketTakeup(request.GuestInfo.AccountNumber, request.RacedayCars.EventID, new int[] { draw }, request.TerminalID, TicketSource.Slots, out lMessage) == null)
                         {
                             lMessage = "Failed to take up tickets for slots : " + lMessage;
                             lBase.Success = false;
