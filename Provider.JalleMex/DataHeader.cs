@@ -91,11 +91,11 @@ namespace Provider.JalleMex
             // Formats the elapsed time as hours:minutes:seconds.hundredths. For example, 1 234 ms
             // gives "00:00:01.23", because milliseconds are divided by 10. Whole days are not
             // shown.
-            var ElapsedTime = String.Format("{0:00}:{1:00}:{2:00}.{3:00}",
+            var elapsedTime = String.Format("{0:00}:{1:00}:{2:00}.{3:00}",
                 stopWatch.Elapsed.Hours, stopWatch.Elapsed.Minutes, stopWatch.Elapsed.Seconds,
                 stopWatch.Elapsed.Milliseconds / 10);
 
-            log.Debug("[Provider.JalleMex] Open Connection Time : " + ElapsedTime);
+            log.Debug("[Provider.JalleMex] Open Connection Time : " + elapsedTime);
             LogServiceTiming(_sessionGroup, _module, "CONNECTION", stopWatch);
         }
 
@@ -776,15 +776,15 @@ namespace Provider.JalleMex
                 var cachedCenters = CachingLayer.SingletonCacheInstance.ProviderCache.GetCachedRevenueCenters<RevenueCentersDTO>();
                 if(cachedCenters == null)
                 {
-                    var revenueRequest = _client.GetOutletList();
+                    var outletResponse = _client.GetOutletList();
                     // The outlet response is checked directly on Success because there is no
                     // validation helper for its type.
-                    if (!revenueRequest.Success)
+                    if (!outletResponse.Success)
                     {
-                        throw new FaultException("Outlet response has errors and failed validation. " + String.Join(",", revenueRequest.Errors.Select(t => t.ErrorMessage).ToArray()));
+                        throw new FaultException("Outlet response has errors and failed validation. " + String.Join(",", outletResponse.Errors.Select(t => t.ErrorMessage).ToArray()));
                     }
 
-                    MapRevenueCenters(ref revenueCenters, revenueRequest);
+                    MapRevenueCenters(ref revenueCenters, outletResponse);
 
                     CachingLayer.SingletonCacheInstance.ProviderCache.CacheRevenueCenters(revenueCenters);
                 }
@@ -1218,11 +1218,11 @@ namespace Provider.JalleMex
             // inspected and is always treated as passing.
             if (guestInfoError.GetType() == typeof(GetAccountResponse))
             {
-                var tmp = objVal as GetAccountResponse;
-                if (!tmp.Success)
+                var response = objVal as GetAccountResponse;
+                if (!response.Success)
                 {
                     guestInfo.Success = false;
-                    guestInfo.Errors = tmp.Errors.Select(t => t.ErrorMessage).ToList();
+                    guestInfo.Errors = response.Errors.Select(t => t.ErrorMessage).ToList();
                     log.Debug("[Provider.JalleMex] Enquiry failed. " + string.Join(",", guestInfo.Errors.ToArray()));
                     return false;
                 }
@@ -1312,11 +1312,11 @@ namespace Provider.JalleMex
             if (guestPointsError.GetType() == typeof(GetAccountResponse))
             {
 
-                var tmp = objVal as GetAccountResponse;
-                if (!tmp.Success)
+                var response = objVal as GetAccountResponse;
+                if (!response.Success)
                 {
                     guestPoints.Success = false;
-                    guestPoints.Errors = tmp.Errors.Select(t => t.ErrorMessage).ToList();
+                    guestPoints.Errors = response.Errors.Select(t => t.ErrorMessage).ToList();
                     log.Debug("[Provider.JalleMex] Enquiry failed. " + string.Join(",", guestPoints.Errors.ToArray()));
                     return false;
                 }
@@ -1402,11 +1402,11 @@ namespace Provider.JalleMex
 
             if (guestBalanceError.GetType() == typeof(GetAccountResponse))
             {
-                var tmp = objVal as GetAccountResponse;
-                if (!tmp.Success)
+                var response = objVal as GetAccountResponse;
+                if (!response.Success)
                 {
                     guestBalance.Success = false;
-                    guestBalance.Errors = tmp.Errors.Select(t => t.ErrorMessage).ToList();
+                    guestBalance.Errors = response.Errors.Select(t => t.ErrorMessage).ToList();
                     log.Debug("[Provider.JalleMex] Enquiry failed. " + string.Join(",", guestBalance.Errors.ToArray()));
                     return false;
                 }
@@ -1495,11 +1495,11 @@ namespace Provider.JalleMex
             // SignupDate without a value leaves AniversaryDate untouched.
             if (guestSpecialDatesError.GetType() == typeof(PlayerSpecialDatesResponse))
             {
-                var tmp = objVal as PlayerSpecialDatesResponse;
-                if (!tmp.Success)
+                var response = objVal as PlayerSpecialDatesResponse;
+                if (!response.Success)
                 {
                     guestSpecialDates.Success = false;
-                    guestSpecialDates.Errors = tmp.Errors.Select(t => t.ErrorMessage).ToList();
+                    guestSpecialDates.Errors = response.Errors.Select(t => t.ErrorMessage).ToList();
                     log.Debug("[Provider.JalleMex] Enquiry failed. " + string.Join(",", guestSpecialDates.Errors.ToArray()));
                     return false;
                 }
@@ -1507,20 +1507,20 @@ namespace Provider.JalleMex
                 // Uses local server time, so the year used for the anniversary follows the
                 // server's clock and time zone.
                 var current = DateTime.Now;
-                guestSpecialDates.BirthDate = tmp.BirthDate;
-                guestSpecialDates.SignupDate = tmp.SignupDate;
+                guestSpecialDates.BirthDate = response.BirthDate;
+                guestSpecialDates.SignupDate = response.SignupDate;
 
 
-                if (tmp.SignupDate.HasValue)
+                if (response.SignupDate.HasValue)
                 {
                     // A signup on 29 February gets its anniversary on 28 February of next year. A
                     // signup in year Y on that day, read in current year C, gives C+1-02-28. This
                     // branch runs before the same-year check, so such a signup never lands in the
                     // current year. This also avoids building 29 February in a year that lacks it,
                     // which the DateTime constructor would reject.
-                    if (DateTime.IsLeapYear(tmp.SignupDate.Value.Year) && tmp.SignupDate.Value.Month == 2 && tmp.SignupDate.Value.Day == 29)
+                    if (DateTime.IsLeapYear(response.SignupDate.Value.Year) && response.SignupDate.Value.Month == 2 && response.SignupDate.Value.Day == 29)
                     {
-                        guestSpecialDates.AniversaryDate = new DateTime(current.Year + 1, tmp.SignupDate.Value.Month, 28);
+                        guestSpecialDates.AniversaryDate = new DateTime(current.Year + 1, response.SignupDate.Value.Month, 28);
                     }
                     else
                     {
@@ -1528,13 +1528,13 @@ namespace Provider.JalleMex
                         // one is moved to next year. A signup in an earlier year always uses the
                         // current year. That date can already have passed this year, because the
                         // month and day are not compared with today.
-                        if (tmp.SignupDate.Value.Year == current.Year)
+                        if (response.SignupDate.Value.Year == current.Year)
                         {
-                            guestSpecialDates.AniversaryDate = new DateTime(current.Year + 1, tmp.SignupDate.Value.Month, tmp.SignupDate.Value.Day);
+                            guestSpecialDates.AniversaryDate = new DateTime(current.Year + 1, response.SignupDate.Value.Month, response.SignupDate.Value.Day);
                         }
                         else
                         {
-                            guestSpecialDates.AniversaryDate = new DateTime(current.Year, tmp.SignupDate.Value.Month, tmp.SignupDate.Value.Day);
+                            guestSpecialDates.AniversaryDate = new DateTime(current.Year, response.SignupDate.Value.Month, response.SignupDate.Value.Day);
                         }
                     }
                 }
@@ -1560,11 +1560,11 @@ namespace Provider.JalleMex
             if (guestVisitsError.GetType() == typeof(GetAccountResponse))
             {
 
-                var tmp = objVal as GetAccountResponse;
-                if (!tmp.Success)
+                var response = objVal as GetAccountResponse;
+                if (!response.Success)
                 {
                     guestVisits.Success = false;
-                    guestVisits.Errors = tmp.Errors.Select(t => t.ErrorMessage).ToList();
+                    guestVisits.Errors = response.Errors.Select(t => t.ErrorMessage).ToList();
                     log.Debug("[Provider.JalleMex] Enquiry failed. " + string.Join(",", guestVisits.Errors.ToArray()));
                     return false;
                 }
@@ -1650,11 +1650,11 @@ namespace Provider.JalleMex
 
             if (payoutError.GetType() == typeof(GetJackpotPayoutResponse))
             {
-                var tmp = objVal as GetJackpotPayoutResponse;
-                if (!tmp.Success)
+                var response = objVal as GetJackpotPayoutResponse;
+                if (!response.Success)
                 {
                     payout.Success = false;
-                    payout.Errors = tmp.Errors.Select(t => t.ErrorMessage).ToList();
+                    payout.Errors = response.Errors.Select(t => t.ErrorMessage).ToList();
                     log.Debug("[Provider.JalleMex] Jackpot Enquiry failed. " + string.Join(",", payout.Errors.ToArray()));
                     return false;
                 }
@@ -1678,11 +1678,11 @@ namespace Provider.JalleMex
 
             if (payoutError.GetType() == typeof(GetSlotMachineJackpotResponse))
             {
-                var tmp = objVal as GetSlotMachineJackpotResponse;
-                if (!tmp.Success)
+                var response = objVal as GetSlotMachineJackpotResponse;
+                if (!response.Success)
                 {
                     payout.Success = false;
-                    payout.Errors = tmp.Errors.Select(t => t.ErrorMessage).ToList();
+                    payout.Errors = response.Errors.Select(t => t.ErrorMessage).ToList();
                     log.Debug("[Provider.JalleMex] Jackpot Enquiry by bank or slot machine failed. " + string.Join(",", payout.Errors.ToArray()));
                     return false;
                 }
