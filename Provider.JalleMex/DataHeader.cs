@@ -1200,12 +1200,11 @@ namespace Provider.JalleMex
         // TEST ERROR METHODS
         private bool TestErrors<T>(ref GuestInfo guestInfo, T objVal)
         {
-            T guestInfoError = objVal;
             // Errors is replaced on every check. After several checks in one lookup, it holds the
             // messages from the last check only.
             guestInfo.Errors = new List<string>();
 
-            if (guestInfoError == null)
+            if (objVal == null)
 
             {
                 log.Debug("[Provider.JalleMex] Failed to test errors in TestErrors<T> the object is null T");
@@ -1216,7 +1215,7 @@ namespace Provider.JalleMex
 
             // Types are dispatched by exact runtime type. A response type not listed here is never
             // inspected and is always treated as passing.
-            if (guestInfoError.GetType() == typeof(GetAccountResponse))
+            if (objVal.GetType() == typeof(GetAccountResponse))
             {
                 var response = objVal as GetAccountResponse;
                 if (!response.Success)
@@ -1227,7 +1226,7 @@ namespace Provider.JalleMex
                     return false;
                 }
             }
-            else if (guestInfoError.GetType() == typeof(GetPlayerPlayResponse))
+            else if (objVal.GetType() == typeof(GetPlayerPlayResponse))
             {
                 GetPlayerPlayResponse data = objVal as GetPlayerPlayResponse;
                 if (!data.Success)
@@ -1245,7 +1244,7 @@ namespace Provider.JalleMex
                     return false;
                 }
             }
-            else if (guestInfoError.GetType() == typeof(GetPlayersPermissionResponse))
+            else if (objVal.GetType() == typeof(GetPlayersPermissionResponse))
             {
                 GetPlayersPermissionResponse data = objVal as GetPlayersPermissionResponse;
                 if (!data.Success)
@@ -1261,7 +1260,7 @@ namespace Provider.JalleMex
                     return false;
                 }
             }
-            else if (guestInfoError.GetType() == typeof(GetActiveCardsResponse))
+            else if (objVal.GetType() == typeof(GetActiveCardsResponse))
             {
                 GetActiveCardsResponse data = objVal as GetActiveCardsResponse;
                 if (!data.Success)
@@ -1277,7 +1276,7 @@ namespace Provider.JalleMex
                     return false;
                 }
             }
-            else if (guestInfoError.GetType() == typeof(GetPointsBalanceResponse))
+            else if (objVal.GetType() == typeof(GetPointsBalanceResponse))
             {
                 GetPointsBalanceResponse data = objVal as GetPointsBalanceResponse;
                 if (!data.Success)
@@ -1298,10 +1297,9 @@ namespace Provider.JalleMex
 
         private bool TestErrors<T>(ref GuestPoints guestPoints, T objVal)
         {
-            T guestPointsError = objVal;
             guestPoints.Errors = new List<string>();
 
-            if (guestPointsError == null)
+            if (objVal == null)
             {
                 log.Debug("[Provider.JalleMex] Failed to test errors in TestErrors<T> the object is null T");
                 guestPoints.Success = false;
@@ -1309,7 +1307,7 @@ namespace Provider.JalleMex
                 return true;
             }
 
-            if (guestPointsError.GetType() == typeof(GetAccountResponse))
+            if (objVal.GetType() == typeof(GetAccountResponse))
             {
 
                 var response = objVal as GetAccountResponse;
@@ -1321,7 +1319,7 @@ namespace Provider.JalleMex
                     return false;
                 }
             }
-            else if (guestPointsError.GetType() == typeof(GetPlayerPlayResponse))
+            else if (objVal.GetType() == typeof(GetPlayerPlayResponse))
             {
                 GetPlayerPlayResponse data = objVal as GetPlayerPlayResponse;
                 if (!data.Success)
@@ -1337,7 +1335,7 @@ namespace Provider.JalleMex
                     return false;
                 }
             }
-            else if (guestPointsError.GetType() == typeof(GetPlayersPermissionResponse))
+            else if (objVal.GetType() == typeof(GetPlayersPermissionResponse))
             {
                 GetPlayersPermissionResponse data = objVal as GetPlayersPermissionResponse;
                 if (!data.Success)
@@ -1353,7 +1351,7 @@ namespace Provider.JalleMex
                     return false;
                 }
             }
-            else if (guestPointsError.GetType() == typeof(GetActiveCardsResponse))
+            else if (objVal.GetType() == typeof(GetActiveCardsResponse))
             {
                 GetActiveCardsResponse data = objVal as GetActiveCardsResponse;
                 if (!data.Success)
@@ -1368,7 +1366,7 @@ namespace Provider.JalleMex
                     return false;
                 }
             }
-            else if (guestPointsError.GetType() == typeof(GetPointsBalanceResponse))
+            else if (objVal.GetType() == typeof(GetPointsBalanceResponse))
             {
                 GetPointsBalanceResponse data = objVal as GetPointsBalanceResponse;
                 if (!data.Success)
@@ -1389,10 +1387,9 @@ namespace Provider.JalleMex
 
         private bool TestErrors<T>(ref GuestBalanceDTO guestBalance, T objVal)
         {
-            T guestBalanceError = objVal;
             guestBalance.Errors = new List<string>();
 
-            if (guestBalanceError == null)
+            if (objVal == null)
             {
                 log.Debug("[Provider.JalleMex] Failed to test errors in TestErrors<T> the object is null T");
                 guestBalance.Success = false;
@@ -1400,7 +1397,7 @@ namespace Provider.JalleMex
                 return true;
             }
 
-            if (guestBalanceError.GetType() == typeof(GetAccountResponse))
+            if (objVal.GetType() == typeof(GetAccountResponse))
             {
                 var response = objVal as GetAccountResponse;
                 if (!response.Success)
@@ -1411,7 +1408,7 @@ namespace Provider.JalleMex
                     return false;
                 }
             }
-            else if (guestBalanceError.GetType() == typeof(GetPlayerPlayResponse))
+            else if (objVal.GetType() == typeof(GetPlayerPlayResponse))
             {
                 GetPlayerPlayResponse data = objVal as GetPlayerPlayResponse;
                 if (!data.Success)
@@ -1427,7 +1424,7 @@ namespace Provider.JalleMex
                     return false;
                 }
             }
-            else if (guestBalanceError.GetType() == typeof(GetPlayersPermissionResponse))
+            else if (objVal.GetType() == typeof(GetPlayersPermissionResponse))
             {
                 GetPlayersPermissionResponse data = objVal as GetPlayersPermissionResponse;
                 if (!data.Success)
@@ -1443,7 +1440,7 @@ namespace Provider.JalleMex
                     return false;
                 }
             }
-            else if (guestBalanceError.GetType() == typeof(GetActiveCardsResponse))
+            else if (objVal.GetType() == typeof(GetActiveCardsResponse))
             {
                 GetActiveCardsResponse data = objVal as GetActiveCardsResponse;
                 if (!data.Success)
@@ -1458,7 +1455,7 @@ namespace Provider.JalleMex
                     return false;
                 }
             }
-            else if (guestBalanceError.GetType() == typeof(GetPointsBalanceResponse))
+            else if (objVal.GetType() == typeof(GetPointsBalanceResponse))
             {
                 GetPointsBalanceResponse data = objVal as GetPointsBalanceResponse;
                 if (!data.Success)
@@ -1479,10 +1476,9 @@ namespace Provider.JalleMex
 
         private bool TestErrors<T>(ref SpecialDatesDTO guestSpecialDates, T objVal)
         {
-            T guestSpecialDatesError = objVal;
             guestSpecialDates.Errors = new List<string>();
 
-            if (guestSpecialDatesError == null)
+            if (objVal == null)
             {
                 log.Debug("[Provider.JalleMex] Failed to test errors in TestErrors<T> the object is null T");
                 guestSpecialDates.Success = false;
@@ -1493,7 +1489,7 @@ namespace Provider.JalleMex
             // For special dates, this check also fills the DTO. It copies BirthDate and SignupDate
             // and derives AniversaryDate, so the calling method caches whatever is set here. A
             // SignupDate without a value leaves AniversaryDate untouched.
-            if (guestSpecialDatesError.GetType() == typeof(PlayerSpecialDatesResponse))
+            if (objVal.GetType() == typeof(PlayerSpecialDatesResponse))
             {
                 var response = objVal as PlayerSpecialDatesResponse;
                 if (!response.Success)
@@ -1546,10 +1542,9 @@ namespace Provider.JalleMex
 
         private bool TestErrors<T>(ref GuestVisits guestVisits, T objVal)
         {
-            T guestVisitsError = objVal;
             guestVisits.Errors = new List<string>();
 
-            if (guestVisitsError == null)
+            if (objVal == null)
             {
                 log.Debug("[Provider.JalleMex] Failed to test errors in TestErrors<T> the object is null T");
                 guestVisits.Success = false;
@@ -1557,7 +1552,7 @@ namespace Provider.JalleMex
                 return true;
             }
 
-            if (guestVisitsError.GetType() == typeof(GetAccountResponse))
+            if (objVal.GetType() == typeof(GetAccountResponse))
             {
 
                 var response = objVal as GetAccountResponse;
@@ -1569,7 +1564,7 @@ namespace Provider.JalleMex
                     return false;
                 }
             }
-            else if (guestVisitsError.GetType() == typeof(GetPlayerPlayResponse))
+            else if (objVal.GetType() == typeof(GetPlayerPlayResponse))
             {
                 GetPlayerPlayResponse data = objVal as GetPlayerPlayResponse;
                 if (!data.Success)
@@ -1585,7 +1580,7 @@ namespace Provider.JalleMex
                     return false;
                 }
             }
-            else if (guestVisitsError.GetType() == typeof(GetPlayersPermissionResponse))
+            else if (objVal.GetType() == typeof(GetPlayersPermissionResponse))
             {
                 GetPlayersPermissionResponse data = objVal as GetPlayersPermissionResponse;
                 if (!data.Success)
@@ -1601,7 +1596,7 @@ namespace Provider.JalleMex
                     return false;
                 }
             }
-            else if (guestVisitsError.GetType() == typeof(GetActiveCardsResponse))
+            else if (objVal.GetType() == typeof(GetActiveCardsResponse))
             {
                 GetActiveCardsResponse data = objVal as GetActiveCardsResponse;
                 if (!data.Success)
@@ -1616,7 +1611,7 @@ namespace Provider.JalleMex
                     return false;
                 }
             }
-            else if (guestVisitsError.GetType() == typeof(GetPointsBalanceResponse))
+            else if (objVal.GetType() == typeof(GetPointsBalanceResponse))
             {
                 GetPointsBalanceResponse data = objVal as GetPointsBalanceResponse;
                 if (!data.Success)
@@ -1637,10 +1632,9 @@ namespace Provider.JalleMex
 
         private bool TestErrors<T>(ref JackpotPayoutDTO payout, T objVal)
         {
-            T payoutError = objVal;
             payout.Errors = new List<string>();
 
-            if (payoutError == null)
+            if (objVal == null)
             {
                 log.Debug("[Provider.JalleMex] Failed to test errors in TestErrors<T> the object is null T");
                 payout.Success = false;
@@ -1648,7 +1642,7 @@ namespace Provider.JalleMex
                 return true;
             }
 
-            if (payoutError.GetType() == typeof(GetJackpotPayoutResponse))
+            if (objVal.GetType() == typeof(GetJackpotPayoutResponse))
             {
                 var response = objVal as GetJackpotPayoutResponse;
                 if (!response.Success)
@@ -1665,10 +1659,9 @@ namespace Provider.JalleMex
 
         private bool TestErrors<T>(ref MachineJackpotResponseDTO payout, T objVal)
         {
-            T payoutError = objVal;
             payout.Errors = new List<string>();
 
-            if (payoutError == null)
+            if (objVal == null)
             {
                 log.Debug("[Provider.JalleMex] Failed to test errors in TestErrors<T> the object is null T");
                 payout.Success = false;
@@ -1676,7 +1669,7 @@ namespace Provider.JalleMex
                 return true;
             }
 
-            if (payoutError.GetType() == typeof(GetSlotMachineJackpotResponse))
+            if (objVal.GetType() == typeof(GetSlotMachineJackpotResponse))
             {
                 var response = objVal as GetSlotMachineJackpotResponse;
                 if (!response.Success)
