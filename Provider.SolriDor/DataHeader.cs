@@ -56,22 +56,21 @@ namespace Provider.SolriDor
                 // An invalid address throws here and is only logged, leaving _client null. Every
                 // later call then throws NullReferenceException, which each method catches.
                 System.Uri address = new Uri(_serverAddress);
-                BasicHttpBinding poller = new BasicHttpBinding();
+                BasicHttpBinding binding = new BasicHttpBinding();
                 // Both send and receive time out after 59 seconds.
-                poller.SendTimeout = new System.TimeSpan(0, 0, 0, 59);
-                poller.ReceiveTimeout = new System.TimeSpan(0, 0, 0, 59);
-                // 2147483647 is int.MaxValue. Message, buffer pool and reader quotas are all
-                // raised to it so that large player or jackpot responses are not rejected by WCF's
-                // default limits.
-                poller.MaxReceivedMessageSize = 2147483647;
-                poller.MaxBufferPoolSize = 2147483647;
-                poller.ReaderQuotas = new XmlDictionaryReaderQuotas() { MaxArrayLength = int.MaxValue, MaxBytesPerRead = int.MaxValue, MaxDepth = int.MaxValue, MaxNameTableCharCount = int.MaxValue, MaxStringContentLength = int.MaxValue };
+                binding.SendTimeout = new System.TimeSpan(0, 0, 0, 59);
+                binding.ReceiveTimeout = new System.TimeSpan(0, 0, 0, 59);
+                // Message, buffer pool and reader quotas are all raised to int.MaxValue so that
+                // large player or jackpot responses are not rejected by WCF's default limits.
+                binding.MaxReceivedMessageSize = int.MaxValue;
+                binding.MaxBufferPoolSize = int.MaxValue;
+                binding.ReaderQuotas = new XmlDictionaryReaderQuotas() { MaxArrayLength = int.MaxValue, MaxBytesPerRead = int.MaxValue, MaxDepth = int.MaxValue, MaxNameTableCharCount = int.MaxValue, MaxStringContentLength = int.MaxValue };
 
                 EndpointAddress ep = new EndpointAddress(address);
 
                 // One channel is created per DataHeader and reused by every call. Once the channel
                 // faults, later calls on this instance fail.
-                _myChannelFactory = new ChannelFactory<TelmeRenBallyInfoService>(poller, ep);
+                _myChannelFactory = new ChannelFactory<TelmeRenBallyInfoService>(binding, ep);
                 _client = _myChannelFactory.CreateChannel();
             }
             catch (Exception ex)
