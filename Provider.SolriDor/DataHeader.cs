@@ -110,14 +110,14 @@ namespace Provider.SolriDor
                     if (!TestErrors(ref guestInfo, playerPermissions))
                         throw new FaultException("Player permission error: " + String.Join(",", playerPermissions.Errors.Select(t => t.ErrorMessage).ToArray()));
 
-                    GetActiveCardsResponse getPlayerActiveCards = _client.GetPlayerActiveCards(strAccountNumber);
-                    if (!TestErrors(ref guestInfo, getPlayerActiveCards))
-                        throw new FaultException("Player cards response has errors and failed validation. " + String.Join(",", getPlayerActiveCards.Errors.Select(t => t.ErrorMessage).ToArray()));
+                    GetActiveCardsResponse cardsResponse = _client.GetPlayerActiveCards(strAccountNumber);
+                    if (!TestErrors(ref guestInfo, cardsResponse))
+                        throw new FaultException("Player cards response has errors and failed validation. " + String.Join(",", cardsResponse.Errors.Select(t => t.ErrorMessage).ToArray()));
 
                     // The list is replaced only when cards exist. Otherwise it keeps the value the
                     // new GuestInfo was created with.
-                    if (getPlayerActiveCards.Cards != null && getPlayerActiveCards.Cards.Count > 0)
-                        guestInfo.ActiveCardsList = getPlayerActiveCards.Cards.Select(t => t.CardNumber).ToList();
+                    if (cardsResponse.Cards != null && cardsResponse.Cards.Count > 0)
+                        guestInfo.ActiveCardsList = cardsResponse.Cards.Select(t => t.CardNumber).ToList();
 
                     MapPlayerPermissions(ref guestInfo, playerPermissions);
                     // Only fully mapped results reach the cache. The catch path returns an
@@ -168,18 +168,18 @@ namespace Provider.SolriDor
                 {
                     // Card lookups first resolve the card to a player id. All later calls use that
                     // id, not the card number.
-                    GetAccountResponse getPlayerId = _client.GetPlayerId(strCardNumber);
-                    if (!TestErrors(ref guestInfo, getPlayerId))
-                        throw new FaultException("Player account error: " + String.Join(",", getPlayerId.Errors.Select(t => t.ErrorMessage).ToArray()));
+                    GetAccountResponse accountResponse = _client.GetPlayerId(strCardNumber);
+                    if (!TestErrors(ref guestInfo, accountResponse))
+                        throw new FaultException("Player account error: " + String.Join(",", accountResponse.Errors.Select(t => t.ErrorMessage).ToArray()));
 
-                    GetActiveCardsResponse getPlayerActiveCards = _client.GetPlayerActiveCards(getPlayerId.PlayerId);
-                    if (!TestErrors(ref guestInfo, getPlayerActiveCards))
-                        throw new FaultException("Player cards response has errors and failed validation. " + String.Join(",", getPlayerActiveCards.Errors.Select(t => t.ErrorMessage).ToArray()));
+                    GetActiveCardsResponse cardsResponse = _client.GetPlayerActiveCards(accountResponse.PlayerId);
+                    if (!TestErrors(ref guestInfo, cardsResponse))
+                        throw new FaultException("Player cards response has errors and failed validation. " + String.Join(",", cardsResponse.Errors.Select(t => t.ErrorMessage).ToArray()));
 
-                    if (getPlayerActiveCards.Cards != null && getPlayerActiveCards.Cards.Count > 0)
-                        guestInfo.ActiveCardsList = getPlayerActiveCards.Cards.Select(t => t.CardNumber).ToList();
+                    if (cardsResponse.Cards != null && cardsResponse.Cards.Count > 0)
+                        guestInfo.ActiveCardsList = cardsResponse.Cards.Select(t => t.CardNumber).ToList();
 
-                    GetPlayerPermissionResponse playerPermissions = _client.GetPlayerPermissions(getPlayerId.PlayerId);
+                    GetPlayerPermissionResponse playerPermissions = _client.GetPlayerPermissions(accountResponse.PlayerId);
                     if (!TestErrors(ref guestInfo, playerPermissions))
                         throw new FaultException("Player permission response has errors and failed validation. " + String.Join(",", playerPermissions.Errors.Select(t => t.ErrorMessage).ToArray()));
                         
@@ -240,9 +240,9 @@ namespace Provider.SolriDor
 
                     // The balance is fetched and checked only to validate the account. Its values
                     // are not mapped into GuestPoints.
-                    GetPointsBalanceResponse guestBalance = _client.GetPointsBalances(strAccountNumber);
-                    if (!TestErrors(ref guestPlayInfo, guestBalance))
-                        throw new FaultException("Player points balance response has errors and failed validation. " + String.Join(",", guestBalance.Errors.Select(t => t.ErrorMessage).ToArray()));
+                    GetPointsBalanceResponse balanceResponse = _client.GetPointsBalances(strAccountNumber);
+                    if (!TestErrors(ref guestPlayInfo, balanceResponse))
+                        throw new FaultException("Player points balance response has errors and failed validation. " + String.Join(",", balanceResponse.Errors.Select(t => t.ErrorMessage).ToArray()));
 
                     // The nested lookup uses its own cache and timing. Its failures show in
                     // GuestInfo.Errors and do not fail the points result.
@@ -291,13 +291,13 @@ namespace Provider.SolriDor
                 GuestPoints cacheGuestPointsEarned = SingletonCacheInstance.ProviderCache.GetCachedPointsEarned<GuestPoints>(cacheKey, dtStartDate, dtEndDate);
                 if (cacheGuestPointsEarned == null)
                 {
-                    GetAccountResponse getPlayerId = _client.GetPlayerId(strCardNumber);
-                    if (!TestErrors(ref guestPointsEarned, getPlayerId))
-                        throw new FaultException("Player account error: " + String.Join(",", getPlayerId.Errors.Select(t => t.ErrorMessage).ToArray()));
+                    GetAccountResponse accountResponse = _client.GetPlayerId(strCardNumber);
+                    if (!TestErrors(ref guestPointsEarned, accountResponse))
+                        throw new FaultException("Player account error: " + String.Join(",", accountResponse.Errors.Select(t => t.ErrorMessage).ToArray()));
 
                     GetPlayerPlayRequest getPlayerPlayRequest = new GetPlayerPlayRequest()
                     {
-                        AcctNo = getPlayerId.PlayerId,
+                        AcctNo = accountResponse.PlayerId,
 
                         AreaList = lsAreas != null && lsAreas.Count > 0 ? string.Join(",", lsAreas.ToArray()) : "",
 
@@ -310,9 +310,9 @@ namespace Provider.SolriDor
                     if (!TestErrors(ref guestPointsEarned, playInfoResults))
                         throw new FaultException("Player play error: " + String.Join(",", playInfoResults.Errors.Select(t => t.ErrorMessage).ToArray()));
 
-                    GetPointsBalanceResponse guestBalance = _client.GetPointsBalances(getPlayerId.PlayerId);
-                    if (!TestErrors(ref guestPointsEarned, guestBalance))
-                        throw new FaultException("Player points balance response has errors and failed validation. " + String.Join(",", guestBalance.Errors.Select(t => t.ErrorMessage).ToArray()));
+                    GetPointsBalanceResponse balanceResponse = _client.GetPointsBalances(accountResponse.PlayerId);
+                    if (!TestErrors(ref guestPointsEarned, balanceResponse))
+                        throw new FaultException("Player points balance response has errors and failed validation. " + String.Join(",", balanceResponse.Errors.Select(t => t.ErrorMessage).ToArray()));
 
                     if (includeGuestInfo)
                     {
@@ -366,9 +366,9 @@ namespace Provider.SolriDor
                         End = dtEndDate
                     };
 
-                    PlayerVisitsResponse getPlayerVisits = _client.GetPlayerVisits(getPlayerVisitRequest);
-                    if (!TestErrors(ref guestVisits, getPlayerVisits))
-                        throw new FaultException("Visits errors : " + String.Join(",", getPlayerVisits.Errors.Select(t => t.ErrorMessage).ToArray()));
+                    PlayerVisitsResponse visitsResponse = _client.GetPlayerVisits(getPlayerVisitRequest);
+                    if (!TestErrors(ref guestVisits, visitsResponse))
+                        throw new FaultException("Visits errors : " + String.Join(",", visitsResponse.Errors.Select(t => t.ErrorMessage).ToArray()));
 
                     if (bIncludeGuestInfo)
                     {
@@ -376,9 +376,9 @@ namespace Provider.SolriDor
                     }
 
                     // Visit counts are copied directly from the response with no database lookups.
-                    guestVisits.SlotsVisits = getPlayerVisits.SlotsVisits;
-                    guestVisits.TablesVisits = getPlayerVisits.TablesVisits;
-                    guestVisits.Visits = getPlayerVisits.Visits;
+                    guestVisits.SlotsVisits = visitsResponse.SlotsVisits;
+                    guestVisits.TablesVisits = visitsResponse.TablesVisits;
+                    guestVisits.Visits = visitsResponse.Visits;
 
                     SingletonCacheInstance.ProviderCache.CacheVisit<GuestVisits>(strAccountNumber, dtStartDate, dtEndDate, guestVisits);
                 }
@@ -458,11 +458,11 @@ namespace Provider.SolriDor
             GuestBalanceDTO guestBalance = new GuestBalanceDTO();
             try
             {
-                GetAccountResponse getPlayerId = _client.GetPlayerId(strCardNumber);
-                if (!TestErrors(ref guestBalance, getPlayerId))
-                    throw new FaultException("Player account error: " + String.Join(",", getPlayerId.Errors.Select(t => t.ErrorMessage).ToArray()));
+                GetAccountResponse accountResponse = _client.GetPlayerId(strCardNumber);
+                if (!TestErrors(ref guestBalance, accountResponse))
+                    throw new FaultException("Player account error: " + String.Join(",", accountResponse.Errors.Select(t => t.ErrorMessage).ToArray()));
 
-                return GetGuestBalancesByAccountNumber(includeGuestInfo, getPlayerId.PlayerId);
+                return GetGuestBalancesByAccountNumber(includeGuestInfo, accountResponse.PlayerId);
             }
             catch (Exception ex)
             {
@@ -638,7 +638,7 @@ namespace Provider.SolriDor
         /// </summary>
         public QualifierSegmentationPlayerCheck_ResultDTO QualifierSegmentationPlayerCheck(string strAccountNumber, QualifierSegmentationPlayerCheckDTO segmentationRequest)
         {
-            QualifierSegmentationPlayerCheck_ResultDTO _xmlQualifierSegPlayerCheckResult = new QualifierSegmentationPlayerCheck_ResultDTO();
+            QualifierSegmentationPlayerCheck_ResultDTO checkResult = new QualifierSegmentationPlayerCheck_ResultDTO();
 
 
             Stopwatch sw = new Stopwatch();
@@ -657,7 +657,7 @@ namespace Provider.SolriDor
 
                 // Qualifies starts as true, so when UseSlotsPoints is false every player who gets
                 // past the visit lookup qualifies.
-                _xmlQualifierSegPlayerCheckResult.Qualifies = true;
+                checkResult.Qualifies = true;
 
                 if (segmentationRequest.UseSlotsPoints)
                 {
@@ -670,10 +670,10 @@ namespace Provider.SolriDor
                     if (!((segmentationRequest.MaxSlotsPoints.HasValue && slotsPoints <= segmentationRequest.MaxSlotsPoints && slotsPoints >= segmentationRequest.MinSlotsPoints.Value) ||
                         (!segmentationRequest.MaxSlotsPoints.HasValue && slotsPoints >= segmentationRequest.MinSlotsPoints)))
                     {
-                        _xmlQualifierSegPlayerCheckResult.Qualifies = false;
+                        checkResult.Qualifies = false;
                         // Returning here skips the timing log below, so failed qualifier checks
                         // leave no timing row.
-                        return _xmlQualifierSegPlayerCheckResult;
+                        return checkResult;
                     }
                 }
 
@@ -687,9 +687,9 @@ namespace Provider.SolriDor
                 // Exceptions here are logged at Debug level, and a player whose check failed does
                 // not qualify.
                 log.Debug("[Provider.SolriDor] QualifierSegmentationPlayerCheck ", ex);
-                _xmlQualifierSegPlayerCheckResult.Qualifies = false;
+                checkResult.Qualifies = false;
             }
-            return _xmlQualifierSegPlayerCheckResult;
+            return checkResult;
         }
 
         /// <summary>
