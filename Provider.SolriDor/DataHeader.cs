@@ -138,7 +138,7 @@ namespace Provider.SolriDor
                 // Errors ends up holding just the exception message. Messages from the service are
                 // included in it through the FaultException text.
                 guestInfo.Success = false;
-                guestInfo.Errors = new List<string> { ex.Message.ToString() };
+                guestInfo.Errors = new List<string> { ex.Message };
             }
 
             sw.Stop();
@@ -196,7 +196,7 @@ namespace Provider.SolriDor
             {
                 log.Error("[Provider.SolriDor] GetGuestInfoByCardNumber", ex);
                 guestInfo.Success = false;
-                guestInfo.Errors = new List<string> { ex.Message.ToString() };
+                guestInfo.Errors = new List<string> { ex.Message };
             }
 
             sw.Stop();
@@ -266,7 +266,7 @@ namespace Provider.SolriDor
             {
                 log.Error("[Provider.SolriDor] GetGuestPlayByAccountNumber", ex);
                 guestPlayInfo.Success = false;
-                guestPlayInfo.Errors = new List<string> { ex.Message.ToString() };
+                guestPlayInfo.Errors = new List<string> { ex.Message };
             }
 
             sw.Stop();
@@ -334,7 +334,7 @@ namespace Provider.SolriDor
             {
                 log.Error("[Provider.SolriDor] GetGuestPlayByCardNumber", ex);
                 guestPointsEarned.Success = false;
-                guestPointsEarned.Errors = new List<string> { ex.Message.ToString() };
+                guestPointsEarned.Errors = new List<string> { ex.Message };
             }
 
             sw.Stop();
@@ -392,7 +392,7 @@ namespace Provider.SolriDor
             {
                 log.Error("[Provider.SolriDor] GetGuestVisitsByAccount", ex);
                 guestVisits.Success = false;
-                guestVisits.Errors = new List<string> { ex.Message.ToString() };
+                guestVisits.Errors = new List<string> { ex.Message };
             }
             sw.Stop();
             strElapsedTime = String.Format("{0:00}:{1:00}:{2:00}.{3:00}",
@@ -448,7 +448,7 @@ namespace Provider.SolriDor
             {
                 log.Debug("[Provider.SolriDor] GetGuestBalancesByAccountNumber ", ex);
                 guestBalance.Success = false;
-                guestBalance.Errors = new List<string> { ex.Message.ToString() };
+                guestBalance.Errors = new List<string> { ex.Message };
             }
             return guestBalance;
         }
@@ -468,7 +468,7 @@ namespace Provider.SolriDor
             {
                 log.Debug("[Provider.SolriDor] GetGuestBalancesByCardNumber ", ex);
                 guestBalance.Success = false;
-                guestBalance.Errors = new List<string> { ex.Message.ToString() };
+                guestBalance.Errors = new List<string> { ex.Message };
             }
             return guestBalance;
         }
@@ -540,7 +540,7 @@ namespace Provider.SolriDor
                 // As in the guest lookups, a failure is logged and returned on the DTO.
                 log.Error("[Provider.SolriDor] Failed to get Jackpot Payouts", ex);
                 jackpotPayout.Success = false;
-                jackpotPayout.Errors = new List<string> { ex.Message.ToString() };
+                jackpotPayout.Errors = new List<string> { ex.Message };
             }
 
             // The stopwatch is still running here, so the elapsed time read is the time up to this
@@ -600,7 +600,7 @@ namespace Provider.SolriDor
             {
                 log.Debug("[Provider.SolriDor] GetSpecialDates ", ex);
                 specialDates.Success = false;
-                specialDates.Errors = new List<string> { ex.Message.ToString() };
+                specialDates.Errors = new List<string> { ex.Message };
             }
             return specialDates;
         }
