@@ -854,10 +854,9 @@ namespace Provider.SolriDor
         /// </summary>
         private bool TestErrors<T>(ref GuestInfo guestInfo, T objVal)
         {
-            T objResults = objVal;
             guestInfo.Errors = new List<string>();
 
-            if (objResults == null)
+            if (objVal == null)
             {
                 log.Debug("[Provider.SolriDor] Failed to test errors in TestErrors<T> the object is null T");
                 guestInfo.Success = false;
@@ -865,7 +864,7 @@ namespace Provider.SolriDor
                 return true;
             }
 
-            if (objResults.GetType() == typeof(GetAccountResponse))
+            if (objVal.GetType() == typeof(GetAccountResponse))
             {
                 GetAccountResponse response = objVal as GetAccountResponse;
                 if (!response.Success)
@@ -878,7 +877,7 @@ namespace Provider.SolriDor
                     return false;
                 }
             }
-            else if (objResults.GetType() == typeof(GetPlayerPlayResponse))
+            else if (objVal.GetType() == typeof(GetPlayerPlayResponse))
             {
                 GetPlayerPlayResponse response = objVal as GetPlayerPlayResponse;
                 if (!response.Success)
@@ -892,7 +891,7 @@ namespace Provider.SolriDor
                     return false;
                 }
             }
-            else if (objResults.GetType() == typeof(GetPlayerPermissionResponse))
+            else if (objVal.GetType() == typeof(GetPlayerPermissionResponse))
             {
                 GetPlayerPermissionResponse response = objVal as GetPlayerPermissionResponse;
                 if (!response.Success)
@@ -906,7 +905,7 @@ namespace Provider.SolriDor
                     return false;
                 }
             }
-            else if (objResults.GetType() == typeof(GetActiveCardsResponse))
+            else if (objVal.GetType() == typeof(GetActiveCardsResponse))
             {
                 GetActiveCardsResponse response = objVal as GetActiveCardsResponse;
                 if (!response.Success)
@@ -920,7 +919,7 @@ namespace Provider.SolriDor
                     return false;
                 }
             }
-            else if (objResults.GetType() == typeof(GetPointsBalanceResponse))
+            else if (objVal.GetType() == typeof(GetPointsBalanceResponse))
             {
                 GetPointsBalanceResponse response = objVal as GetPointsBalanceResponse;
                 if (!response.Success)
@@ -943,10 +942,9 @@ namespace Provider.SolriDor
         /// </summary>
         private bool TestErrors<T>(ref GuestPoints guestPoints, T objVal)
         {
-            T objResults = objVal;
             guestPoints.Errors = new List<string>();
 
-            if (objResults == null)
+            if (objVal == null)
             {
                 log.Debug("[Provider.SolriDor] Failed to test errors in TestErrors<T> the object is null T");
                 guestPoints.Success = false;
@@ -954,7 +952,7 @@ namespace Provider.SolriDor
                 return true;
             }
 
-            if (objResults.GetType() == typeof(GetAccountResponse))
+            if (objVal.GetType() == typeof(GetAccountResponse))
             {
                 GetAccountResponse response = objVal as GetAccountResponse;
                 if (!response.Success)
@@ -965,7 +963,7 @@ namespace Provider.SolriDor
                     return false;
                 }
             }
-            else if (objResults.GetType() == typeof(GetPlayerPlayResponse))
+            else if (objVal.GetType() == typeof(GetPlayerPlayResponse))
             {
                 GetPlayerPlayResponse response = objVal as GetPlayerPlayResponse;
                 if (!response.Success)
@@ -979,7 +977,7 @@ namespace Provider.SolriDor
                     return false;
                 }
             }
-            else if (objResults.GetType() == typeof(GetPlayerPermissionResponse))
+            else if (objVal.GetType() == typeof(GetPlayerPermissionResponse))
             {
                 GetPlayerPermissionResponse response = objVal as GetPlayerPermissionResponse;
                 if (!response.Success)
@@ -993,7 +991,7 @@ namespace Provider.SolriDor
                     return false;
                 }
             }
-            else if (objResults.GetType() == typeof(GetActiveCardsResponse))
+            else if (objVal.GetType() == typeof(GetActiveCardsResponse))
             {
                 GetActiveCardsResponse response = objVal as GetActiveCardsResponse;
                 if (!response.Success)
@@ -1007,7 +1005,7 @@ namespace Provider.SolriDor
                     return false;
                 }
             }
-            else if (objResults.GetType() == typeof(GetPointsBalanceResponse))
+            else if (objVal.GetType() == typeof(GetPointsBalanceResponse))
             {
                 GetPointsBalanceResponse response = objVal as GetPointsBalanceResponse;
                 if (!response.Success)
@@ -1030,10 +1028,9 @@ namespace Provider.SolriDor
         /// </summary>
         private bool TestErrors<T>(ref GuestBalanceDTO guestBalance, T objVal)
         {
-            T objResults = objVal;
             guestBalance.Errors = new List<string>();
 
-            if (objResults == null)
+            if (objVal == null)
             {
                 log.Debug("[Provider.SolriDor] Failed to test errors in TestErrors<T> the object is null T");
                 guestBalance.Success = false;
@@ -1041,7 +1038,7 @@ namespace Provider.SolriDor
                 return true;
             }
 
-            if (objResults.GetType() == typeof(GetAccountResponse))
+            if (objVal.GetType() == typeof(GetAccountResponse))
             {
                 GetAccountResponse response = objVal as GetAccountResponse;
                 if (!response.Success)
@@ -1052,7 +1049,7 @@ namespace Provider.SolriDor
                     return false;
                 }
             }
-            else if (objResults.GetType() == typeof(GetPlayerPlayResponse))
+            else if (objVal.GetType() == typeof(GetPlayerPlayResponse))
             {
                 GetPlayerPlayResponse response = objVal as GetPlayerPlayResponse;
                 if (!response.Success)
@@ -1066,7 +1063,7 @@ namespace Provider.SolriDor
                     return false;
                 }
             }
-            else if (objResults.GetType() == typeof(GetPlayerPermissionResponse))
+            else if (objVal.GetType() == typeof(GetPlayerPermissionResponse))
             {
                 GetPlayerPermissionResponse response = objVal as GetPlayerPermissionResponse;
                 if (!response.Success)
@@ -1080,7 +1077,7 @@ namespace Provider.SolriDor
                     return false;
                 }
             }
-            else if (objResults.GetType() == typeof(GetActiveCardsResponse))
+            else if (objVal.GetType() == typeof(GetActiveCardsResponse))
             {
                 GetActiveCardsResponse response = objVal as GetActiveCardsResponse;
                 if (!response.Success)
@@ -1094,7 +1091,7 @@ namespace Provider.SolriDor
                     return false;
                 }
             }
-            else if (objResults.GetType() == typeof(GetPointsBalanceResponse))
+            else if (objVal.GetType() == typeof(GetPointsBalanceResponse))
             {
                 GetPointsBalanceResponse response = objVal as GetPointsBalanceResponse;
                 if (!response.Success)
@@ -1119,10 +1116,9 @@ namespace Provider.SolriDor
         /// </summary>
         private bool TestErrors<T>(ref SpecialDatesDTO guestSpecialDates, T objVal)
         {
-            T objResults = objVal;
             guestSpecialDates.Errors = new List<string>();
 
-            if (objResults == null)
+            if (objVal == null)
             {
                 log.Debug("[Provider.SolriDor] Failed to test errors in TestErrors<T> the object is null T");
                 guestSpecialDates.Success = false;
@@ -1130,7 +1126,7 @@ namespace Provider.SolriDor
                 return true;
             }
 
-            if (objResults.GetType() == typeof(PlayerSpecialDatesResponse))
+            if (objVal.GetType() == typeof(PlayerSpecialDatesResponse))
             {
                 PlayerSpecialDatesResponse response = objVal as PlayerSpecialDatesResponse;
                 if (!response.Success)
@@ -1184,10 +1180,9 @@ namespace Provider.SolriDor
         /// </summary>
         private bool TestErrors<T>(ref GuestVisits guestVisits, T objVal)
         {
-            T objResults = objVal;
             guestVisits.Errors = new List<string>();
 
-            if (objResults == null)
+            if (objVal == null)
             {
                 log.Debug("[Provider.SolriDor] Failed to test errors in TestErrors<T> the object is null T");
                 guestVisits.Success = false;
@@ -1195,7 +1190,7 @@ namespace Provider.SolriDor
                 return true;
             }
 
-            if (objResults.GetType() == typeof(GetAccountResponse))
+            if (objVal.GetType() == typeof(GetAccountResponse))
             {
                 GetAccountResponse response = objVal as GetAccountResponse;
                 if (!response.Success)
@@ -1206,7 +1201,7 @@ namespace Provider.SolriDor
                     return false;
                 }
             }
-            else if (objResults.GetType() == typeof(GetPlayerPlayResponse))
+            else if (objVal.GetType() == typeof(GetPlayerPlayResponse))
             {
                 GetPlayerPlayResponse response = objVal as GetPlayerPlayResponse;
                 if (!response.Success)
@@ -1220,7 +1215,7 @@ namespace Provider.SolriDor
                     return false;
                 }
             }
-            else if (objResults.GetType() == typeof(GetPlayerPermissionResponse))
+            else if (objVal.GetType() == typeof(GetPlayerPermissionResponse))
             {
                 GetPlayerPermissionResponse response = objVal as GetPlayerPermissionResponse;
                 if (!response.Success)
@@ -1234,7 +1229,7 @@ namespace Provider.SolriDor
                     return false;
                 }
             }
-            else if (objResults.GetType() == typeof(GetActiveCardsResponse))
+            else if (objVal.GetType() == typeof(GetActiveCardsResponse))
             {
                 GetActiveCardsResponse response = objVal as GetActiveCardsResponse;
                 if (!response.Success)
@@ -1248,7 +1243,7 @@ namespace Provider.SolriDor
                     return false;
                 }
             }
-            else if (objResults.GetType() == typeof(GetPointsBalanceResponse))
+            else if (objVal.GetType() == typeof(GetPointsBalanceResponse))
             {
                 GetPointsBalanceResponse response = objVal as GetPointsBalanceResponse;
                 if (!response.Success)
@@ -1262,7 +1257,7 @@ namespace Provider.SolriDor
                     return false;
                 }
             }
-            else if (objResults.GetType() == typeof(PlayerVisitsResponse))
+            else if (objVal.GetType() == typeof(PlayerVisitsResponse))
             {
                 PlayerVisitsResponse response = objVal as PlayerVisitsResponse;
                 if (!response.Success)
@@ -1285,10 +1280,9 @@ namespace Provider.SolriDor
         /// </summary>
         private bool TestErrors<T>(ref JackpotPayoutDTO payout, T objVal)
         {
-            T objResults = objVal;
             payout.Errors = new List<string>();
 
-            if (objResults == null)
+            if (objVal == null)
             {
                 log.Debug("[Provider.SolriDor] Failed to test errors in TestErrors<T> the object is null T");
                 payout.Success = false;
@@ -1296,7 +1290,7 @@ namespace Provider.SolriDor
                 return true;
             }
 
-            if (objResults.GetType() == typeof(GetJackpotPayoutResponse))
+            if (objVal.GetType() == typeof(GetJackpotPayoutResponse))
             {
                 GetJackpotPayoutResponse response = objVal as GetJackpotPayoutResponse;
                 if (!response.Success)
@@ -1316,10 +1310,9 @@ namespace Provider.SolriDor
         /// </summary>
         private bool TestErrors<T>(ref MachineJackpotResponseDTO payout, T objVal)
         {
-            T objResults = objVal;
             payout.Errors = new List<string>();
 
-            if (objResults == null)
+            if (objVal == null)
             {
                 log.Debug("[Provider.SolriDor] Failed to test errors in TestErrors<T> the object is null T");
                 payout.Success = false;
