@@ -560,10 +560,8 @@ namespace RuleEngine.Implementations
             {
                 List<string> entryTickets = new List<string>();
 
-                List<int> manualDraws = new List<int>();
-
                 // As in the range queries, cancelled tickets are left out.
-                manualDraws = dapperCon.Query<int>("SELECT ID FROM ManualDrawTicket WHERE EntryDetailTxID IN (" + string.Join(",", entryDetailIDs) + ") AND Cancelled = 0").ToList();
+                List<int> manualDraws = dapperCon.Query<int>("SELECT ID FROM ManualDrawTicket WHERE EntryDetailTxID IN (" + string.Join(",", entryDetailIDs) + ") AND Cancelled = 0").ToList();
 
                 if (manualDraws != null && manualDraws.Count > 0)
                 {
@@ -606,9 +604,7 @@ namespace RuleEngine.Implementations
                 string sql = @"SELECT ID FROM EntryHeaderTx WHERE AccountNumber = @AccountNumber AND PromotionItemID = @PromotionItemID";
 
                 // Account number and item ID are sent as parameters. Only the ID column is read.
-                List<int> entryHeaders = dapperCon.Query<int>(sql, new { AccountNumber = guestInfo.AccountNumber, PromotionItemID = promotionItemID }).ToList();
-
-                return entryHeaders;
+                return dapperCon.Query<int>(sql, new { AccountNumber = guestInfo.AccountNumber, PromotionItemID = promotionItemID }).ToList();
             }
             catch (Exception ex)
             {
@@ -625,9 +621,7 @@ namespace RuleEngine.Implementations
                 // headers.
                 string sql = @"SELECT * FROM EntryHeaderTx WHERE AccountNumber = @AccountNumber AND PromotionItemID = @PromotionItemID";
 
-                List<EntryHeaderTx> entryHeaderTx = dapperCon.Query<EntryHeaderTx>(sql, new { AccountNumber = guestInfo.AccountNumber, PromotionItemID = promotionItemID }).ToList();
-
-                return entryHeaderTx;
+                return dapperCon.Query<EntryHeaderTx>(sql, new { AccountNumber = guestInfo.AccountNumber, PromotionItemID = promotionItemID }).ToList();
             }
             catch (Exception ex)
             {
@@ -641,15 +635,11 @@ namespace RuleEngine.Implementations
         /// </summary>
         public List<EntryDetailTx> GetEntryDetailRecords(SqlConnection dapperCon, int entryHeaderID)
         {
-            List<EntryDetailTx> entryTransactions = new List<EntryDetailTx>();
-
             try
             {
                 string sql = @"SELECT * FROM EntryDetailTx WHERE EntryHeaderTxID = @EntryHeaderTxID ";
 
-                List<EntryDetailTx> entryDetails = dapperCon.Query<EntryDetailTx>(sql, new { EntryHeaderTxID = entryHeaderID }).ToList();
-
-                return entryDetails;
+                return dapperCon.Query<EntryDetailTx>(sql, new { EntryHeaderTxID = entryHeaderID }).ToList();
             }
             catch (Exception ex)
             {
