@@ -122,10 +122,7 @@ namespace RuleEngine.Implementations
             // The local server time is used, so the windows and special days follow the server's
             // clock and time zone.
             var currentDate = DateTime.Now;
-            // DayOfWeek numbers Sunday as 0 and Saturday as 6, which is why the switch below
-            // handles Sunday with case 0.
-            var dayOfTheWeek = (int)currentDate.DayOfWeek;
-            //DayOfTheWeek 1=Monday , 2=Tuesday \\3=Wednesday \\4=Thursday \\5=Friday \\6=Saturday \\0=Sunday
+            var dayOfTheWeek = currentDate.DayOfWeek;
             var dayOfTheWeekName = currentDate.ToString("dddd");
 
             // Every matching detail overwrites criteriaItem, so when several details match today
@@ -136,7 +133,7 @@ namespace RuleEngine.Implementations
                 // whether the detail takes part.
                 switch (dayOfTheWeek)
                 {
-                    case 1:
+                    case DayOfWeek.Monday:
                         #region Monday
 
                         if (scbDetail.Monday)
@@ -204,7 +201,7 @@ namespace RuleEngine.Implementations
                         }
                         break;
                     #endregion
-                    case 2:
+                    case DayOfWeek.Tuesday:
                         #region Tuesday
 
                         if (scbDetail.Tuesday)
@@ -255,7 +252,7 @@ namespace RuleEngine.Implementations
                         }
                         break;
                     #endregion
-                    case 3:
+                    case DayOfWeek.Wednesday:
                         #region Wednesday
 
                         if (scbDetail.Wednesday)
@@ -306,7 +303,7 @@ namespace RuleEngine.Implementations
                         }
                         break;
                     #endregion
-                    case 4:
+                    case DayOfWeek.Thursday:
                         #region Thursday
 
                         if (scbDetail.Thursday)
@@ -357,7 +354,7 @@ namespace RuleEngine.Implementations
                         }
                         break;
                     #endregion
-                    case 5:
+                    case DayOfWeek.Friday:
                         #region Friday
 
                         if (scbDetail.Friday)
@@ -408,7 +405,7 @@ namespace RuleEngine.Implementations
                         }
                         break;
                     #endregion
-                    case 6:
+                    case DayOfWeek.Saturday:
                         #region Saturday
 
                         if (scbDetail.Saturday)
@@ -459,7 +456,7 @@ namespace RuleEngine.Implementations
                         }
                         break;
                     #endregion
-                    case 0:
+                    case DayOfWeek.Sunday:
                         #region Sunday
 
                         if (scbDetail.Sunday)
