@@ -69,7 +69,7 @@ namespace RuleEngine.Implementations
             }
 
             // Determine meta participant....
-            string str = String.Format(@"SELECT COUNT(PromotionItemParticipant.GroupID) FROM PromotionItem
+            string sql = String.Format(@"SELECT COUNT(PromotionItemParticipant.GroupID) FROM PromotionItem
                                         INNER JOIN 
                                         PromotionItemParticipant ON PromotionItem.ID = PromotionItemParticipant.PromotionItemID
                                         INNER JOIN 
@@ -81,7 +81,7 @@ namespace RuleEngine.Implementations
             // The query returns one row per matching group, and each row holds a count of at least
             // 1. FirstOrDefault yields 0 when no row comes back, so metaCount > 0 means the guest
             // belongs to at least one participant group of this item.
-            int metaCount = dapperCon.Query<int>(str, new { AccountNumber = guestInfo.AccountNumber }).FirstOrDefault();
+            int metaCount = dapperCon.Query<int>(sql, new { AccountNumber = guestInfo.AccountNumber }).FirstOrDefault();
 
 
             // Determine primary participant
@@ -122,21 +122,21 @@ namespace RuleEngine.Implementations
             }
 
             // Determine the group.....
-            string str = @"SELECT TOP(1) GroupID FROM GroupMember 
+            string sql = @"SELECT TOP(1) GroupID FROM GroupMember 
                                         WHERE AccountNumber = @AccountNumber 
                                         AND GroupID IN @GroupIDs";
 
             // Participants with a null GroupID are left out of the IN list, which may then be
             // empty and match nothing. With TOP(1) and no ORDER BY, the database picks the row
             // when the guest is in several of the listed groups.
-            int? groupID = dapperCon.Query<int?>(str, new { AccountNumber = guestInfo.AccountNumber, GroupIDs = promotionItem.PromotionItemParticipants.Where(x => x.GroupID != null).Select(t => t.GroupID).ToList() }).FirstOrDefault();
+            int? groupID = dapperCon.Query<int?>(sql, new { AccountNumber = guestInfo.AccountNumber, GroupIDs = promotionItem.PromotionItemParticipants.Where(x => x.GroupID != null).Select(t => t.GroupID).ToList() }).FirstOrDefault();
 
             if (groupID != null)
             {
                 // groupID comes from the query above, so it is always an int when formatted into
                 // the SQL.
-                string str2 = String.Format(@"SELECT * FROM [Group] WHERE ID = {0}", groupID.Value);
-                Models.System.Group group = dapperCon.Query<Models.System.Group>(str2).FirstOrDefault();
+                string groupSql = String.Format(@"SELECT * FROM [Group] WHERE ID = {0}", groupID.Value);
+                Models.System.Group group = dapperCon.Query<Models.System.Group>(groupSql).FirstOrDefault();
                 Stop_DebugSectionTimings("GetGroupApplied");
                 return group;
             }
@@ -171,7 +171,7 @@ namespace RuleEngine.Implementations
             }
 
             // Determine meta participant....
-            string str = String.Format(@"SELECT COUNT(PromotionItemParticipant.GroupID) FROM PromotionItem
+            string sql = String.Format(@"SELECT COUNT(PromotionItemParticipant.GroupID) FROM PromotionItem
                                         INNER JOIN 
                                         PromotionItemParticipant ON PromotionItem.ID = PromotionItemParticipant.PromotionItemID
                                         INNER JOIN 
@@ -182,7 +182,7 @@ namespace RuleEngine.Implementations
                                         GROUP BY PromotionItemParticipant.GroupID", promotionItem.ID);
             // 0 when the guest is in none of the item's participant groups, because no rows come
             // back.
-            int metaCount = dapperCon.Query<int>(str, new { AccountNumber = guestInfo.AccountNumber }).FirstOrDefault();
+            int metaCount = dapperCon.Query<int>(sql, new { AccountNumber = guestInfo.AccountNumber }).FirstOrDefault();
 
 
             if (metaCount > 0)
@@ -329,11 +329,11 @@ namespace RuleEngine.Implementations
                             return true;
                         }
 
-                        StringBuilder errorTemp = new StringBuilder();
-                        errorTemp.Append("The customer birthdate does not fall on this day: " + cDt.Day.ToString());
-                        errorTemp.Append("Customer DOB: " + res.BirthDate.Value.Day.ToString());
-                        errorTemp.Append("Promotion Item ID: " + promotionItem.ID.ToString());
-                        pLog.Debug("[PARTICIPANTS-SPECIAL-FILTER] --> " + errorTemp.ToString());
+                        StringBuilder dayError = new StringBuilder();
+                        dayError.Append("The customer birthdate does not fall on this day: " + cDt.Day.ToString());
+                        dayError.Append("Customer DOB: " + res.BirthDate.Value.Day.ToString());
+                        dayError.Append("Promotion Item ID: " + promotionItem.ID.ToString());
+                        pLog.Debug("[PARTICIPANTS-SPECIAL-FILTER] --> " + dayError.ToString());
 
                         Stop_DebugSectionTimings("DetermineBirthdaySpecialFilter");
                         return false;
@@ -351,12 +351,12 @@ namespace RuleEngine.Implementations
                             Stop_DebugSectionTimings("DetermineBirthdaySpecialFilter");
                             return true;
                         }
-                        StringBuilder errorTemp1 = new StringBuilder();
-                        errorTemp1.Append("The customer birthdate does not fall within this week: " + weekNow.ToString());
-                        errorTemp1.Append("Customer DOB: " + res.BirthDate.Value.Day.ToString());
-                        errorTemp1.Append("Customer DOB Week: " + weekDate.ToString());
-                        errorTemp1.Append("Promotion Item ID: " + promotionItem.ID.ToString());
-                        pLog.Debug("[PARTICIPANTS-SPECIAL-FILTER] --> " + errorTemp1.ToString());
+                        StringBuilder weekError = new StringBuilder();
+                        weekError.Append("The customer birthdate does not fall within this week: " + weekNow.ToString());
+                        weekError.Append("Customer DOB: " + res.BirthDate.Value.Day.ToString());
+                        weekError.Append("Customer DOB Week: " + weekDate.ToString());
+                        weekError.Append("Promotion Item ID: " + promotionItem.ID.ToString());
+                        pLog.Debug("[PARTICIPANTS-SPECIAL-FILTER] --> " + weekError.ToString());
                         Stop_DebugSectionTimings("DetermineBirthdaySpecialFilter");
                         return false;
                     case Enumerations.SpecialDayType.Monthly:
@@ -367,11 +367,11 @@ namespace RuleEngine.Implementations
                             Stop_DebugSectionTimings("DetermineBirthdaySpecialFilter");
                             return true;
                         }
-                        StringBuilder errorTemp2 = new StringBuilder();
-                        errorTemp2.Append("The customer birthdate does not fall within month: " + cDt.Month.ToString());
-                        errorTemp2.Append("Customer DOB Month: " + res.BirthDate.Value.Month.ToString());
-                        errorTemp2.Append("Promotion Item ID: " + promotionItem.ID.ToString());
-                        pLog.Debug("[PARTICIPANTS-SPECIAL-FILTER] --> " + errorTemp2.ToString());
+                        StringBuilder monthError = new StringBuilder();
+                        monthError.Append("The customer birthdate does not fall within month: " + cDt.Month.ToString());
+                        monthError.Append("Customer DOB Month: " + res.BirthDate.Value.Month.ToString());
+                        monthError.Append("Promotion Item ID: " + promotionItem.ID.ToString());
+                        pLog.Debug("[PARTICIPANTS-SPECIAL-FILTER] --> " + monthError.ToString());
                         Stop_DebugSectionTimings("DetermineBirthdaySpecialFilter");
                         return false;
                     // A BirthDayType outside Day, Weekly and Monthly never qualifies.
@@ -537,21 +537,21 @@ namespace RuleEngine.Implementations
                         return false;
                     }
 
-                    PromotionItemSpecialFilter filter = promotionItem.PromotionItemSpecialFilters.Find(m => m.UseGender);
-                    if (filter == null)
+                    PromotionItemSpecialFilter milesFilter = promotionItem.PromotionItemSpecialFilters.Find(m => m.UseGender);
+                    if (milesFilter == null)
                     {
                         Stop_DebugSectionTimings("DetermineGenderSpecialFilter");
                         return true;
                     }
 
                     // Male is base 2
-                    if (filter.Male && guestInfo.Gender == "2")
+                    if (milesFilter.Male && guestInfo.Gender == "2")
                     {
                         Stop_DebugSectionTimings("DetermineGenderSpecialFilter");
                         return true;
                     }
                     // Female is base 1
-                    if (filter.Female && guestInfo.Gender == "1")
+                    if (milesFilter.Female && guestInfo.Gender == "1")
                     {
                         Stop_DebugSectionTimings("DetermineGenderSpecialFilter");
                         return true;
@@ -572,21 +572,21 @@ namespace RuleEngine.Implementations
                         return false;
                     }
 
-                    PromotionItemSpecialFilter fil1 = promotionItem.PromotionItemSpecialFilters.Find(m => m.UseGender);
-                    if (fil1 == null)
+                    PromotionItemSpecialFilter velocityFilter = promotionItem.PromotionItemSpecialFilters.Find(m => m.UseGender);
+                    if (velocityFilter == null)
                     {
                         Stop_DebugSectionTimings("DetermineGenderSpecialFilter");
                         return true;
                     }
 
                     // Male is base 2
-                    if (fil1.Male && guestInfo.Gender == "2")
+                    if (velocityFilter.Male && guestInfo.Gender == "2")
                     {
                         Stop_DebugSectionTimings("DetermineGenderSpecialFilter");
                         return true;
                     }
                     // Female is base 1
-                    if (fil1.Female && guestInfo.Gender == "1")
+                    if (velocityFilter.Female && guestInfo.Gender == "1")
                     {
                         Stop_DebugSectionTimings("DetermineGenderSpecialFilter");
                         return true;
@@ -607,8 +607,8 @@ namespace RuleEngine.Implementations
                         return false;
                     }
 
-                    PromotionItemSpecialFilter fltr = promotionItem.PromotionItemSpecialFilters.Find(m => m.UseGender);
-                    if (fltr == null)
+                    PromotionItemSpecialFilter nrmaFilter = promotionItem.PromotionItemSpecialFilters.Find(m => m.UseGender);
+                    if (nrmaFilter == null)
                     {
                         Stop_DebugSectionTimings("DetermineGenderSpecialFilter");
                         return true;
@@ -616,13 +616,13 @@ namespace RuleEngine.Implementations
 
                     // NRMA sends words rather than codes. The comparison is exact and
                     // case-sensitive, so "Male" does not match.
-                    if (fltr.Male && guestInfo.Gender == "male")
+                    if (nrmaFilter.Male && guestInfo.Gender == "male")
                     {
                         Stop_DebugSectionTimings("DetermineGenderSpecialFilter");
                         return true;
                     }
 
-                    if (fltr.Female && guestInfo.Gender == "female")
+                    if (nrmaFilter.Female && guestInfo.Gender == "female")
                     {
                         Stop_DebugSectionTimings("DetermineGenderSpecialFilter");
                         return true;
@@ -644,22 +644,22 @@ namespace RuleEngine.Implementations
                         return false;
                     }
 
-                    PromotionItemSpecialFilter fltr1 = promotionItem.PromotionItemSpecialFilters.Find(m => m.UseGender);
-                    if (fltr1 == null)
+                    PromotionItemSpecialFilter redPlanetFilter = promotionItem.PromotionItemSpecialFilters.Find(m => m.UseGender);
+                    if (redPlanetFilter == null)
                     {
                         Stop_DebugSectionTimings("DetermineGenderSpecialFilter");
                         return true;
                     }
 
                     // Male is base 1
-                    if (fltr1.Male && guestInfo.Gender == "1")
+                    if (redPlanetFilter.Male && guestInfo.Gender == "1")
                     {
                         Stop_DebugSectionTimings("DetermineGenderSpecialFilter");
                         return true;
                     }
 
                     // Female is base 2
-                    if (fltr1.Female && guestInfo.Gender == "2")
+                    if (redPlanetFilter.Female && guestInfo.Gender == "2")
                     {
                         Stop_DebugSectionTimings("DetermineGenderSpecialFilter");
                         return true;
@@ -761,11 +761,11 @@ namespace RuleEngine.Implementations
                             return true;
                         }
 
-                        StringBuilder errorTemp = new StringBuilder();
-                        errorTemp.Append("The customer aniversary date does not fall on this day: " + cDt.Day.ToString());
-                        errorTemp.Append("Customer aniversary date: " + res.AniversaryDate.Value.Day.ToString());
-                        errorTemp.Append("Promotion Item ID: " + promotionItem.ID.ToString());
-                        pLog.Debug("[PARTICIPANTS-SPECIAL-FILTER] --> " + errorTemp.ToString());
+                        StringBuilder dayError = new StringBuilder();
+                        dayError.Append("The customer aniversary date does not fall on this day: " + cDt.Day.ToString());
+                        dayError.Append("Customer aniversary date: " + res.AniversaryDate.Value.Day.ToString());
+                        dayError.Append("Promotion Item ID: " + promotionItem.ID.ToString());
+                        pLog.Debug("[PARTICIPANTS-SPECIAL-FILTER] --> " + dayError.ToString());
 
                         Stop_DebugSectionTimings("DetermineAniversarySpecialFilter");
                         return false;
@@ -779,12 +779,12 @@ namespace RuleEngine.Implementations
                             Stop_DebugSectionTimings("DetermineAniversarySpecialFilter");
                             return true;
                         }
-                        StringBuilder errorTemp1 = new StringBuilder();
-                        errorTemp1.Append("The customer aniversary week does not fall within this week: " + weekNow.ToString());
-                        errorTemp1.Append("Customer aniversary: " + res.AniversaryDate.Value);
-                        errorTemp1.Append("Customer aniversary week: " + weekDate.ToString());
-                        errorTemp1.Append("Promotion Item ID: " + promotionItem.ID.ToString());
-                        pLog.Debug("[PARTICIPANTS-SPECIAL-FILTER] --> " + errorTemp1.ToString());
+                        StringBuilder weekError = new StringBuilder();
+                        weekError.Append("The customer aniversary week does not fall within this week: " + weekNow.ToString());
+                        weekError.Append("Customer aniversary: " + res.AniversaryDate.Value);
+                        weekError.Append("Customer aniversary week: " + weekDate.ToString());
+                        weekError.Append("Promotion Item ID: " + promotionItem.ID.ToString());
+                        pLog.Debug("[PARTICIPANTS-SPECIAL-FILTER] --> " + weekError.ToString());
                         Stop_DebugSectionTimings("DetermineAniversarySpecialFilter");
                         return false;
                     case Enumerations.SpecialDayType.Monthly:
@@ -793,11 +793,11 @@ namespace RuleEngine.Implementations
                             Stop_DebugSectionTimings("DetermineAniversarySpecialFilter");
                             return true;
                         }
-                        StringBuilder errorTemp2 = new StringBuilder();
-                        errorTemp2.Append("The customer aniversary does not fall within month: " + cDt.Month.ToString());
-                        errorTemp2.Append("Customer aniversary Month: " + res.AniversaryDate.Value.Month.ToString());
-                        errorTemp2.Append("Promotion Item ID: " + promotionItem.ID.ToString());
-                        pLog.Debug("[PARTICIPANTS-SPECIAL-FILTER] --> " + errorTemp2.ToString());
+                        StringBuilder monthError = new StringBuilder();
+                        monthError.Append("The customer aniversary does not fall within month: " + cDt.Month.ToString());
+                        monthError.Append("Customer aniversary Month: " + res.AniversaryDate.Value.Month.ToString());
+                        monthError.Append("Promotion Item ID: " + promotionItem.ID.ToString());
+                        pLog.Debug("[PARTICIPANTS-SPECIAL-FILTER] --> " + monthError.ToString());
 
                         Stop_DebugSectionTimings("DetermineAniversarySpecialFilter");
                         return false;
