@@ -884,12 +884,12 @@ namespace RuleEngine.Implementations
 
             // The last field shows hundredths of a second, milliseconds / 10. For example, 1,234
             // ms is written as 00:00:01.23.
-            var mins = string.Format("{0:00}:{1:00}:{2:00}.{3:00}",
+            var elapsedTime = string.Format("{0:00}:{1:00}:{2:00}.{3:00}",
                 _sectionStopWatch.Elapsed.Hours, _sectionStopWatch.Elapsed.Minutes,
                 _sectionStopWatch.Elapsed.Seconds,
                 _sectionStopWatch.Elapsed.Milliseconds / 10);
 
-            tLog.Debug("[SECTION TIMING] - " + section + " --> " + mins);
+            tLog.Debug("[SECTION TIMING] - " + section + " --> " + elapsedTime);
         }
 
         #endregion
