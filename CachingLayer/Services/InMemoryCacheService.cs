@@ -216,10 +216,6 @@ namespace CachingLayer.Services
                     _cacheDB.Add(recordId, new CacheObject() { ExpireDateTime = expireDateTime, JsonData = jsonData });
                 }
 
-                foreach (KeyValuePair<string, CacheObject> kvp in _cacheDB)
-                {
-                }
-
                 return Task.CompletedTask;
             }
         }
@@ -251,16 +247,12 @@ namespace CachingLayer.Services
                     }
                     _cacheDB.Add(recordId, new CacheObject() { ExpireDateTime = expireDateTime, JsonData = jsonData });
                 }
-
-                foreach (KeyValuePair<string, CacheObject> kvp in _cacheDB)
-                {
-                }
             }
         }
 
         public Task CloseConnectionAsync()
         {
-            return Task.CompletedTask; ;
+            return Task.CompletedTask;
         }
 
         /// <summary>
