@@ -78,11 +78,10 @@ namespace CachingLayer.Services
 
                 return true;
             }
-            catch (Exception cex)
+            catch (Exception)
             {
                 // The exception is dropped without being logged; only the false result reaches the
                 // caller.
-                string msg = cex.Message;
                 return false;
             }
         }
