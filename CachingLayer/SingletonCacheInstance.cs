@@ -21,7 +21,7 @@ namespace CachingLayer
 
         public static void Initialise()
         {
-            CachingLayer.ConfigSection.CacheConfig sectionConfig = (CachingLayer.ConfigSection.CacheConfig)ConfigurationManager.GetSection("CachingConfiguration");
+            CacheConfig sectionConfig = (CacheConfig)ConfigurationManager.GetSection("CachingConfiguration");
             // Only the first configured instance decides the store; any type other than redis or
             // mongo falls back to process memory, compared case-insensitively.
             if (sectionConfig.CachingInstances[0].CacheType.ToLower() == "redis")
@@ -48,7 +48,7 @@ namespace CachingLayer
         /// </summary>
         public static void Initialise(CachingServerType type)
         {
-            CachingLayer.ConfigSection.CacheConfig sectionConfig = (CachingLayer.ConfigSection.CacheConfig)ConfigurationManager.GetSection("CachingConfiguration");
+            CacheConfig sectionConfig = (CacheConfig)ConfigurationManager.GetSection("CachingConfiguration");
 
             CacheInstance = CacheFactory.CreateCacheInstance(type);
             IsConnected = CacheInstance.ConnectAsync().Result;

@@ -6,7 +6,7 @@ namespace CachingLayer.ConfigSection
     /// <summary>
     /// Config section whose "instances" collection lists each cache backend and its timings.
     /// </summary>
-    public class CacheConfig : System.Configuration.ConfigurationSection
+    public class CacheConfig : ConfigurationSection
     {
         [ConfigurationProperty("instances")]
         [ConfigurationCollection(typeof(CachingConfigurationInstanceCollection))]
