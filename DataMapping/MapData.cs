@@ -258,7 +258,7 @@ namespace DataMapping
         /// </summary>
         public static Boolean IsInitialised()
         {
-            bool rt;
+            bool isValid;
             try
             {
                 // Checks every destination member of every declared map. Adding a property to an
@@ -266,14 +266,14 @@ namespace DataMapping
                 // IsInitialised then returns false. Adding an explicit member mapping or an ignore
                 // keeps it valid.
                 Mapper.Configuration.AssertConfigurationIsValid();
-                rt = true;
+                isValid = true;
             }
             catch (Exception)
             {
-                rt = false;
+                isValid = false;
             }
 
-            return rt;
+            return isValid;
         }
     }
 }
