@@ -48,11 +48,11 @@ namespace BackgroundProcesses
             try
             {
                 LastAnalysisCheck lastCheck = new LastAnalysisCheck();
-                using (var _dataService = new DataService(new DbContext()))
+                using (var dataService = new DataService(new DbContext()))
                 {
                     // First gives null when no row has a date, so the report starts from the
                     // fallback date below.
-                    lastCheck = _dataService.LastCheckDate.First(x => x.LastCheckDate != null);
+                    lastCheck = dataService.LastCheckDate.First(x => x.LastCheckDate != null);
                 }
                 if (lastCheck == null)
                 {
@@ -72,14 +72,14 @@ namespace BackgroundProcesses
                 ReportAnalyticsResponseDTO toSend = new ReportAnalyticsResponseDTO();
                 toSend.AnalysisStartDate = lastCheck.LastCheckDate;
                 toSend.AnalysisEndDate = newDate;
-                using(var _dataService = new DataService(new DbContext()))
+                using(var dataService = new DataService(new DbContext()))
                 {
                     // Only the first Site row supplies the property name and code.
-                    var site = _dataService.Site.GetAll().FirstOrDefault();
+                    var site = dataService.Site.GetAll().FirstOrDefault();
                     toSend.PropertyName = site.Name;
                     toSend.PropertyCode = site.Code;
                 }
-                List<PromoItemList> listOfIDList = new List<PromoItemList>();
+                List<PromoItemList> promoItems = new List<PromoItemList>();
                 using (var conn = new SqlConnection(ConfigurationManager.ConnectionStrings["DefaultConnection"].ConnectionString))
                 {
                     // Picks promotion items with a period ending after the last run and before one
@@ -87,12 +87,12 @@ namespace BackgroundProcesses
                     string query = @"SELECT DISTINCT [PI].ID, GameID FROM PromotionItem [PI]
                                     INNER JOIN PromotionItemPeriod [PIP] ON [PI].ID = [PIP].PromotionItemID
                                     WHERE [PIP].EndDateTime > @LastCheckDate AND ([PIP].EndDateTime < DATEADD(month, 1, GETDATE()))";
-                    listOfIDList = conn.Query<PromoItemList>(query, new { LastCheckDate = lastCheck.LastCheckDate }).ToList();
+                    promoItems = conn.Query<PromoItemList>(query, new { LastCheckDate = lastCheck.LastCheckDate }).ToList();
                 }
-                foreach (PromoItemList allPromoItemId in listOfIDList)
+                foreach (PromoItemList promoItem in promoItems)
                 {
-                    int gameId = allPromoItemId.GameID;
-                    var promotionItemParam = new { PromotionItemID = allPromoItemId.ID };
+                    int gameId = promoItem.GameID;
+                    var promotionItemParam = new { PromotionItemID = promoItem.ID };
                     switch(gameId)
                     {
                         case 1:
