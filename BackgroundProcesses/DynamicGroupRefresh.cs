@@ -95,9 +95,9 @@ namespace BackgroundProcesses
                                         // check works only because runs are limited to one hour.
                                         if (!group.LastUpdatedDateTime.HasValue || ((group.LastUpdatedDateTime.Value.Day) != now.Day))
                                         {
-                                                using (var sp = new Wrapper())
+                                                using (var wrapper = new Wrapper())
                                                 {
-                                                    var result = sp.GetPlayerSearch(searchCriteria);
+                                                    var result = wrapper.GetPlayerSearch(searchCriteria);
                                                     if (result.Success)
                                                     {
 
