@@ -37,7 +37,7 @@ namespace BackgroundProcesses
             _tTimer.Start();
 
             _worker = new BackgroundWorker();
-            _worker.DoWork += _syncWorker_DoWork;
+            _worker.DoWork += _worker_DoWork;
             // Runs once at start-up so a service started inside the refresh hour does not wait a
             // full hour for the first tick.
             _worker.RunWorkerAsync();
@@ -55,7 +55,7 @@ namespace BackgroundProcesses
 
         }
 
-        private void _syncWorker_DoWork(object sender, DoWorkEventArgs e)
+        private void _worker_DoWork(object sender, DoWorkEventArgs e)
         {
             try
             {

@@ -32,7 +32,7 @@ namespace BackgroundProcesses
             _tTimer.Start();
 
             _worker = new BackgroundWorker();
-            _worker.DoWork += _syncWorker_DoWork;
+            _worker.DoWork += _worker_DoWork;
             _worker.RunWorkerAsync();
         }
 
@@ -44,7 +44,7 @@ namespace BackgroundProcesses
             }
         }
 
-        private void _syncWorker_DoWork(object sender, DoWorkEventArgs e)
+        private void _worker_DoWork(object sender, DoWorkEventArgs e)
         {
             try
             {
