@@ -45,23 +45,23 @@ namespace RNG.TortaRel
         {
             // RNG_TicketDraw returns -1 for a failed draw; up to three attempts are made before
             // timing out.
-            int x = -1;
+            int draw = -1;
             for (int i = 0; i < 3; i++)
             {
-                x = Client.RNG_TicketDraw(start, end);
-                if(x != -1)
+                draw = Client.RNG_TicketDraw(start, end);
+                if(draw != -1)
                 {
                     break;
                 }
             }
 
-            if (x == -1)
+            if (draw == -1)
             {
                 log.Error($"[RNG] Failed to get a RNG result after 3 retries. IP : {_ip} PORT : {_port}");
                 throw new TimeoutException("Could not retrieve valid RNG data after 3 retries");
             }
 
-            return x;
+            return draw;
         }
 
         /// <summary>
@@ -73,24 +73,24 @@ namespace RNG.TortaRel
             List<int> list = new List<int>();
             while (counter != 0)
             {
-                int n = -1;
+                int draw = -1;
                 for (int i = 0; i < 3; i++)
                 {
-                    n = Client.RNG_TicketDraw(start, end);
-                    if (n != -1)
+                    draw = Client.RNG_TicketDraw(start, end);
+                    if (draw != -1)
                     {
                         break;
                     }
                 }
 
-                if (n == -1)
+                if (draw == -1)
                 {
                     log.Error($"[RNG] Failed to get a RNG result after 3 retries. IP : {_ip} PORT : {_port}");
                     throw new TimeoutException("Could not retrieve valid RNG data after 3 retries");
                 }
 
                 counter--;
-                list.Add(n);
+                list.Add(draw);
             }
 
             return list;
@@ -101,14 +101,14 @@ namespace RNG.TortaRel
             int data = -1;
             try
             {
-                bool result = true;
+                bool excluded = true;
 
                 // Redraws until the value is outside ExclusionList, so the list must leave at
                 // least one value in range or this never returns.
-                while (result)
+                while (excluded)
                 {
                     data = Random(request.Start, request.End);
-                    result = request.ExclusionList.Contains(data);
+                    excluded = request.ExclusionList.Contains(data);
                 }
                 return data;
             }
@@ -134,9 +134,9 @@ namespace RNG.TortaRel
                 // request's list is reordered in place and a copy is returned.
                 for (int i = list.Count - 1; i > -1; i--)
                 {
-                    int num = Random(start, i);
-                    list.Add(list[num]);
-                    list.Remove(list[num]);
+                    int randomIndex = Random(start, i);
+                    list.Add(list[randomIndex]);
+                    list.Remove(list[randomIndex]);
                 }
 
                 return list.ToList();
@@ -155,9 +155,9 @@ namespace RNG.TortaRel
                 Client.Dispose();
                 return true;
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                _ = ex2.Message;
+                _ = ex.Message;
             }
             return false;
         }
