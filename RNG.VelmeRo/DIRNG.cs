@@ -70,12 +70,12 @@ namespace RNG.VelmeRo
         byte[] data = System.Text.Encoding.ASCII.GetBytes(request);
         stream.Write(data, 0, data.Length);
         byte[] inData = new byte[1024];
-        string flag = String.Empty;
+        string reply = String.Empty;
         // The reply is taken from a single Read of at most 1024 bytes. A reply split across
         // packets is only partly parsed.
-        int buffer = stream.Read(inData, 0, inData.Length);
-        flag = System.Text.Encoding.ASCII.GetString(inData, 0, buffer);
-        if (ProcessParameter("STATUS", flag).ToUpper() == "OK")
+        int bytesRead = stream.Read(inData, 0, inData.Length);
+        reply = System.Text.Encoding.ASCII.GetString(inData, 0, bytesRead);
+        if (ProcessParameter("STATUS", reply).ToUpper() == "OK")
           return true;
         else
           return false;
@@ -108,10 +108,10 @@ namespace RNG.VelmeRo
         byte[] data = System.Text.Encoding.ASCII.GetBytes(request);
         stream.Write(data, 0, data.Length);
         byte[] inData = new byte[1024];
-        string flag = String.Empty;
-        int buffer = stream.Read(inData, 0, inData.Length);
-        flag = System.Text.Encoding.ASCII.GetString(inData, 0, buffer);
-        if (ProcessParameter("STATUS", flag).ToUpper() == "OK")
+        string reply = String.Empty;
+        int bytesRead = stream.Read(inData, 0, inData.Length);
+        reply = System.Text.Encoding.ASCII.GetString(inData, 0, bytesRead);
+        if (ProcessParameter("STATUS", reply).ToUpper() == "OK")
           return true;
         else
           return false;
@@ -186,11 +186,11 @@ namespace RNG.VelmeRo
         byte[] data = System.Text.Encoding.ASCII.GetBytes(request);
         stream.Write(data, 0, data.Length);
         byte[] inData = new byte[1024];
-        string flag = String.Empty;
-        int buffer = stream.Read(inData, 0, inData.Length);
-        flag = System.Text.Encoding.ASCII.GetString(inData, 0, buffer);
+        string reply = String.Empty;
+        int bytesRead = stream.Read(inData, 0, inData.Length);
+        reply = System.Text.Encoding.ASCII.GetString(inData, 0, bytesRead);
         // A reply without NUMBERS gives an empty string, and Parse then throws a FormatException.
-        return Int32.Parse(ProcessParameter("NUMBERS", flag));
+        return Int32.Parse(ProcessParameter("NUMBERS", reply));
       }
       catch (Exception ex)
       {
@@ -228,11 +228,11 @@ namespace RNG.VelmeRo
       byte[] data = System.Text.Encoding.ASCII.GetBytes(request);
       stream.Write(data, 0, data.Length);
       byte[] inData = new byte[1024];
-      string flag = String.Empty;
-      int buffer = stream.Read(inData, 0, inData.Length);
-      flag = System.Text.Encoding.ASCII.GetString(inData, 0, buffer);
+      string reply = String.Empty;
+      int bytesRead = stream.Read(inData, 0, inData.Length);
+      reply = System.Text.Encoding.ASCII.GetString(inData, 0, bytesRead);
 
-      string responseRange = ProcessParameter("NUMBERS", flag);
+      string responseRange = ProcessParameter("NUMBERS", reply);
       // A single number has no comma, so only a count above 1 needs one.
       if(count > 1 && !responseRange.Contains(","))
         throw new Exception("DI RNG Failed to return a range of numbers in its response");
