@@ -234,9 +234,7 @@ namespace RNGClient_Lib.RNGClient_TCP
                     // piece is appended to the text gathered since the last SendMessage.
                     m_strReceivedData += strReceiveData;
 
-                    string strReceiveDataX = m_strReceivedData;
-
-                    var strReceiveLines = strReceiveDataX.Split('|');
+                    var strReceiveLines = m_strReceivedData.Split('|');
 
 
                     // Only the text after the last '|' is checked, so the reply counts as complete
@@ -266,7 +264,7 @@ namespace RNGClient_Lib.RNGClient_TCP
                 // 10054 is the Winsock code for a connection reset by the remote side. Only that
                 // error leads to a reconnect; other socket errors are just logged and receiving
                 // stops.
-                if (se.ErrorCode == 10054    )
+                if (se.ErrorCode == 10054)
                 {
                     _mOLogFile.ErrorLog("", "RNGTCPClient - OnDataReceived(SocketException): ReConnect ");
                     // Connect closes the old socket, creates a new one and starts a new receive

@@ -178,12 +178,12 @@ namespace RNGClient_Lib.RNGClient_TCP
                     for (int i = 0; i < _iTryAmount; i++)
                     {
                         _mRngClientSocket.SendMessage(sSendMessage);
-                        DateTime dDataTimeOut1 = System.DateTime.Now;
-                        dDataTimeOut1 = dDataTimeOut1.AddSeconds(_dTimeOutSecs);
+                        DateTime dDataTimeOut = System.DateTime.Now;
+                        dDataTimeOut = dDataTimeOut.AddSeconds(_dTimeOutSecs);
                         // Polls every 2 ms until the socket client flags a received reply or
                         // _dTimeOutSecs runs out. Each try gets its own full window, so with 1 s
                         // and three tries the call can wait about 3 s.
-                        while (_mRngClientSocket.m_bAlDataRecieved != true && dDataTimeOut1 > System.DateTime.Now)
+                        while (_mRngClientSocket.m_bAlDataRecieved != true && dDataTimeOut > System.DateTime.Now)
                         {
                             Thread.Sleep(2);
                         }
@@ -266,9 +266,9 @@ namespace RNGClient_Lib.RNGClient_TCP
                     {
                         _mRngClientSocket.SendMessage(sbSendMessage.ToString());
 
-                        DateTime dDataTimeOut1 = System.DateTime.Now;
-                        dDataTimeOut1 = dDataTimeOut1.AddSeconds(_dTimeOutSecs);
-                        while (_mRngClientSocket.m_bAlDataRecieved != true && System.DateTime.Now < dDataTimeOut1)
+                        DateTime dDataTimeOut = System.DateTime.Now;
+                        dDataTimeOut = dDataTimeOut.AddSeconds(_dTimeOutSecs);
+                        while (_mRngClientSocket.m_bAlDataRecieved != true && System.DateTime.Now < dDataTimeOut)
                         {
                             Thread.Sleep(2);
                         }
