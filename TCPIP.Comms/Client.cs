@@ -93,8 +93,8 @@ namespace TCPIP.Comms
 			int size = Marshal.SizeOf(uintSize);
 			byte[] keepAlive = new byte[size * 3];
 			BitConverter.GetBytes((uint)(on ? 1 : 0)).CopyTo(keepAlive, 0);
-			BitConverter.GetBytes((uint)time).CopyTo(keepAlive, size);
-			BitConverter.GetBytes((uint)interval).CopyTo(keepAlive, size * 2);
+			BitConverter.GetBytes(time).CopyTo(keepAlive, size);
+			BitConverter.GetBytes(interval).CopyTo(keepAlive, size * 2);
 			s.IOControl(IOControlCode.KeepAliveValues, keepAlive, null);
 		}
 
