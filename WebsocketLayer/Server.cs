@@ -45,8 +45,8 @@ namespace WebsocketLayer
                         {
                             SESSION = socket.ConnectionInfo.Id
                         };
-                        string mString = JsonConvert.SerializeObject(model);
-                        socket.Send(mString);
+                        string json = JsonConvert.SerializeObject(model);
+                        socket.Send(json);
                     }
                 };
                 socket.OnClose = () =>
@@ -78,8 +78,7 @@ namespace WebsocketLayer
                     log.Info("Message Receieved: " + message);
                     try
                     {
-                        MessageDTO decodedMessgae = JsonConvert.DeserializeObject<MessageDTO>(message);                        
-                        List<ConnectionDetail> DeviceConnections = _connections;
+                        MessageDTO decodedMessage = JsonConvert.DeserializeObject<MessageDTO>(message);
 
                     }
                     catch (System.Exception er)
