@@ -29,7 +29,7 @@ namespace CreateLogFiles
                 m_sServiceName = ServiceName;
                 if (!bDataLog)
                 {
-                    sLogFormat = DateTime.Now.ToShortDateString().ToString() + " " + DateTime.Now.ToLongTimeString().ToString() + " : " + DateTime.Now.Millisecond + " ==> ";
+                    sLogFormat = DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + " : " + DateTime.Now.Millisecond + " ==> ";
                     sErrorTime = m_sServiceName + "_" + DateTime.Now.Year + DateTime.Now.Month + DateTime.Now.Day;
                 }
                 else
@@ -61,7 +61,7 @@ namespace CreateLogFiles
                     _oWriteLog.AcquireWriterLock(100);
                     // Rebuilt on every call so each line carries its own write time and the daily
                     // file rolls over at midnight.
-                    sLogFormat = DateTime.Now.ToShortDateString().ToString() + " " + DateTime.Now.ToLongTimeString().ToString() + " : " + DateTime.Now.Millisecond + " ==> ";
+                    sLogFormat = DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + " : " + DateTime.Now.Millisecond + " ==> ";
                     // Date parts are not zero-padded, so 2024-01-15 and 2024-11-05 both give
                     // "2024115" and share one file.
                     sErrorTime = m_sServiceName + "_" + DateTime.Now.Year + DateTime.Now.Month + DateTime.Now.Day;
