@@ -90,9 +90,9 @@ namespace RNG.MersenneTwister
             }
             for (int i = list.Count - 1; i > -1; i--)
             {
-                int num = Random(0, i);
-                list.Add(list[num]);
-                list.RemoveAt(num);
+                int randomIndex = Random(0, i);
+                list.Add(list[randomIndex]);
+                list.RemoveAt(randomIndex);
             }
             return list.ToList();
         }
