@@ -209,10 +209,16 @@ namespace RNGClient_Lib.RNGClient_TCP
                     int iRx = theSockId.m_thisSocket.EndReceive(asyn);
 
                     // Zero bytes means the server closed the connection: the socket is closed and
-                    // the loop ends, so the next request connects again.
+                    // the loop ends, so the next request connects again. The current socket is also
+                    // dropped, as Disconnect does, so IsSocketConnected does not rest on the
+                    // Connected flag of a closed socket (Mono can still report it as connected).
                     if (iRx == 0)
                     {
                         theSockId.m_thisSocket.Close();
+                        if (theSockId.m_thisSocket == _mClientSocket)
+                        {
+                            _mClientSocket = null;
+                        }
                         return;
                     }
 
